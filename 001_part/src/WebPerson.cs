@@ -60,7 +60,7 @@ namespace Mimerex.PortalLibs
         public static int AuthorizeApp(SqlConnection con, SqlTransaction trans, string login, string password)
         {
             using (SqlCommand authorizeUserCommand = new SqlCommand("SELECT iPersonId from tPerson where LOWER(sPersonLogin) = LOWER(@login)"
-                + " and App = 1 and bPersonAccountDisabled = 0 and dPersonRemoved is null", con))
+                + " and App = 1 and bPersonAccountDisabled = 0 and dPersonRemoved is null", con, trans))
             {
                 authorizeUserCommand.Parameters.Add("@login", System.Data.SqlDbType.NVarChar, 255).Value = login;
                 using (SqlDataReader reader = authorizeUserCommand.ExecuteReader())
@@ -151,7 +151,7 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
         public static bool IsPasswordExpired(int personId, SqlConnection con, SqlTransaction trans)
         {
             int maxAge = 0;
-            using (var readMaxAgeCommand = new SqlCommand("SELECT ISNULL(iPropertyValue, 0) FROM tProperty WHERE sProperty='PasswordMaximumAgeDays'", con))
+            using (var readMaxAgeCommand = new SqlCommand("SELECT ISNULL(iPropertyValue, 0) FROM tProperty WHERE sProperty='PasswordMaximumAgeDays'", con, trans))
             {
                 int? value = readMaxAgeCommand.ExecuteScalar() as int?;
                 maxAge = value ?? 0;
@@ -160,7 +160,7 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
             {
                 using (var checkExpired = new SqlCommand(
                     @"select top 1 case when GETUTCDATE() > dateadd(day, @maxAge, SinceDate) then 1 else 0 end expired 
-                        from PersonPasswordHistory where PersonId = @personId order by SinceDate desc", con))
+                        from PersonPasswordHistory where PersonId = @personId order by SinceDate desc", con, trans))
                 {
                     checkExpired.Parameters.Add("@maxAge", System.Data.SqlDbType.Int).Value = maxAge;
                     checkExpired.Parameters.Add("@personId", System.Data.SqlDbType.Int).Value = personId;
@@ -216,7 +216,7 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
             string[] aDomains = sLdapDomain.Split(new char[] { '.' });
             string sLdapServer = "";
             using (SqlCommand getLdapServerCommand 
-                = new SqlCommand("SELECT ISNULL((SELECT TOP 1 sPropertyValue FROM tProperty WHERE sProperty='Authentication.LdapServer'), 'LDAP://')", connection))
+                = new SqlCommand("SELECT ISNULL((SELECT TOP 1 sPropertyValue FROM tProperty WHERE sProperty='Authentication.LdapServer'), 'LDAP://')", connection, transaction))
             {
                 sLdapServer = (string)getLdapServerCommand.ExecuteScalar();
             }

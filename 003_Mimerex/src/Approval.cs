@@ -1,6 +1,3 @@
-using Mimerex.API.Common.Model.Entities;
-using Mimerex.Context.Managers;
-using Mimerex.Context.Managers.Configurations;
 using System;
 using System.Data;
 using System.Data.SqlClient;

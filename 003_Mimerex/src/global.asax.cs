@@ -1,6 +1,5 @@
 using Mimerex.API;
 using Mimerex.API.Common;
-using Mimerex.API.Common.Card;
 using Mimerex.API.Utils;
 using Microsoft.ApplicationInsights.Extensibility;
 using System;

@@ -10,27 +10,20 @@ using System.Web.Services;
 using System.Text;
 using System.Web.SessionState;
 using Mimerex.API.Common;
+using Person = Mimerex.API.Common.Person;
 using Mimerex.Global;
 using System.Transactions;
 using Rebex.Mail;
 using Rebex.Mime;
-using Rebex.Net;
 using System.IO;
-using Mimerex.API.Common.DB.Interface;
 using Mimerex.API.ExternService.WebService;
 using Mimerex.Helpdesk.Models.Approval;
 using Mimerex.API.ExternService;
-using Mimerex.Repository;
 using Mimerex.Context;
 using Mimerex.Context.DB;
-using Mimerex.Context.DB.Executor;
-using Mimerex.Helpdesk.Application.Models.Approval;
 using Rebex.Mime.Headers;
-using Mimerex.Application.Services.Auth;
 using Mimerex.Hd;
-using Res = Mimerex.Helpdesk.Resources;
-using Mimerex.API.Common.SD;
-using Mimerex.Common.Services.HelpDesk;
+using Res = Resources;
 
 namespace Mimerex.Helpdesk
 {

@@ -7,41 +7,24 @@ using System.Data.SqlClient;
 using System.Web;
 using System.IO;
 
-using Rebex.Net;
 using Rebex.Mail;
 
 using Resources;
 using Mimerex.Context;
 using Mimerex.Global;
-using Mimerex.Global.Data;
 using Mimerex.Hd;
+using Db = Mimerex.Hd.Db;
 using Mimerex.API.Common;
 using Mimerex.API.SD;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.SD.Utils;
 using Mimerex.API.SD.Model;
 using Mimerex.API.Common.Model;
-using Mimerex.API.Common.Context;
-using Mimerex.API.Common.Model.Settings;
-using Mimerex.API.SD.Model.Common;
 using Mimerex.API.ExternService.WebService;
-using Mimerex.API.SD.Model.Settings;
 using Mimerex.Global.Connection;
-using Mimerex.API.Common.Setting;
-using Mimerex.API.Interface.SD;
-using Mimerex.API.Interface.Common.Object;
 
 using static Mimerex.Helpdesk.Mail.Actions;
 using static Mimerex.Helpdesk.Mail.Actions.Reply;
 using static Mimerex.Hd.AttachmentFile;
-using Mimerex.API.SD.Model.WebService;
-using Mimerex.API.Common.Action.Library.AzureMailReceiver.AccessTokenProvider;
-using Mimerex.API.Interface.Common;
-using Mimerex.API.Common.Model.CommonDb;
-using Mimerex.API.Common.Model.Context;
-using Mimerex.API.Interface.Common.Setting;
-using Mimerex.API.SD.Context;
-using Mimerex.Global.FullText.Demon;
 
 namespace Mimerex.Helpdesk
 {

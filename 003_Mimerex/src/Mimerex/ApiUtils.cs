@@ -2,7 +2,6 @@ using Mimerex.API.ExternService.WebService;
 using Mimerex.API.Setting;
 using Mimerex.API.Utils;
 using Mimerex.Context;
-using Mimerex.Context.Configuration;
 using Mimerex.Context.Provider;
 using Mimerex.Global.Connection;
 using System;

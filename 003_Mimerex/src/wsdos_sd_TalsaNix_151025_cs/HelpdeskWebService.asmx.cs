@@ -3,8 +3,8 @@ using Mimerex.Context.DB;
 using Mimerex.Global;
 using Mimerex.Helpdesk.Exceptions;
 using Mimerex.Helpdesk.Infrastructure;
+using Database = Mimerex.Helpdesk.Infrastructure.Database;
 using Mimerex.Helpdesk.PeriodicAlerts;
-using Mimerex.Hd.HdGlobal;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +15,7 @@ using Act = Mimerex.API.Common.Act;
 using WsModel = Mimerex.API.ExternService.WebService.Model;
 using ApiUtils = Mimerex.API.Common.Utils;
 using Mimerex.API.Common;
+using Person = Mimerex.API.Common.Person;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
 
@@ -473,7 +474,7 @@ order by va.dAct Asc";
                     {
                         personId = API.Common.Person.GetSystem().iPersonId;
                     }
-                    newActId = Act.CreateAct(ticketId, personId, msg.Subject, plainTextBody, isHtmlBody ? body : null, msg.From?.FirstOrDefault()?.DisplayName, msg.From?.FirstOrDefault()?.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? 11 : 1);
+                    newActId = global::Mimerex.API.Common.Act.CreateAct(ticketId, personId, msg.Subject, plainTextBody, isHtmlBody ? body : null, msg.From?.FirstOrDefault()?.DisplayName, msg.From?.FirstOrDefault()?.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? 11 : 1);
                 }
             }
 
@@ -547,7 +548,7 @@ order by va.dAct Asc";
                         }
                     }
 
-                    newActId = Act.CreateAct(ticketId, personId, msg.Subject, bodyPlain, bodyHtml, msg.From.DisplayName, msg.From.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? 11 : 1);
+                    newActId = global::Mimerex.API.Common.Act.CreateAct(ticketId, personId, msg.Subject, bodyPlain, bodyHtml, msg.From.DisplayName, msg.From.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? 11 : 1);
 
                     foreach (var alternateView in msg.AlternateViews)
                     {

@@ -79,7 +79,7 @@ namespace Mimerex.ActivationKey.Modules
             UserCount = (int)((Data[StartIndex + OLD_ADDR] << 12)
                 | (Data[StartIndex + OLD_ADDR + 1] << 4)
                 | ((Data[StartIndex + OLD_ADDR + 2] >> 4) & 0xF));
-            SolverCount = (int)(((Data[StartIndex + OLD_ADDR + 2] & 0xF) << 12)
+            SolverCount = (int)(((Data[StartIndex + OLD_ADDR + 2] & 0xF) << 16)
                 | (Data[StartIndex + OLD_ADDR + 3] << 8)
                 | (Data[StartIndex + OLD_ADDR + 4]));
         }

@@ -2,10 +2,8 @@ using Mimerex.API.Common;
 using Mimerex.API.ExternService.WebService;
 using Mimerex.Global;
 using Mimerex.Helpdesk.Infrastructure;
-using Mimerex.Helpdesk.Resources;
-using AuthenticationServiceEndpoints.Azure.AuthenticationServices;
-using PortalLibs;
-using PortalLibs.AuthenticationServices;
+using Database = Mimerex.Helpdesk.Infrastructure.Database;
+using Resources;
 using Rebex.Mail;
 using Rebex.Mime.Headers;
 using System;
@@ -25,7 +23,6 @@ using Mimerex.Context;
 using System.Data;
 using System.Web.Configuration;
 using Mimerex.Helpdesk;
-using Mimerex.Global.MS;
 
 namespace Mimerex.Helpdesk
 {
@@ -170,7 +167,7 @@ namespace Mimerex.Helpdesk
 
         private int GetArbitraryActIdFromTicket(int ticketId)
         {
-            using (DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
+            using (Mimerex.Context.DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
             {
                 SqlCommand query = new SqlCommand($"SELECT TOP 1 iActId FROM tAct WHERE liActHdTicketId = @iHdTicketId", conn.LegacyConnection, conn.LegacyTransaction);
                 query.Parameters.Add("@iHdTicketId", SqlDbType.Int).Value = ticketId;
@@ -180,7 +177,7 @@ namespace Mimerex.Helpdesk
 
         private bool IsTicketResolved(int ticketId)
         {
-            using (DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
+            using (Mimerex.Context.DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
             {
                 SqlCommand query = new SqlCommand($"SELECT CAST(1 AS bit) FROM tHdTicket WHERE iHdTicketId = @iHdTicketId AND dHdTicketResolved IS NOT NULL", conn.LegacyConnection, conn.LegacyTransaction);
                 query.Parameters.Add("@iHdTicketId", SqlDbType.Int).Value = ticketId;
@@ -199,7 +196,7 @@ namespace Mimerex.Helpdesk
         {
             AuthenticateRequest();
 
-            using (DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
+            using (Mimerex.Context.DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
             {
                 Database.CheckVersion();
 
@@ -236,7 +233,7 @@ namespace Mimerex.Helpdesk
         {
             AuthenticateRequest();
 
-            using (DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
+            using (Mimerex.Context.DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
             {
                 Database.CheckVersion();
 
@@ -298,7 +295,7 @@ namespace Mimerex.Helpdesk
         {
             AuthenticateRequest();
 
-            using (DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
+            using (Mimerex.Context.DB.IConnectionScope conn = MimerexContext.GetConnectionScope())
             {
                 Database.CheckVersion();
 

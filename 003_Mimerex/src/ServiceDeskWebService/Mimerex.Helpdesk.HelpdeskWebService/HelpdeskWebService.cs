@@ -4,9 +4,8 @@ using System.Data;
 using System.Linq;
 using System.Web.Services;
 using Mimerex.API.Common;
-using Mimerex.API.ExternService.TableDatasetRow;
 using Mimerex.Context.DB;
-using Mimerex.Helpdesk.Resources;
+using Resources;
 using Rebex.Mail;
 using Rebex.Mime.Headers;
 using Mimerex.Hd;
@@ -215,7 +214,7 @@ namespace Mimerex.Helpdesk
                             textBody += GetTicketUrl(iHdTicketId);
 
                             html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBrBrBr) + "</span>";
-                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources, includeUrlVisibility: true);
+                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources);
                             html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, hasNewSolverPersonId, !isSelfNotice);
 
                             if (rowAct != null)
@@ -225,7 +224,7 @@ namespace Mimerex.Helpdesk
                                 html += "<br />";
                                 string origHtmlMsg = Act.GetOriginalMessageHtml(rowAct, personId, false, true);
                                 origHtmlMsg = StringLib.ExtractBody(origHtmlMsg);
-                                html = Act.insertHtmlIncludingPictures(html, origHtmlMsg, Act.GetOriginalMessage(rowAct, personId, false, true), (int)rowAct["iActId"], ref resources, includeUrlVisibility: true);
+                                html = Act.insertHtmlIncludingPictures(html, origHtmlMsg, Act.GetOriginalMessage(rowAct, personId, false, true), (int)rowAct["iActId"], ref resources);
                             }
 
                             html += "<br /><br /></td></tr></table></body></html>";
@@ -331,7 +330,7 @@ namespace Mimerex.Helpdesk
                         html += Mail.GetHtmlFriendly(string.Format(GlobalResource.TheRequestWasMovedToTheServiceParamDot + " ",
                             sectionRow["sHdSection"].ToString()));
                         html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBrBrBr) + "</span>";
-                        html = Act.insertHtmlIncludingPictures(html, context, message, actId, ref resources, includeUrlVisibility: true);
+                        html = Act.insertHtmlIncludingPictures(html, context, message, actId, ref resources);
                         html += htmlHdTicketTable;
                         html += "<br /><br /></td></tr></table></body></html>";
                         html = html.Replace("\r\n", "<br />");
@@ -441,7 +440,7 @@ namespace Mimerex.Helpdesk
                             html = Mail.GetClearHtmlHead();
                             html += Mail.GetHtmlFriendly(GlobalResource.DeadlineOfYourRequestWasCanceledDot);
                             html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBr) + "</span>";
-                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources, includeUrlVisibility: true);
+                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources);
                             html += TableDatasetRow.GetHtmlTicketTable(Convert.ToInt32(tblRow["iHdTicketId"]), TableDatasetRow.GetHdTicketFields(tblRow["sHdSectionUserShowFields"].ToString()), (int)tblRow["iPersonId"], true, false);
                         }// if new == MinValue
                         else if (oldDeadline == DateTime.MinValue) //deadline set
@@ -461,7 +460,7 @@ namespace Mimerex.Helpdesk
                             html += Mail.GetHtmlFriendly(string.Format(GlobalResource.YourRequestWillBeSolvedUntilParamDot + " ",
                                 UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone(newDeadline, tblRow["iPersonId"] as int?)));
                             html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBr) + "</span>";
-                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources, includeUrlVisibility: true);
+                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources);
                             html += TableDatasetRow.GetHtmlTicketTable(Convert.ToInt32(tblRow["iHdTicketId"]), TableDatasetRow.GetHdTicketFields(tblRow["sHdSectionUserShowFields"].ToString()), (int)tblRow["iPersonId"], true, false);
                         }//else if oldDeadline == MinValue
                         else //deadline changed
@@ -481,7 +480,7 @@ namespace Mimerex.Helpdesk
                             html += Mail.GetHtmlFriendly(string.Format(GlobalResource.DeadlineOfYourRequestWasChangedToParamDot + " ",
                                 UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone(newDeadline, tblRow["iPersonId"] as int?)));
                             html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBr) + "</span>";
-                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources, includeUrlVisibility: true);
+                            html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources);
                             html += TableDatasetRow.GetHtmlTicketTable(Convert.ToInt32(tblRow["iHdTicketId"]), TableDatasetRow.GetHdTicketFields(tblRow["sHdSectionUserShowFields"].ToString()), (int)tblRow["iPersonId"], true, false);
                         }//else
                         html += "<br /><br /></td></tr></table></body></html>";

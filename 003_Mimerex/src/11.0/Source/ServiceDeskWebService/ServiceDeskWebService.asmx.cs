@@ -10,17 +10,9 @@ using System.ComponentModel;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Services;
-using Mimerex.Helpdesk.PersonDS_Selects;
-using Mimerex.Helpdesk.SecurityDS_Selects;
-using Mimerex.Helpdesk.TicketDS;
-using Mimerex.Helpdesk.TicketDS_Selects;
-using Mimerex.Helpdesk.TicketModuleDS;
-using Mimerex_Global.Connection;
+using Mimerex_Global::Mimerex.Global.Connection;
 using Mimerex_Hd_HdGlobal;
 using Mimerex_Hd_HdGlobal::Mimerex.Hd;
-using Mimerex.Helpdesk.AdditionalDS_Updates;
-using Mimerex_Hd_HdGlobal::Mimerex.Hd.DB;
-using Mimerex.Helpdesk.Infrastructure.Extensions;
 using Mimerex.Context;
 using Mimerex.Context.DB;
 using Mimerex.Helpdesk.Infrastructure;
@@ -38,7 +30,7 @@ namespace Mimerex.Helpdesk
     {
         #region Helper methods
 
-        internal static int LangIndex(int? localeId)
+        internal static int LangIndex(int? localeId = null)
         {
             if (localeId != null)
                 return localeId.Value;
@@ -265,10 +257,10 @@ namespace Mimerex.Helpdesk
                         plainText += System.Environment.NewLine;
                         plainText += System.Environment.NewLine;
 
-                        plainText += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        plainText += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
                         plainText += GetTicketUrl(iHdTicketId);
 
-                        msgHtml += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        msgHtml += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
 
                         if (lastUserAct != null)
                         {
@@ -356,10 +348,10 @@ namespace Mimerex.Helpdesk
                         plainText += System.Environment.NewLine;
                         plainText += System.Environment.NewLine;
 
-                        plainText += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        plainText += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
                         plainText += GetTicketUrl(iHdTicketId);
 
-                        msgHtml += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        msgHtml += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
 
                         if (lastUserAct != null)
                         {
@@ -427,10 +419,10 @@ namespace Mimerex.Helpdesk
                         msgPlain += System.Environment.NewLine;
                         msgPlain += System.Environment.NewLine;
 
-                        msgPlain += TableDatasetRow.GetHdTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        msgPlain += TableDatasetRow.GetHdTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
                         msgPlain += GetTicketUrl(ticketId);
 
-                        msgHtml += TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        msgHtml += TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
 
                         List<LinkedResourceAttachment> linkedResourceAttachments = new List<LinkedResourceAttachment>();
                         if (lastUserAct != null)
@@ -497,10 +489,10 @@ namespace Mimerex.Helpdesk
                         msgPlain += System.Environment.NewLine;
                         msgPlain += System.Environment.NewLine;
 
-                        msgPlain += TableDatasetRow.GetHdTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        msgPlain += TableDatasetRow.GetHdTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
                         msgPlain += GetTicketUrl(ticketId);
 
-                        msgHtml += TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], onlyVisible: true);
+                        msgHtml += TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"]);
 
                         List<LinkedResourceAttachment> linkedResourceAttachments = new List<LinkedResourceAttachment>();
                         if (lastUserAct != null)

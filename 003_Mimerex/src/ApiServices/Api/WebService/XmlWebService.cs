@@ -10,27 +10,14 @@ using System.Web.Services;
 
 using Mimerex.API;
 using Mimerex.API.Common;
-using Mimerex.API.Common.Communication;
-using MimerexAPI = Mimerex.API.Mimerex;
 using Mimerex.API.ExternService.WebService;
-using Mimerex.API.Global.Entities;
 using Mimerex.Global;
-using Mimerex.API.Global.DataLayer.Interfaces;
-using Mimerex.API.Global.Enums;
 
-using Mimerex.Hd.HdGlobal;
-using MIMEREX.API.Hd.DataLayer.Providers.Attachment;
-using MIMEREX.API.Hd.DataLayer.StoredProcedures;
-using Mimerex.Helpdesk.DataLayer.SqlLayer.Objects.Tables;
-using Mimerex.Helpdesk.DataLayer.SqlLayer.Datasets;
-using Mimerex.Helpdesk.DataLayer.SqlLayer.TableAdapters;
-using AK;
 using Mimerex.Context;
 using Mimerex.Context.DB;
-using MIMEREX.API.Hd;
-using Mimerex.Helpdesk.Resources;
-using Mimerex.Helpdesk.App;
+using Resources;
 using Mimerex.Helpdesk.Infrastructure;
+using Database = Mimerex.Helpdesk.Infrastructure.Database;
 
 namespace Mimerex.Helpdesk
 {

@@ -1,0 +1,22 @@
+using System.Configuration;
+
+namespace Mimerex.Helpdesk.AAD
+{
+    /// <summary>
+    /// Azure AD sign-in settings (web.config appSettings AAD.ClientId and AAD.TenantId): on only when both are set.
+    /// </summary>
+    public static class AADConfig
+    {
+        public static string ClientId => Setting("AAD.ClientId");
+
+        public static string TenantId => Setting("AAD.TenantId");
+
+        public static bool AADAuthEnabled => ClientId != null && TenantId != null;
+
+        private static string Setting(string key)
+        {
+            string value = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+        }
+    }
+}

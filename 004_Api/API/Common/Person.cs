@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using Mimerex.API.Common.Model.Database;
+
+namespace Mimerex.API.Common
+{
+    /// <summary>
+    /// Persons and their group memberships.
+    /// </summary>
+    public static class Person
+    {
+        public static tPerson GetByEmail(string email)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static tPerson GetGuest()
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static tPerson GetById(int personId)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static tPerson GetSystem()
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static string GetNameFromMail(string email, string displayName)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static int Create(string fullName, string login, string email, string phone, string personalNumber)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static void AddToGroup(int personId, int roleId)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static bool IsMemberOfGroup(int personId, int roleId)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static void RemoveFromGroup(int personId, int roleId)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static IEnumerable<dynamic> GetCustomList(string columns, string filterCondition, string sorting)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+
+        public static IEnumerable<int> GetGroupMembership(int personId, bool includeNestedGroups)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using Mimerex.API.Common.Model.Database;
+
+namespace Mimerex.API.Common
+{
+    /// <summary>
+    /// What a person may do: global roles and roles on tickets and sections.
+    /// </summary>
+    public static class PersonRights
+    {
+        [Flags]
+        public enum TicketRoles
+        {
+            Solver = 1,
+            Operator = 2,
+            BusinessOwner = 4,
+            Executant = 8,
+        }
+
+        public static bool HaveGlobalRole(int personId, RoleBehavior.BehaviorId behavior)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static bool IsTicketSolverTeamMember(int personId, int ticketId)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static bool IsAnySectionSolverTeamMember(int personId)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static bool CanReadTicket(int personId, int ticketId)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static bool HaveTicketRole(int personId, int? ticketId, int? sectionId, TicketRoles roles)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+    }
+}

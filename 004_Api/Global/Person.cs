@@ -1,0 +1,112 @@
+using System;
+using System.Data.SqlClient;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Mimerex.Global
+{
+    /// <summary>
+    /// A person of the database (tPerson), found by login, by id or by e-mail.
+    /// </summary>
+    public class Person
+    {
+        public int Id { get; private set; }
+
+        public int LocaleId { get; private set; }
+
+        public Person(SqlConnection con)
+        {
+        }
+
+        public Person(SqlConnection con, string login)
+            : this(con, null, login, null, false)
+        {
+        }
+
+        public Person(SqlConnection con, SqlTransaction transaction, string login, string password)
+            : this(con, transaction, login, password, true)
+        {
+        }
+
+        public Person(SqlConnection con, SqlTransaction transaction, string login, string password, string ldapPath)
+            : this(con, transaction, login, password, true)
+        {
+        }
+
+        private Person(SqlConnection con, SqlTransaction transaction, string login, string password, bool checkPassword)
+        {
+            using (SqlCommand command = new SqlCommand(@"
+SELECT p.iPersonId, p.iPersonLocaleId, p.sPersonPswd, p.sPersonAdGuid
+FROM dbo.ftPersonFromLogin(@login) PFL
+JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
+            {
+                command.Parameters.Add("@login", System.Data.SqlDbType.NVarChar, 255).Value = (login ?? string.Empty).ToLower();
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    if (reader.Read())
+                    {
+                        if (checkPassword
+                            && (reader["sPersonAdGuid"] != DBNull.Value || password == null || !Hash(password).Equals(reader["sPersonPswd"])))
+                        {
+                            return;
+                        }
+                        Load(reader);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The system person (tPerson.bPersonSystem), under which the application itself works.
+        /// </summary>
+        public static Person GetSystem(SqlConnection connection)
+        {
+            using (SqlCommand command = new SqlCommand(
+                "SELECT TOP 1 iPersonId, iPersonLocaleId FROM tPerson WHERE bPersonSystem = 1 AND dPersonRemoved IS NULL ORDER BY iPersonId", connection))
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                if (!reader.Read())
+                {
+                    throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
+                }
+                Person person = new Person(connection);
+                person.Load(reader);
+                return person;
+            }
+        }
+
+        public static Person GetPersonById(SqlConnection connection, SqlTransaction transaction, int personId)
+        {
+            throw new NotImplementedException("issue 7");
+        }
+
+        public static Person getPersonByEmail(SqlConnection connection, SqlTransaction transaction, string email)
+        {
+            throw new NotImplementedException("issue 8");
+        }
+
+        public static bool HasSlaInSection(int personId, int sectionId, SqlConnection connection, SqlTransaction transaction)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        public static int FindPersonId(SqlConnection connection, SqlTransaction transaction, string name, string email)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        private void Load(SqlDataReader reader)
+        {
+            Id = (int)reader["iPersonId"];
+            LocaleId = reader["iPersonLocaleId"] as int? ?? 0;
+        }
+
+        private static string Hash(string password)
+        {
+            using (SHA1 sha = SHA1.Create())
+            {
+                return BitConverter.ToString(sha.ComputeHash(Encoding.GetEncoding(1250).GetBytes(password))).Replace("-", "");
+            }
+        }
+    }
+}

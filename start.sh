@@ -1,0 +1,46 @@
+#!/usr/bin/env bash
+# Starts the Mimerex Service Desk web service: PostgreSQL, the SQL Server stand-in (stubs/SqlServer), the database
+# (created and loaded from 003_Mimerex/Database on the first start) and the web host (nginx + mono-fastcgi-server4).
+# Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT and MIMEREX_HTTP_PORT.
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")" && pwd)
+RUN=$ROOT/.run
+PG_PORT=${MIMEREX_PG_PORT:-54330}
+TDS_PORT=${MIMEREX_TDS_PORT:-14330}
+FCGI_PORT=${MIMEREX_FCGI_PORT:-9000}
+HTTP_PORT=${MIMEREX_HTTP_PORT:-8080}
+PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
+PGBIN=/usr/lib/postgresql/15/bin
+SITE=$ROOT/003_Mimerex/site
+mkdir -p "$RUN"
+
+dotnet build "$ROOT/Mimerex.sln" -nologo -v q
+STANDIN=$ROOT/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll
+
+if [ ! -d "$RUN/pg" ]; then
+    install -d -o postgres "$RUN/pg"
+    su postgres -c "$PGBIN/initdb -D '$RUN/pg/data' -U postgres --auth=trust -E UTF8 --locale=C.UTF-8" > "$RUN/initdb.log"
+fi
+su postgres -c "$PGBIN/pg_ctl -D '$RUN/pg/data' -o '-p $PG_PORT -c listen_addresses=127.0.0.1 -k $RUN/pg' -l '$RUN/pg/log' -w start" > /dev/null
+
+if [ -z "$(psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -tAc "SELECT 1 FROM pg_database WHERE datname = 'mimerex'")" ]; then
+    dotnet "$STANDIN" --pg "$PG" --create mimerex \
+        --script "$ROOT/003_Mimerex/Database/Schema.sql" --script "$ROOT/003_Mimerex/Database/Data.sql"
+fi
+
+nohup dotnet "$STANDIN" --port "$TDS_PORT" --pg "$PG" > "$RUN/sqlserver.log" 2>&1 &
+echo $! > "$RUN/sqlserver.pid"
+
+if [ -d "$SITE/bin" ]; then
+    sed -e "s|@HTTP_PORT@|$HTTP_PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@RUN@|$RUN|g; s|@SITE@|$SITE|" "$ROOT/nginx.conf" > "$RUN/nginx.conf"
+    nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
+    echo $! > "$RUN/fastcgi.pid"
+    nohup nginx -c "$RUN/nginx.conf" > "$RUN/nginx.log" 2>&1 &
+    echo $! > "$RUN/nginx.pid"
+    echo "Mimerex Service Desk web service: http://127.0.0.1:$HTTP_PORT/HelpdeskWebService.asmx"
+fi
+for i in $(seq 1 50); do
+    (echo > "/dev/tcp/127.0.0.1/$TDS_PORT") 2> /dev/null && break
+    sleep 0.2
+done
+echo "SQL Server stand-in: 127.0.0.1,$TDS_PORT (database mimerex)"
