@@ -32,6 +32,11 @@ nohup dotnet "$STANDIN" --port "$TDS_PORT" --pg "$PG" > "$RUN/sqlserver.log" 2>&
 echo $! > "$RUN/sqlserver.pid"
 
 if [ -d "$SITE/bin" ]; then
+    cat > "$SITE/connectionStrings.config" <<CONFIG
+<connectionStrings>
+  <add name="Mimerex" connectionString="Data Source=127.0.0.1,$TDS_PORT;Initial Catalog=mimerex;User ID=sa;Password=sa;" providerName="System.Data.SqlClient" />
+</connectionStrings>
+CONFIG
     sed -e "s|@HTTP_PORT@|$HTTP_PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@RUN@|$RUN|g; s|@SITE@|$SITE|" "$ROOT/nginx.conf" > "$RUN/nginx.conf"
     nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"

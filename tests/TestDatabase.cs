@@ -27,7 +27,7 @@ namespace Mimerex.Tests
             string standIn = Directory.GetFiles(Path.Combine(Root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
             string database = Path.Combine(Root, "003_Mimerex", "Database");
-            string pg = Environment.GetEnvironmentVariable("MIMEREX_PG") ?? "Host=127.0.0.1;Port=54330;Username=postgres";
+            string pg = "Host=127.0.0.1;Username=postgres;Port=" + (Environment.GetEnvironmentVariable("MIMEREX_PG_PORT") ?? "54330");
             var start = new ProcessStartInfo("dotnet",
                 $"\"{standIn}\" --pg \"{pg}\" --create {Name} --script \"{Path.Combine(database, "Schema.sql")}\" --script \"{Path.Combine(database, "Data.sql")}\"")
             {
