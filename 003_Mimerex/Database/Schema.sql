@@ -696,3 +696,19 @@ RETURN
     WHERE ai.iHdTicketApprovalItemId = @ApprovalItemId
 )
 GO
+
+-- issue 10
+ALTER TABLE tPerson ADD sPersonPersonalNumber NVARCHAR(255) NULL
+GO
+
+-- The audit log: one record per event (MessageTypeId = Mimerex.API.Common.AuditLog.MessageType), the person who caused it
+-- and its properties as "name: value" lines.
+CREATE TABLE AuditLog
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Created DATETIME NOT NULL DEFAULT GETUTCDATE(),
+    MessageTypeId INT NOT NULL,
+    PersonId INT NULL,
+    Message NVARCHAR(MAX) NULL
+)
+GO

@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Dynamic;
+using System.Linq;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 
 namespace Mimerex.API.Common
 {
@@ -11,17 +16,17 @@ namespace Mimerex.API.Common
     {
         public static tPerson GetByEmail(string email)
         {
-            throw new NotImplementedException("issue 10");
+            return Get("(LOWER(sPersonEmail) = LOWER(@value) OR LOWER(Email2) = LOWER(@value)) AND dPersonRemoved IS NULL", email);
         }
 
         public static tPerson GetGuest()
         {
-            throw new NotImplementedException("issue 10");
+            return Get("bPersonGuest = 1 AND dPersonRemoved IS NULL", null);
         }
 
         public static tPerson GetById(int personId)
         {
-            throw new NotImplementedException("issue 10");
+            return Get("iPersonId = @value", personId);
         }
 
         public static tPerson GetSystem()
@@ -36,32 +41,134 @@ namespace Mimerex.API.Common
 
         public static int Create(string fullName, string login, string email, string phone, string personalNumber)
         {
-            throw new NotImplementedException("issue 10");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand(@"INSERT INTO tPerson (sPerson, sPersonLogin, sPersonEmail, sPersonPhone, sPersonPersonalNumber)
+VALUES (@name, @login, @email, @phone, @personalNumber);
+SELECT CAST(SCOPE_IDENTITY() AS INT)", scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@name", fullName);
+                command.Parameters.AddWithValue("@login", (object)login ?? DBNull.Value);
+                command.Parameters.AddWithValue("@email", (object)email ?? DBNull.Value);
+                command.Parameters.AddWithValue("@phone", (object)phone ?? DBNull.Value);
+                command.Parameters.AddWithValue("@personalNumber", (object)personalNumber ?? DBNull.Value);
+                return Convert.ToInt32(command.ExecuteScalar());
+            }
         }
 
         public static void AddToGroup(int personId, int roleId)
         {
-            throw new NotImplementedException("issue 10");
+            Execute(@"INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId)
+SELECT @roleId, @personId WHERE NOT EXISTS (SELECT 1 FROM tRolePerson WHERE liRolePersonRoleId = @roleId AND liRolePersonPersonId = @personId)", personId, roleId);
         }
 
+        /// <summary>
+        /// Whether the person is a member of the group, directly or through the groups it holds.
+        /// </summary>
         public static bool IsMemberOfGroup(int personId, int roleId)
         {
-            throw new NotImplementedException("issue 10");
+            return GetGroupMembership(personId, true).Contains(roleId);
         }
 
         public static void RemoveFromGroup(int personId, int roleId)
         {
-            throw new NotImplementedException("issue 10");
+            Execute("DELETE FROM tRolePerson WHERE liRolePersonRoleId = @roleId AND liRolePersonPersonId = @personId", personId, roleId);
         }
 
+        /// <summary>
+        /// The values of the columns (of tPerson and tPersonCust) of the persons that the condition (without WHERE) selects,
+        /// in the order (without ORDER BY); one dictionary of column name and value per person.
+        /// </summary>
         public static IEnumerable<dynamic> GetCustomList(string columns, string filterCondition, string sorting)
         {
-            throw new NotImplementedException("issue 10");
+            string sql = "SELECT " + columns + " FROM tPerson LEFT JOIN tPersonCust ON liPersonId = iPersonId"
+                + (string.IsNullOrWhiteSpace(filterCondition) ? "" : " WHERE " + filterCondition)
+                + (string.IsNullOrWhiteSpace(sorting) ? "" : " ORDER BY " + sorting);
+            var rows = new List<dynamic>();
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand(sql, scope.LegacyConnection, scope.LegacyTransaction))
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    IDictionary<string, object> row = new ExpandoObject();
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                    }
+                    rows.Add(row);
+                }
+            }
+            return rows;
         }
 
+        /// <summary>
+        /// The ids of the groups the person is a member of; with includeNestedGroups also of the groups that hold those groups.
+        /// </summary>
         public static IEnumerable<int> GetGroupMembership(int personId, bool includeNestedGroups)
         {
-            throw new NotImplementedException("issue 10");
+            var groups = new List<int>();
+            var parents = new List<Tuple<int, int>>();
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                using (var command = new SqlCommand("SELECT liRolePersonRoleId FROM tRolePerson WHERE liRolePersonPersonId = @personId", scope.LegacyConnection, scope.LegacyTransaction))
+                {
+                    command.Parameters.AddWithValue("@personId", personId);
+                    using (SqlDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            groups.Add((int)reader[0]);
+                        }
+                    }
+                }
+                if (!includeNestedGroups)
+                {
+                    return groups.Distinct().ToList();
+                }
+                using (var command = new SqlCommand("SELECT liRoleRoleMemberRoleId, liRoleRoleRoleId FROM tRoleRole", scope.LegacyConnection, scope.LegacyTransaction))
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        parents.Add(Tuple.Create((int)reader[0], (int)reader[1]));
+                    }
+                }
+            }
+            var all = new HashSet<int>(groups);
+            for (int i = 0; i < groups.Count; i++)
+            {
+                foreach (var parent in parents.Where(p => p.Item1 == groups[i] && all.Add(p.Item2)))
+                {
+                    groups.Add(parent.Item2);
+                }
+            }
+            return all.ToList();
+        }
+
+        private static tPerson Get(string condition, object value)
+        {
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE " + condition + " ORDER BY iPersonId", scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@value", value ?? DBNull.Value);
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    return reader.Read()
+                        ? new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = reader["sPerson"] as string, sPersonEmail = reader["sPersonEmail"] as string }
+                        : null;
+                }
+            }
+        }
+
+        private static void Execute(string sql, int personId, int roleId)
+        {
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand(sql, scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@personId", personId);
+                command.Parameters.AddWithValue("@roleId", roleId);
+                command.ExecuteNonQuery();
+            }
         }
     }
 }
