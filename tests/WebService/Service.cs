@@ -15,7 +15,7 @@ namespace Mimerex.Tests.WebService
     {
         public const string SecretKey = "local-secret-key";
 
-        private static readonly XNamespace Ns = "http://www.vendor.example/webservices";
+        public static readonly XNamespace Ns = "http://www.vendor.example/webservices";
         private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
 
         public static string Url => "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("MIMEREX_HTTP_PORT") ?? "8080") + "/HelpdeskWebService.asmx";
@@ -35,7 +35,7 @@ namespace Mimerex.Tests.WebService
 
         public static XElement CallWithKey(string key, string method, params (string Name, object Value)[] parameters)
         {
-            var body = new XElement(Ns + method, parameters.Where(p => p.Value != null).Select(p => new XElement(Ns + p.Name, Format(p.Value))));
+            var body = new XElement(Ns + method, parameters.Where(p => p.Value != null).Select(p => new XElement(Ns + p.Name, p.Value as XElement[] ?? (object)Format(p.Value))));
             var envelope = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", body));
             var request = (HttpWebRequest)WebRequest.Create(Url);
             request.Method = "POST";
