@@ -1,4 +1,5 @@
 using System;
+using Mimerex.API.Common;
 
 namespace Mimerex.API.SD
 {
@@ -8,11 +9,11 @@ namespace Mimerex.API.SD
     public static class CustomApps
     {
         /// <summary>
-        /// The login under which the custom applications call the web service.
+        /// The login under which the custom applications call the web service (tProperty CustomApps_Identity; null when not set).
         /// </summary>
         public static string GetIdentity()
         {
-            throw new NotImplementedException("issue 5");
+            return DbProperty.TryGetValueOrDefault<string>("CustomApps_Identity");
         }
     }
 }
