@@ -696,3 +696,18 @@ RETURN
     WHERE ai.iHdTicketApprovalItemId = @ApprovalItemId
 )
 GO
+
+-- issue 6
+-- The mail queue: whole messages (Mime) for the product's mail sender, which delivers them by Priority (lower first), then Created.
+-- Recipients: the To and Cc (and Bcc) addresses, separated by "; ".
+CREATE TABLE MailQueue
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Sender NVARCHAR(255) NULL,
+    Recipients NVARCHAR(MAX) NOT NULL,
+    Subject NVARCHAR(MAX) NULL,
+    Mime NVARCHAR(MAX) NOT NULL,
+    Priority INT NOT NULL,
+    Created DATETIME NOT NULL DEFAULT GETUTCDATE()
+)
+GO

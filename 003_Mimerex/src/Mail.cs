@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Net;
+using Mimerex.API.Common;
 using Mimerex.Global;
 using Rebex.Mail;
 using Rebex.Mime.Headers;
@@ -23,31 +25,51 @@ namespace Mimerex.Helpdesk
         }
 
         /// <summary>
-        /// The SMTP client of the database's settings; null when none is set (notifications are then not sent).
+        /// The SMTP client of the database's settings (tProperty SmtpServer, SmtpPort, SmtpUser, SmtpPassword, SmtpSsl), not yet
+        /// connected; null when no SmtpServer is set (notifications are then not sent).
         /// </summary>
-        public static object GetSmtpClient()
+        public static System.Net.Mail.SmtpClient GetSmtpClient()
         {
-            throw new NotImplementedException("issue 6");
+            string server = DbProperty.TryGetValueOrDefault<string>("SmtpServer");
+            if (string.IsNullOrWhiteSpace(server))
+            {
+                return null;
+            }
+            var client = new System.Net.Mail.SmtpClient(server.Trim(), DbProperty.TryGetValueOrDefault<int?>("SmtpPort") ?? 25);
+            client.EnableSsl = DbProperty.TryGetValueOrDefault<bool>("SmtpSsl");
+            string user = DbProperty.TryGetValueOrDefault<string>("SmtpUser");
+            if (!string.IsNullOrEmpty(user))
+            {
+                client.Credentials = new NetworkCredential(user, DbProperty.TryGetValueOrDefault<string>("SmtpPassword"));
+            }
+            return client;
         }
 
+        /// <summary>
+        /// The start of an HTML notification up to the opened body, with the notification style (tProperty HTMLHeader).
+        /// </summary>
         public static string GetClearHtmlHead()
         {
-            throw new NotImplementedException("issue 6");
+            string style = (DbProperty.TryGetValueOrDefault<string>(nameof(DbProperty.HTMLHeader)) ?? string.Empty).Replace("};.", "}.").Replace("\r\n", "");
+            return "<!DOCTYPE html><html><head><style>" + style + ".msgbodyform p{margin: 0px; padding: 0px;}</style></head><body>";
         }
 
         public static string GetHtmlEnd()
         {
-            throw new NotImplementedException("issue 6");
+            return "</body></html>";
         }
 
+        /// <summary>
+        /// The text HTML-encoded, its line breaks as &lt;br /&gt;.
+        /// </summary>
         public static string GetHtmlFriendly(string text)
         {
-            throw new NotImplementedException("issue 6");
+            return GetHtmlFriendly(text, true);
         }
 
         public static string GetHtmlFriendly(string text, bool newLinesToBr)
         {
-            throw new NotImplementedException("issue 6");
+            return StringLib.HtmlEncode2(text, newLinesToBr);
         }
 
         /// <summary>
@@ -55,12 +77,19 @@ namespace Mimerex.Helpdesk
         /// </summary>
         public static MailAddress TryMailAddress(string address)
         {
-            throw new NotImplementedException("issue 6");
+            return TryMailAddress(address, null);
         }
 
         public static MailAddress TryMailAddress(string address, string displayName)
         {
-            throw new NotImplementedException("issue 6");
+            try
+            {
+                return string.IsNullOrWhiteSpace(address) ? null : new MailAddress(address.Trim(), displayName);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
         }
 
         public static void AddContentToEmail(ref MailMessage mail, string plainText, string html, List<LinkedResourceAttachment> linkedResources = null, DataTable documents = null)
