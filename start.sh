@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the Mimerex Service Desk web service: PostgreSQL, the SQL Server stand-in (stubs/SqlServer), the database
 # (created and loaded from 003_Mimerex/Database on the first start) and the web host (nginx + mono-fastcgi-server4).
-# Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT and MIMEREX_HTTP_PORT.
+# It also starts the SMTP server (aiosmtpd, messages into the Maildir .run/maildir) and points the database's SMTP settings at it.
+# Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT, MIMEREX_HTTP_PORT and MIMEREX_SMTP_PORT.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN=$ROOT/.run
@@ -9,6 +10,7 @@ PG_PORT=${MIMEREX_PG_PORT:-54330}
 TDS_PORT=${MIMEREX_TDS_PORT:-14330}
 FCGI_PORT=${MIMEREX_FCGI_PORT:-9000}
 HTTP_PORT=${MIMEREX_HTTP_PORT:-8080}
+SMTP_PORT=${MIMEREX_SMTP_PORT:-$((HTTP_PORT + 17000))}
 PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
 PGBIN=/usr/lib/postgresql/15/bin
 SITE=$ROOT/003_Mimerex/site
@@ -27,6 +29,12 @@ if [ -z "$(psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -tAc "SELECT 1 FROM pg_da
     dotnet "$STANDIN" --pg "$PG" --create mimerex \
         --script "$ROOT/003_Mimerex/Database/Schema.sql" --script "$ROOT/003_Mimerex/Database/Data.sql"
 fi
+
+psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -d mimerex -qc "DELETE FROM dbo.tproperty WHERE sproperty IN ('SmtpServer', 'SmtpPort');
+    INSERT INTO dbo.tproperty (sproperty, spropertyvalue, ipropertyvalue) VALUES ('SmtpServer', '127.0.0.1', NULL), ('SmtpPort', NULL, $SMTP_PORT)"
+mkdir -p "$RUN/maildir"
+nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$RUN/maildir" > "$RUN/smtp.log" 2>&1 &
+echo $! > "$RUN/smtp.pid"
 
 nohup dotnet "$STANDIN" --port "$TDS_PORT" --pg "$PG" > "$RUN/sqlserver.log" 2>&1 &
 echo $! > "$RUN/sqlserver.pid"

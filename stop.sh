@@ -2,7 +2,7 @@
 # Stops what start.sh started.
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN=$ROOT/.run
-for name in nginx fastcgi sqlserver; do
+for name in nginx fastcgi sqlserver smtp; do
     if [ -f "$RUN/$name.pid" ]; then
         kill "$(cat "$RUN/$name.pid")" 2> /dev/null
         rm -f "$RUN/$name.pid"

@@ -684,16 +684,19 @@ AND a.dAct = (SELECT MAX(a2.dAct) FROM tAct a2 WHERE a2.liActHdTicketId = t.iHdT
 AND DATEADD(minute, CAST(r.fInactiveHours * 60 AS INT), a.dAct) <= GETUTCDATE()
 GO
 
--- The approvers of an approval item: the person the item names.
+-- The approvers of an approval item's step: the persons of the items of the same approval and schema step (else of the item alone).
 CREATE FUNCTION dbo.ftApprovers(@ApprovalItemId INT)
 RETURNS TABLE
 AS
 RETURN
 (
-    SELECT p.iPersonId, p.sPerson, p.sPersonEmail
-    FROM tHdTicketApprovalItem ai
+    SELECT DISTINCT p.iPersonId, p.sPerson, p.sPersonEmail
+    FROM tHdTicketApprovalItem i
+    JOIN tHdTicketApprovalItem ai ON ai.iHdTicketApprovalItemId = i.iHdTicketApprovalItemId
+        OR (ai.liHdTicketApprovalItemHdTicketApprovalId = i.liHdTicketApprovalItemHdTicketApprovalId
+        AND ai.liHdTicketApprovalItemApprovalSchemaItemId = i.liHdTicketApprovalItemApprovalSchemaItemId)
     JOIN tPerson p ON p.iPersonId = ai.liHdTicketApprovalItemPersonId
-    WHERE ai.iHdTicketApprovalItemId = @ApprovalItemId
+    WHERE i.iHdTicketApprovalItemId = @ApprovalItemId
 )
 GO
 
@@ -710,4 +713,10 @@ CREATE TABLE MailQueue
     Priority INT NOT NULL,
     Created DATETIME NOT NULL DEFAULT GETUTCDATE()
 )
+GO
+
+-- The time zone (e.g. Europe/Prague) in which notifications show times to the person, or for the section; NULL = the server's.
+ALTER TABLE tPerson ADD TimeZoneId NVARCHAR(100) NULL
+GO
+ALTER TABLE tHdSection ADD TimeZoneId NVARCHAR(100) NULL
 GO

@@ -1,8 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using Mimerex.API.Common;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 using Mimerex.Global;
 using Rebex.Mail;
 using Rebex.Mime.Headers;
@@ -92,24 +98,82 @@ namespace Mimerex.Helpdesk
             }
         }
 
+        /// <summary>
+        /// The body of the message: the plain text and, when html is not empty, the HTML with its linked resources;
+        /// the documents (tDocument rows) as attachments, except those the HTML shows as linked resources.
+        /// </summary>
         public static void AddContentToEmail(ref MailMessage mail, string plainText, string html, List<LinkedResourceAttachment> linkedResources = null, DataTable documents = null)
         {
-            throw new NotImplementedException("issue 6");
+            mail.AlternateViews.Add(new AlternateView(plainText, "text/plain"));
+            var inline = new HashSet<int>();
+            if (!string.IsNullOrEmpty(html))
+            {
+                mail.AlternateViews.Add(new AlternateView(html, "text/html"));
+                foreach (LinkedResourceAttachment resource in linkedResources ?? new List<LinkedResourceAttachment>())
+                {
+                    mail.Resources.Add(resource.ToLinkedResource());
+                    inline.Add(resource.DocumentId ?? 0);
+                }
+            }
+            if (documents == null)
+            {
+                return;
+            }
+            foreach (DataRow row in documents.Rows)
+            {
+                if (row["oDocument"] is byte[] content && !inline.Contains((int)row["iDocumentId"]))
+                {
+                    var attachment = new Attachment();
+                    attachment.Options = Rebex.Mime.MimeOptions.CreateMimeMultiparts;
+                    attachment.SetContent(new MemoryStream(content), row["sDocument"].ToString(), row["sDocumentContentType"].ToString());
+                    mail.Attachments.Add(attachment);
+                }
+            }
         }
 
+        /// <summary>
+        /// Adds the rows' people (sPersonEmail, sPerson) to To, once each and not the sender; isSelfNotice tells whether the
+        /// message is for one person only (its times are then that person's).
+        /// </summary>
         public static void GetRecipients(DataTable table, MailAddress sender, ref MailMessage mail, out bool isSelfNotice)
         {
-            throw new NotImplementedException("issue 6");
+            int count = 0;
+            foreach (DataRow row in table.Rows)
+            {
+                MailAddress address = TryMailAddress(row["sPersonEmail"].ToString(), row["sPerson"].ToString());
+                if (address != null && !SameAddress(address, sender) && !mail.To.Any(a => SameAddress(a, address)))
+                {
+                    mail.To.Add(address);
+                    count++;
+                }
+            }
+            isSelfNotice = count == 1;
         }
 
+        private static bool SameAddress(MailAddress a, MailAddress b)
+        {
+            return b != null && string.Equals(a.Address, b.Address, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The subject without its leading RE: and FW: (Fwd:) prefixes.
+        /// </summary>
         public static string TrimLeft_Re_Fw(string subject)
         {
-            throw new NotImplementedException("issue 6");
+            return Regex.Replace(subject ?? string.Empty, @"^(\s*(re|fw|fwd)\s*:)+\s*", string.Empty, RegexOptions.IgnoreCase);
         }
 
+        /// <summary>
+        /// Whether the address is the mailbox of a section (mail to it would come back as a new message).
+        /// </summary>
         public static bool IsHdSectionEmail(MailAddress address)
         {
-            throw new NotImplementedException("issue 6");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT COUNT(*) FROM tHdSection WHERE LOWER(sHdSectionEmail) = LOWER(@email)", scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@email", address.Address);
+                return (int)command.ExecuteScalar() > 0;
+            }
         }
 
         public static void SendMailAsBccInBatches(MailMessage mail, List<string> emails)

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using Mimerex.API.Common;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 using Rebex.Mail;
 
 namespace Mimerex.Helpdesk
@@ -32,9 +35,19 @@ namespace Mimerex.Helpdesk
             throw new NotImplementedException("issue 7");
         }
 
+        /// <summary>
+        /// The end of the subject of mails to solvers and operators: the ticket's requester in parentheses ("" for none).
+        /// </summary>
         public static string ExtendedSolversOrOperatorsSubject(int ticketId)
         {
-            throw new NotImplementedException("issue 6");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT p.sPerson FROM tHdTicket t JOIN tPerson p ON p.iPersonId = t.liHdTicketUserPersonId WHERE t.iHdTicketId = @ticketId",
+                scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@ticketId", ticketId);
+                string requester = command.ExecuteScalar() as string;
+                return string.IsNullOrEmpty(requester) ? string.Empty : " (" + requester + ")";
+            }
         }
 
         public static (LinkedResource, LinkedResource) SatisfactionFeedbackHelper()

@@ -32,9 +32,14 @@ namespace Mimerex.Global
             return body.Success ? body.Groups[1].Value : html;
         }
 
+        /// <summary>
+        /// The text of the HTML: without head, style and script, line breaks for br and the ends of blocks, entities decoded.
+        /// </summary>
         public static string StripHtml(string html)
         {
-            throw new NotImplementedException("issue 6");
+            string text = Regex.Replace(html ?? string.Empty, @"<(head|style|script)\b.*?</\1\s*>", string.Empty, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            text = Regex.Replace(text, @"<(br|hr)\b[^>]*>|</(p|div|tr|table|h[1-6]|li)\s*>", "\r\n", RegexOptions.IgnoreCase);
+            return HttpUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", string.Empty)).Trim();
         }
 
         public static string ReplaceNewLinesWithBr(string text)

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 using Mimerex.API.Common.Model.Database;
 
 namespace Mimerex.API.Common
@@ -24,9 +27,17 @@ namespace Mimerex.API.Common
             throw new NotImplementedException("issue 10");
         }
 
+        /// <summary>
+        /// The system person (bPersonSystem), the one the product acts as.
+        /// </summary>
         public static tPerson GetSystem()
         {
-            throw new NotImplementedException("issue 5");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 ORDER BY iPersonId", scope.LegacyConnection, scope.LegacyTransaction))
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                return reader.Read() ? new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = reader["sPerson"] as string, sPersonEmail = reader["sPersonEmail"] as string } : null;
+            }
         }
 
         public static string GetNameFromMail(string email, string displayName)
