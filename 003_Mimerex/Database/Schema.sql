@@ -419,14 +419,14 @@ CREATE TABLE tHdTicketApproval
 )
 GO
 
--- One approver's step of a ticket's approval: liHdTicketApprovalItemPersonId is the approver; the result id is NULL or 0 until decided.
+-- One approver's step of a ticket's approval: liHdTicketApprovalItemPersonId is the approver; the result id (ApprovalResult) is 0 until decided.
 CREATE TABLE tHdTicketApprovalItem
 (
     iHdTicketApprovalItemId INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
     liHdTicketApprovalItemHdTicketApprovalId INT NOT NULL,
     liHdTicketApprovalItemApprovalSchemaItemId INT NULL,
     liHdTicketApprovalItemPersonId INT NULL,
-    liHdTicketApprovalItemHdTicketApprovalItemResultId INT NULL,
+    liHdTicketApprovalItemHdTicketApprovalItemResultId INT NOT NULL DEFAULT 0,
     mHdTicketApprovalItemNotes NVARCHAR(MAX) NULL,
     ApprovalItemNotesHtml NVARCHAR(MAX) NULL,
     MessageForApproverActId INT NULL,
