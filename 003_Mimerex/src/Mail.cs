@@ -56,7 +56,7 @@ namespace Mimerex.Helpdesk
         /// </summary>
         public static string GetClearHtmlHead()
         {
-            string style = (DbProperty.TryGetValueOrDefault<string>(nameof(DbProperty.HTMLHeader)) ?? string.Empty).Replace("};.", "}.").Replace("\r\n", "");
+            string style = (DbProperty.HTMLHeader ?? string.Empty).Replace("};.", "}.").Replace("\r\n", "");
             return "<!DOCTYPE html><html><head><style>" + style + ".msgbodyform p{margin: 0px; padding: 0px;}</style></head><body>";
         }
 
