@@ -700,7 +700,6 @@ RETURN
 )
 GO
 
-<<<<<<< HEAD
 -- issue 10
 ALTER TABLE tPerson ADD sPersonPersonalNumber NVARCHAR(255) NULL
 GO
@@ -716,7 +715,6 @@ CREATE TABLE AuditLog
     Message NVARCHAR(MAX) NULL
 )
 GO
-=======
 -- issue 6
 -- The mail queue: whole messages (Mime) for the product's mail sender, which delivers them by Priority (lower first), then Created.
 -- Recipients: the To and Cc (and Bcc) addresses, separated by "; ".
@@ -737,4 +735,3 @@ ALTER TABLE tPerson ADD TimeZoneId NVARCHAR(100) NULL
 GO
 ALTER TABLE tHdSection ADD TimeZoneId NVARCHAR(100) NULL
 GO
->>>>>>> i6
