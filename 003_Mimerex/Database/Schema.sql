@@ -696,3 +696,31 @@ RETURN
     WHERE ai.iHdTicketApprovalItemId = @ApprovalItemId
 )
 GO
+
+-- issue 5
+-- The state a ticket in this state moves to when a solver takes it (NULL: it keeps its state).
+ALTER TABLE TicketState ADD AssignToSolverStateId INT NULL
+GO
+
+-- The names behind a ticket's foreign keys (ReadColumn reads them by the ticket's id).
+CREATE VIEW TicketForeignKeyInfo
+AS
+SELECT t.iHdTicketId AS liHdTicketId, s.sHdSection, sla.sSla, u.sPerson AS sUserPerson, so.sPerson AS sSolverPerson,
+    r.sRole AS sSolverGroupRole, ts.Name AS TicketState
+FROM tHdTicket t
+JOIN tHdSection s ON s.iHdSectionId = t.liHdTicketHdSectionId
+LEFT JOIN tSla sla ON sla.iSlaId = t.liHdTicketSlaId
+LEFT JOIN tPerson u ON u.iPersonId = t.liHdTicketUserPersonId
+LEFT JOIN tPerson so ON so.iPersonId = t.liHdTicketSolverPersonId
+LEFT JOIN tRole r ON r.iRoleId = t.SolverGroupRoleId
+LEFT JOIN TicketState ts ON ts.Id = t.TicketStateId
+GO
+
+-- The names behind a person's foreign keys (ReadColumn reads them by the person's id).
+CREATE VIEW PersonForeignKeyInfo
+AS
+SELECT p.iPersonId AS liPersonId, a.sAccount, l.sLocale
+FROM tPerson p
+LEFT JOIN tAccount a ON a.iAccountId = p.liAccountId
+LEFT JOIN tLocale l ON l.iLocaleId = p.iPersonLocaleId
+GO

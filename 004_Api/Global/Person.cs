@@ -85,14 +85,34 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
             throw new NotImplementedException("issue 8");
         }
 
+        /// <summary>
+        /// Whether the person may use an SLA in the section (vSlaAccess).
+        /// </summary>
         public static bool HasSlaInSection(int personId, int sectionId, SqlConnection connection, SqlTransaction transaction)
         {
-            throw new NotImplementedException("issue 5");
+            using (SqlCommand command = new SqlCommand(
+                "SELECT COUNT(*) FROM vSlaAccess WHERE liSlaAccessPersonId = @personId AND liSlaAccessHdSectionId = @sectionId", connection, transaction))
+            {
+                command.Parameters.Add("@personId", System.Data.SqlDbType.Int).Value = personId;
+                command.Parameters.Add("@sectionId", System.Data.SqlDbType.Int).Value = sectionId;
+                return (int)command.ExecuteScalar() > 0;
+            }
         }
 
+        /// <summary>
+        /// The id of the (not removed) person with the name and the e-mail address (sPersonEmail or Email2, in any case); 0 when there is none.
+        /// </summary>
         public static int FindPersonId(SqlConnection connection, SqlTransaction transaction, string name, string email)
         {
-            throw new NotImplementedException("issue 5");
+            using (SqlCommand command = new SqlCommand(@"
+SELECT TOP 1 iPersonId FROM tPerson
+WHERE dPersonRemoved IS NULL AND sPerson = @name AND (LOWER(sPersonEmail) = LOWER(@email) OR LOWER(Email2) = LOWER(@email))
+ORDER BY iPersonId", connection, transaction))
+            {
+                command.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = name ?? string.Empty;
+                command.Parameters.Add("@email", System.Data.SqlDbType.NVarChar, 255).Value = email ?? string.Empty;
+                return command.ExecuteScalar() as int? ?? 0;
+            }
         }
 
         private void Load(SqlDataReader reader)

@@ -10,9 +10,12 @@ namespace Mimerex.Hd
     {
         public const int TICKET_NOT_EXIST = 0;
 
+        /// <summary>
+        /// Whether the ticket exists and is not removed.
+        /// </summary>
         public static bool IsExistingTicket(SqlConnection connection, SqlTransaction transaction, int ticketId)
         {
-            throw new NotImplementedException("issue 5");
+            return (int)Scalar("SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId = @ticketId AND dHdTicketRemoved IS NULL", connection, transaction, "@ticketId", ticketId) > 0;
         }
 
         public static void EnterApprovalDuringChangeState(SqlConnection connection, SqlTransaction transaction, int ticketId, int stateId)
@@ -25,14 +28,33 @@ namespace Mimerex.Hd
             throw new NotImplementedException("issue 9");
         }
 
+        /// <summary>
+        /// The state the ticket moves to when a solver takes it: TicketState.AssignToSolverStateId of its state, else its state; 0 when it has none.
+        /// </summary>
         public static int GetTicketStateAfterAssignToSolver(SqlConnection connection, SqlTransaction transaction, int ticketId)
         {
-            throw new NotImplementedException("issue 5");
+            return Scalar(@"SELECT ISNULL(s.AssignToSolverStateId, t.TicketStateId)
+FROM tHdTicket t LEFT JOIN TicketState s ON s.Id = t.TicketStateId
+WHERE t.iHdTicketId = @ticketId", connection, transaction, "@ticketId", ticketId) as int? ?? 0;
         }
 
+        /// <summary>
+        /// The (not removed) ticket whose message tag the text contains (the longest such tag); TICKET_NOT_EXIST when there is none.
+        /// </summary>
         public static int FindTicket(string text, SqlConnection connection, SqlTransaction transaction)
         {
-            throw new NotImplementedException("issue 5");
+            return Scalar(@"SELECT TOP 1 iHdTicketId FROM tHdTicket
+WHERE dHdTicketRemoved IS NULL AND sHdTicketMessageTag <> '' AND CHARINDEX(sHdTicketMessageTag, @text) > 0
+ORDER BY LEN(sHdTicketMessageTag) DESC, iHdTicketId DESC", connection, transaction, "@text", text ?? string.Empty) as int? ?? TICKET_NOT_EXIST;
+        }
+
+        private static object Scalar(string sql, SqlConnection connection, SqlTransaction transaction, string name, object value)
+        {
+            using (SqlCommand command = new SqlCommand(sql, connection, transaction))
+            {
+                command.Parameters.AddWithValue(name, value);
+                return command.ExecuteScalar();
+            }
         }
     }
 }

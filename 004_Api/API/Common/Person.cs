@@ -46,9 +46,19 @@ namespace Mimerex.API.Common
             }
         }
 
+        /// <summary>
+        /// The name of the (not removed) person with the e-mail address (sPersonEmail or Email2, in any case), else the display name, else the address.
+        /// </summary>
         public static string GetNameFromMail(string email, string displayName)
         {
-            throw new NotImplementedException("issue 5");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand(
+                "SELECT TOP 1 sPerson FROM tPerson WHERE dPersonRemoved IS NULL AND (LOWER(sPersonEmail) = LOWER(@email) OR LOWER(Email2) = LOWER(@email)) ORDER BY iPersonId",
+                scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@email", email ?? string.Empty);
+                return command.ExecuteScalar() as string ?? (string.IsNullOrWhiteSpace(displayName) ? email : displayName);
+            }
         }
 
         public static int Create(string fullName, string login, string email, string phone, string personalNumber)

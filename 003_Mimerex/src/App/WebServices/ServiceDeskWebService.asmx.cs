@@ -417,7 +417,7 @@ namespace Mimerex.Helpdesk
                     using(SqlCommand cmdGetSections = new SqlCommand(@"
 SELECT iHdSectionId id, LocalizedSectionShort shortName, LocalizedSection fullName, LocalizedSectionDesc [description], ISNULL(bHdSectionFolder, 0) isFolder
 FROM vHdSectionLoc
-WHERE dHdSectionRemoved IS NULL AND HomePage != 1 AND (liHdSectionParentHdSectionId != (SELECT top 1 HPsec.iHdSectionId from tHdSection HPsec WHERE HPsec.HomePage = 1) or liHdSectionParentHdSectionId is null)
+WHERE dHdSectionRemoved IS NULL AND HomePage != 1 AND (liHdSectionParentHdSectionId NOT IN (SELECT top 1 HPsec.iHdSectionId from tHdSection HPsec WHERE HPsec.HomePage = 1) or liHdSectionParentHdSectionId is null)
 AND iHdSectionLocaleId = COALESCE((select iPersonLocaleId from tPerson where iPersonId = @personId), (SELECT iPropertyValue FROM tProperty WHERE sProperty = 'DefaultLanguageId'), (select iDbLocaleId from tDb))
 ORDER BY sHdSection",
                         cs.LegacyConnection, cs.LegacyTransaction))
