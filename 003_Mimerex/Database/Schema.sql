@@ -734,6 +734,8 @@ GO
 ALTER TABLE tPerson ADD TimeZoneId NVARCHAR(100) NULL
 GO
 ALTER TABLE tHdSection ADD TimeZoneId NVARCHAR(100) NULL
+GO
+
 -- issue 5
 -- The state a ticket in this state moves to when a solver takes it (NULL: it keeps its state).
 ALTER TABLE TicketState ADD AssignToSolverStateId INT NULL
