@@ -720,3 +720,22 @@ ALTER TABLE tPerson ADD TimeZoneId NVARCHAR(100) NULL
 GO
 ALTER TABLE tHdSection ADD TimeZoneId NVARCHAR(100) NULL
 GO
+
+-- issue 7
+-- An administrator's custom notification templates: by event (Name, e.g. NotifyUserOnHdTicketResolved) and language (LocaleId; NULL =
+-- every language), the subject and the HTML body used instead of the default text. They may hold [$RequestNumber$], [$Subject$]
+-- and [$Message$] (the event's message); the body also [$FeedbackGeneralForm$] (the satisfaction feedback, when licensed).
+CREATE TABLE NotificationTemplate
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Name NVARCHAR(255) NOT NULL,
+    LocaleId INT NULL,
+    Subject NVARCHAR(255) NOT NULL,
+    Body NVARCHAR(MAX) NOT NULL
+)
+GO
+
+-- The requester's notification of a ticket entering the state (HTML with [$RequestNumber$], [$Subject$], [$State$] and [$Comment$]);
+-- NULL = the ticket, the state's name and the comment.
+ALTER TABLE TicketState ADD RequesterTemplate NVARCHAR(MAX) NULL
+GO

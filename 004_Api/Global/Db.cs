@@ -18,11 +18,11 @@ namespace Mimerex.Global
         }
 
         /// <summary>
-        /// The URL of the satisfaction feedback form of the ticket.
+        /// The URL of the satisfaction feedback form of the ticket (in the web application; the answer is added as &FeedbackGeneral=...).
         /// </summary>
         public static string GetFeedbackUrl(int ticketId)
         {
-            throw new NotImplementedException("issue 7");
+            return DbProperty.WebAppUrl + "/Feedback?ticketId=" + ticketId;
         }
 
         public static object ObjectOrDBNull(object value)

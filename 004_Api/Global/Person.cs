@@ -12,7 +12,7 @@ namespace Mimerex.Global
     {
         public int Id { get; private set; }
 
-        public int LocaleId { get; private set; }
+        public int? LocaleId { get; private set; }
 
         public Person(SqlConnection con)
         {
@@ -75,9 +75,25 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
             }
         }
 
+        /// <summary>
+        /// The person with the id, or null.
+        /// </summary>
         public static Person GetPersonById(SqlConnection connection, SqlTransaction transaction, int personId)
         {
-            throw new NotImplementedException("issue 7");
+            using (SqlCommand command = new SqlCommand("SELECT iPersonId, iPersonLocaleId FROM tPerson WHERE iPersonId = @id", connection, transaction))
+            {
+                command.Parameters.AddWithValue("@id", personId);
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    if (!reader.Read())
+                    {
+                        return null;
+                    }
+                    Person person = new Person(connection);
+                    person.Load(reader);
+                    return person;
+                }
+            }
         }
 
         public static Person getPersonByEmail(SqlConnection connection, SqlTransaction transaction, string email)
@@ -98,7 +114,7 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
         private void Load(SqlDataReader reader)
         {
             Id = (int)reader["iPersonId"];
-            LocaleId = reader["iPersonLocaleId"] as int? ?? 0;
+            LocaleId = reader["iPersonLocaleId"] as int?;
         }
 
         private static string Hash(string password)

@@ -445,7 +445,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     {
                         emailMessage.To.Add(to);
 
-                        if (Convert.ToInt32(row["iPersonId"]) == Convert.ToInt32(row["liHdTicketUserPersonId"]))
+                        if (Convert.ToInt32(row["iPersonId"]) == (row["liHdTicketUserPersonId"] as int?))
                         {
                             DataTable ticketParticipant = TableDatasetRow.GetRequestParticipantsTable("bHdSectionPersonNotifyUserOnHdTicketResolved = 1", Convert.ToInt32(row["iHdTicketId"]));
                             MailAddress cc;
