@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the Mimerex Service Desk web service: PostgreSQL, the SQL Server stand-in (stubs/SqlServer), the database
-# (created and loaded from 003_Mimerex/Database on the first start) and the web host (nginx + mono-fastcgi-server4).
-# Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT and MIMEREX_HTTP_PORT.
+# (created and loaded from 003_Mimerex/Database on the first start), the web host (nginx + mono-fastcgi-server4) and slapd
+# standing in for Active Directory (loaded from ldap/directory.ldif on the first start).
+# Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT, MIMEREX_HTTP_PORT and MIMEREX_LDAP_PORT.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN=$ROOT/.run
@@ -9,6 +10,7 @@ PG_PORT=${MIMEREX_PG_PORT:-54330}
 TDS_PORT=${MIMEREX_TDS_PORT:-14330}
 FCGI_PORT=${MIMEREX_FCGI_PORT:-9000}
 HTTP_PORT=${MIMEREX_HTTP_PORT:-8080}
+LDAP_PORT=${MIMEREX_LDAP_PORT:-3890}
 PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
 PGBIN=/usr/lib/postgresql/15/bin
 SITE=$ROOT/003_Mimerex/site
@@ -27,6 +29,14 @@ if [ -z "$(psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -tAc "SELECT 1 FROM pg_da
     dotnet "$STANDIN" --pg "$PG" --create mimerex \
         --script "$ROOT/003_Mimerex/Database/Schema.sql" --script "$ROOT/003_Mimerex/Database/Data.sql"
 fi
+
+mkdir -p "$RUN/ldap"
+sed -e "s|@RUN@|$RUN|g" "$ROOT/ldap/slapd.conf" > "$RUN/ldap/slapd.conf"
+if [ ! -d "$RUN/ldap/db" ]; then
+    mkdir "$RUN/ldap/db"
+    slapadd -f "$RUN/ldap/slapd.conf" -l "$ROOT/ldap/directory.ldif"
+fi
+slapd -f "$RUN/ldap/slapd.conf" -h "ldap://127.0.0.1:$LDAP_PORT/"
 
 nohup dotnet "$STANDIN" --port "$TDS_PORT" --pg "$PG" > "$RUN/sqlserver.log" 2>&1 &
 echo $! > "$RUN/sqlserver.pid"
@@ -49,3 +59,4 @@ for i in $(seq 1 50); do
     sleep 0.2
 done
 echo "SQL Server stand-in: 127.0.0.1,$TDS_PORT (database mimerex)"
+echo "Directory (slapd): ldap://127.0.0.1:$LDAP_PORT (dc=mimerex,dc=test)"

@@ -8,6 +8,9 @@ for name in nginx fastcgi sqlserver; do
         rm -f "$RUN/$name.pid"
     fi
 done
+if [ -f "$RUN/ldap/slapd.pid" ]; then
+    kill "$(cat "$RUN/ldap/slapd.pid")" 2> /dev/null
+fi
 if [ -f "$RUN/pg/data/postmaster.pid" ]; then
     su postgres -c "/usr/lib/postgresql/15/bin/pg_ctl -D '$RUN/pg/data' -m fast -w stop" > /dev/null
 fi

@@ -243,7 +243,6 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
                 {
                     using (DirectoryEntry directoryEntry = new DirectoryEntry(sLdapServer, sPersonLogin ?? SamAccountName, password))
                     {
-                        object nativeObject = directoryEntry.NativeObject;
                         using (DirectorySearcher searcher = new DirectorySearcher(directoryEntry))
                         {
                             if (String.IsNullOrEmpty(sPersonLogin))

@@ -1,0 +1,46 @@
+using System;
+using System.Data.SqlClient;
+using Mimerex.PortalLibs;
+using Xunit;
+
+namespace Mimerex.Tests.PortalLibs
+{
+    /// <summary>
+    /// WebPerson.AuthenticateWithAD against the directory that start.sh runs (slapd with ldap/directory.ldif).
+    /// </summary>
+    [Collection(TestDatabaseCollection.Name)]
+    public class ActiveDirectoryTests
+    {
+        private readonly TestDatabase db;
+
+        public ActiveDirectoryTests(TestDatabase db)
+        {
+            this.db = db;
+        }
+
+        [Fact]
+        public void AuthenticateWithADBindsToTheDirectoryWithTheLoginAndPassword()
+        {
+            string server = "LDAP://127.0.0.1:" + (Environment.GetEnvironmentVariable("MIMEREX_LDAP_PORT") ?? "3890");
+            db.Scalar("INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('Authentication.LdapServer', @p0)", server);
+            try
+            {
+                int id = Convert.ToInt32(db.Scalar(@"INSERT INTO tPerson (sPerson, sPersonLogin, sPersonAdPath, sPersonAdGuid)
+VALUES ('AD User', 'cn=ad.user,cn=Users,dc=mimerex,dc=test', 'mimerex.test/Users/ad.user', @p0); SELECT SCOPE_IDENTITY()", Guid.NewGuid()));
+                using (SqlConnection con = db.Open())
+                {
+                    Assert.True(WebPerson.AuthenticateWithAD(id, "Secret-123", con, null));
+
+                    // Mono's DirectoryServices gives the directory's refusal as Novell's LdapException, not the COMException the method catches.
+                    Exception refusal = Record.Exception(() => WebPerson.AuthenticateWithAD(id, "secret-123", con, null));
+                    Assert.Equal("LdapException", refusal?.GetType().Name);
+                    Assert.Contains("Invalid Credentials", refusal.Message);
+                }
+            }
+            finally
+            {
+                db.Scalar("DELETE FROM tProperty WHERE sProperty = 'Authentication.LdapServer'");
+            }
+        }
+    }
+}
