@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 
 namespace Mimerex.API.Common
 {
@@ -26,7 +29,14 @@ namespace Mimerex.API.Common
 
         public static tPerson GetSystem()
         {
-            throw new NotImplementedException("issue 5");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 AND dPersonRemoved IS NULL ORDER BY iPersonId",
+                scope.LegacyConnection, scope.LegacyTransaction))
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                reader.Read();
+                return new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = (string)reader["sPerson"], sPersonEmail = reader["sPersonEmail"] as string };
+            }
         }
 
         public static string GetNameFromMail(string email, string displayName)

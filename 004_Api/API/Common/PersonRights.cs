@@ -1,5 +1,8 @@
 using System;
+using System.Data.SqlClient;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 
 namespace Mimerex.API.Common
 {
@@ -19,7 +22,14 @@ namespace Mimerex.API.Common
 
         public static bool HaveGlobalRole(int personId, RoleBehavior.BehaviorId behavior)
         {
-            throw new NotImplementedException("issue 5");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand(@"SELECT COUNT(*) FROM tRolePerson rp JOIN tRole r ON r.iRoleId = rp.liRolePersonRoleId
+WHERE rp.liRolePersonPersonId = @personId AND r.RoleBehaviorId = @behavior", scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@personId", personId);
+                command.Parameters.AddWithValue("@behavior", (int)behavior);
+                return (int)command.ExecuteScalar() > 0;
+            }
         }
 
         public static bool IsTicketSolverTeamMember(int personId, int ticketId)

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 
 namespace Mimerex.API.SD
 {
@@ -11,7 +14,17 @@ namespace Mimerex.API.SD
     {
         public static IEnumerable<tRole> GetAll()
         {
-            throw new NotImplementedException("issue 10");
+            var roles = new List<tRole>();
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT iRoleId, sRole, sDesc FROM tRole", scope.LegacyConnection, scope.LegacyTransaction))
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    roles.Add(new tRole { iRoleId = (int)reader["iRoleId"], sRole = (string)reader["sRole"], sDesc = reader["sDesc"] as string });
+                }
+            }
+            return roles;
         }
 
         public static int Create(string name, string description)
