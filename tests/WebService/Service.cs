@@ -35,6 +35,19 @@ namespace Mimerex.Tests.WebService
 
         public static XElement CallWithKey(string key, string method, params (string Name, object Value)[] parameters)
         {
+            return Send(key, null, method, parameters);
+        }
+
+        /// <summary>
+        /// Calls a web method with an Azure AD bearer token (none if null) and without the secret key header.
+        /// </summary>
+        public static XElement CallWithToken(string token, string method, params (string Name, object Value)[] parameters)
+        {
+            return Send(null, token, method, parameters);
+        }
+
+        private static XElement Send(string key, string token, string method, (string Name, object Value)[] parameters)
+        {
             var body = new XElement(Ns + method, parameters.Where(p => p.Value != null).Select(p => new XElement(Ns + p.Name, Format(p.Value))));
             var envelope = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", body));
             var request = (HttpWebRequest)WebRequest.Create(Url);
@@ -45,6 +58,10 @@ namespace Mimerex.Tests.WebService
             if (key != null)
             {
                 request.Headers.Add("X-Mimerex-SecretKeyAuth-Key", key);
+            }
+            if (token != null)
+            {
+                request.Headers.Add("Authorization", "Bearer " + token);
             }
             byte[] bytes = Encoding.UTF8.GetBytes(envelope.ToString(SaveOptions.DisableFormatting));
             using (Stream stream = request.GetRequestStream())
