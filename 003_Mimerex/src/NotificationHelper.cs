@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using Mimerex.API.Common;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 using Rebex.Mail;
 
 namespace Mimerex.Helpdesk
@@ -90,14 +93,30 @@ namespace Mimerex.Helpdesk
             throw new NotImplementedException("issue 7");
         }
 
+        /// <summary>
+        /// The section's switch: notify the previous solver when the ticket is passed on (tHdSection.bHdSectionNotifySolverOnHdTicketPassed).
+        /// </summary>
         public static bool CanNotifyOnTicketPassed(int sectionId)
         {
-            throw new NotImplementedException("issue 8");
+            return GetSectionSwitch("bHdSectionNotifySolverOnHdTicketPassed", sectionId);
         }
 
+        /// <summary>
+        /// The section's switch: notify when the ticket is returned to the operators (tHdSection.bNotifySolverOnHdTicketReturnedToOperators).
+        /// </summary>
         public static bool CanNotifyOnReturnedToOperators(int sectionId)
         {
-            throw new NotImplementedException("issue 8");
+            return GetSectionSwitch("bNotifySolverOnHdTicketReturnedToOperators", sectionId);
+        }
+
+        private static bool GetSectionSwitch(string column, int sectionId)
+        {
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand("SELECT " + column + " FROM tHdSection WHERE iHdSectionId = @sectionId", scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.Add("@sectionId", SqlDbType.Int).Value = sectionId;
+                return command.ExecuteScalar() as bool? ?? false;
+            }
         }
     }
 }

@@ -80,9 +80,28 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
             throw new NotImplementedException("issue 7");
         }
 
+        /// <summary>
+        /// The person (not removed) whose e-mail or second e-mail is the address, or null.
+        /// </summary>
         public static Person getPersonByEmail(SqlConnection connection, SqlTransaction transaction, string email)
         {
-            throw new NotImplementedException("issue 8");
+            using (SqlCommand command = new SqlCommand(@"
+SELECT TOP 1 iPersonId, iPersonLocaleId FROM tPerson
+WHERE dPersonRemoved IS NULL AND (LOWER(sPersonEmail) = @email OR LOWER(Email2) = @email)
+ORDER BY iPersonId", connection, transaction))
+            {
+                command.Parameters.Add("@email", System.Data.SqlDbType.NVarChar, 255).Value = (email ?? string.Empty).Trim().ToLower();
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    if (!reader.Read())
+                    {
+                        return null;
+                    }
+                    Person person = new Person(connection);
+                    person.Load(reader);
+                    return person;
+                }
+            }
         }
 
         public static bool HasSlaInSection(int personId, int sectionId, SqlConnection connection, SqlTransaction transaction)

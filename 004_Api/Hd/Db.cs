@@ -14,9 +14,19 @@ namespace Mimerex.Hd
             Subject,
         }
 
+        /// <summary>
+        /// The act's tAct row, or null when there is no such act.
+        /// </summary>
         public static DataRow GetActRow(SqlConnection connection, SqlTransaction transaction, int actId)
         {
-            throw new NotImplementedException("issue 8");
+            using (var adapter = new SqlDataAdapter("SELECT * FROM tAct WHERE iActId = @iActId", connection))
+            {
+                adapter.SelectCommand.Transaction = transaction;
+                adapter.SelectCommand.Parameters.Add("@iActId", SqlDbType.Int).Value = actId;
+                var table = new DataTable();
+                adapter.Fill(table);
+                return table.Rows.Count > 0 ? table.Rows[0] : null;
+            }
         }
 
         public static int GetDBLocaleId(SqlConnection connection, SqlTransaction transaction)
