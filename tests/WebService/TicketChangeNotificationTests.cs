@@ -164,6 +164,20 @@ namespace Mimerex.Tests.WebService
         }
 
         [Fact]
+        public void AGuestRequesterIsToldOfTheReopeningAndTheDeadline()
+        {
+            int solver = Person("Solver");
+            Ticket(solver);
+            ServiceDatabase.Scalar("UPDATE tHdTicket SET liHdTicketUserPersonId = NULL, sHdTicketUser = 'Guest', sHdTicketUserEmail = @p0 WHERE iHdTicketId = @p1", Address("Guest"), ticket);
+            int act = Act(solver, "Not fixed yet");
+
+            Service.Call("NotifyOnHdTicketSolverOpen", ("actId", act), ("message", "Not fixed yet"));
+            Assert.StartsWith("Your request was opened again.", Mail(Address("Guest"), Low).TextBody);
+            Service.Call("NotifyOnHdTicketDeadlineChanged", ("actId", act), ("oldDeadline", DateTime.MinValue), ("newDeadline", Deadline), ("message", "Parts ordered"));
+            Assert.Equal(2, Queued(Address("Guest")));
+        }
+
+        [Fact]
         public void NotifySubscribersOnHdTicketOpenMailsEachSubscriberButNotTheAuthorOfTheAct()
         {
             int solver = Person("Solver");
@@ -176,7 +190,7 @@ namespace Mimerex.Tests.WebService
             Service.Call("NotifySubscribersOnHdTicketOpen", ("actId", Act(author, "Reopened")), ("message", "Reopened"));
 
             MimeMessage mail = Mail(Address("Subscriber"), Low);
-            Assert.StartsWith("The request #" + u + " was opened again.", mail.TextBody);
+            Assert.StartsWith("The request #" + u + " was opened again.\n\nReason:\nReopened", mail.TextBody);
             Assert.Contains("You receive this message because you are subscribed to the request.", mail.TextBody);
             Assert.Equal(0, Queued(Address("Author")));
             Assert.Equal(0, Queued(Address("Solver")));
@@ -273,7 +287,7 @@ namespace Mimerex.Tests.WebService
             Service.Call("NotifySubscribersOnHdTicketDeadlineChanged", ("actId", act), ("newDeadline", DateTime.MinValue), ("message", "No parts"));
 
             string[] texts = Mails(Address("Subscriber"), Low).Select(m => m.TextBody).ToArray();
-            Assert.StartsWith("The deadline of the request #" + u + " was changed to 03/01/2024 07:00.", texts[0]);
+            Assert.StartsWith("The deadline of the request #" + u + " was changed to 03/01/2024 07:00.\n\nMessage:\nParts ordered", texts[0]);
             Assert.StartsWith("The deadline of the request #" + u + " was canceled.", texts[1]);
         }
 

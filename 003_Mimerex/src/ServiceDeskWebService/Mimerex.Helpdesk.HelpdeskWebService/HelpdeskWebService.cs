@@ -380,7 +380,7 @@ namespace Mimerex.Helpdesk
                 {
                     email.To.Add(userEmail);
 
-                    if (Convert.ToInt32(tblRow["iPersonId"]) == Convert.ToInt32(tblRow["liHdTicketUserPersonId"])) //if we are notifying the contact person, add CC recipients
+                    if (Convert.ToInt32(tblRow["iPersonId"]) == (tblRow["liHdTicketUserPersonId"] as int?)) //if we are notifying the contact person, add CC recipients
                     {
                         DataTable tblRecipients = TableDatasetRow.GetRequestParticipantsTable("bHdSectionPersonNotifyUserOnHdTicketDeadlineChanged = 1", Convert.ToInt32(tblRow["iHdTicketId"]));
                         foreach (DataRow participantRow in tblRecipients.Rows)

@@ -141,7 +141,7 @@ namespace Mimerex.Helpdesk
 						}
 
 						plainMsg += string.Format(
-							Resources.GlobalResource.BrBrMessageColonBr,
+							Resources.GlobalResource.BrBrMessageColonBrParamBrBr,
 							message ?? "");
 
 						plainMsg += TableDatasetRow.GetHdTicketTable(
@@ -413,7 +413,7 @@ namespace Mimerex.Helpdesk
 
 					mail.To.Add(tempAddress);
 
-					if (Convert.ToInt32(row["iPersonId"]) == Convert.ToInt32(row["liHdTicketUserPersonId"]))
+					if (Convert.ToInt32(row["iPersonId"]) == (row["liHdTicketUserPersonId"] as int?))
 					{
 						// If the recipient is the request user, add all participants to To.
 						DataTable participantsTable = TableDatasetRow.GetRequestParticipantsTable(
@@ -633,7 +633,7 @@ namespace Mimerex.Helpdesk
 							Resources.GlobalResource.SubscribeTicketWasOpened, Act.GetHdTicketTag(row));
 
 						plainMsg += string.Format(
-							Resources.GlobalResource.BrBrReasonColonBrBrBr,
+							Resources.GlobalResource.BrBrReasonColonBrParamBrBr,
 							message ?? "");
 
 						plainMsg += TableDatasetRow.GetHdTicketTable(
