@@ -49,3 +49,23 @@ INSERT INTO TicketRelationType (Id, Name) VALUES (2, N'Parent of')
 GO
 INSERT INTO TicketRelationType (Id, Name) VALUES (4, N'Blocks')
 GO
+
+-- issue 9
+-- The default ticket process (tHdSection.TicketProcessId 1) with its states, by id: 1 New, 2 In progress, 3 Waiting for requester,
+-- 4 Resolved, 5 Closed, and the moves between them.
+INSERT INTO TicketProcess (Name) VALUES (N'Default')
+GO
+INSERT INTO TicketState (Name, TicketProcessId, IsInitial) VALUES (N'New', 1, 1)
+GO
+INSERT INTO TicketState (Name, TicketProcessId) VALUES (N'In progress', 1)
+GO
+INSERT INTO TicketState (Name, TicketProcessId, SendNotificationForRequester) VALUES (N'Waiting for requester', 1, 1)
+GO
+INSERT INTO TicketState (Name, TicketProcessId, IsResolved) VALUES (N'Resolved', 1, 1)
+GO
+INSERT INTO TicketState (Name, TicketProcessId) VALUES (N'Closed', 1)
+GO
+INSERT INTO TicketStateTransition (FromTicketStateId, ToTicketStateId)
+SELECT f.Id, t.Id FROM TicketState f JOIN TicketState t ON t.Id <> f.Id
+WHERE (f.Id IN (1, 2, 3) AND t.Id IN (2, 3, 4)) OR (f.Id = 4 AND t.Id IN (2, 5))
+GO

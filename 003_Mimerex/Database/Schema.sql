@@ -736,3 +736,40 @@ CREATE TABLE AuditLog
     Message NVARCHAR(MAX) NULL
 )
 GO
+
+-- issue 9
+-- Ticket processes (workflows). A section's tickets follow its process; a new ticket gets the process's IsInitial state,
+-- Ticket.Resolve moves it to the IsResolved state, Ticket.ChangeState only along TicketStateTransition.
+-- Event acts (tAct kind 9) of ticket operations carry ActOperationId: 2 solver changed, 3 state changed, 8 relation created, 14 resolved.
+CREATE TABLE TicketProcess
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Name NVARCHAR(255) NOT NULL
+)
+GO
+
+ALTER TABLE TicketState ADD TicketProcessId INT NOT NULL DEFAULT 1, IsInitial BIT NOT NULL DEFAULT 0, IsResolved BIT NOT NULL DEFAULT 0
+GO
+
+ALTER TABLE tHdSection ADD TicketProcessId INT NOT NULL DEFAULT 1
+GO
+
+CREATE TABLE TicketStateTransition
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FromTicketStateId INT NOT NULL,
+    ToTicketStateId INT NOT NULL
+)
+GO
+
+-- Related-ticket rules (TicketProcess.EvaluateRelatedTicketRules): a ticket in TicketStateId (NULL = any open ticket) moves to
+-- NewTicketStateId when all its related tickets of the relation type are resolved: for type 2 its children, for type 4 the
+-- tickets that block it.
+CREATE TABLE RelatedTicketRule
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    TicketRelationTypeId INT NOT NULL,
+    TicketStateId INT NULL,
+    NewTicketStateId INT NOT NULL
+)
+GO

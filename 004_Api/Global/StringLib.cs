@@ -18,9 +18,23 @@ namespace Mimerex.Global
             return newLinesToBr ? ReplaceNewLinesWithBr(encoded) : encoded;
         }
 
+        /// <summary>
+        /// The HTML with each run of MS Office list paragraphs (class MsoListParagraph..., the bullet in an "if !supportLists"
+        /// block) as an HTML list: ol when the bullets are numbers or letters, else ul.
+        /// </summary>
         public static string ConvertMSOListToHTML(string html)
         {
-            throw new NotImplementedException("issue 9");
+            return html == null ? null : Regex.Replace(html, @"(?:<p\b[^>]*class=[""']?MsoListParagraph[^>]*>.*?</p>\s*)+", run =>
+            {
+                bool ordered = false;
+                string items = Regex.Replace(run.Value, @"<p\b[^>]*>(.*?)</p>\s*", p => "<li>" + Regex.Replace(p.Groups[1].Value,
+                    @"<!(?:--)?\[if !supportLists\](?:--)?>(.*?)<!(?:--)?\[endif\](?:--)?>", bullet =>
+                    {
+                        ordered |= Regex.IsMatch(StripHtml(bullet.Groups[1].Value), @"^\w+[.)]");
+                        return string.Empty;
+                    }, RegexOptions.Singleline) + "</li>", RegexOptions.Singleline);
+                return (ordered ? "<ol>" : "<ul>") + items + (ordered ? "</ol>" : "</ul>");
+            }, RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
         /// <summary>

@@ -29,9 +29,16 @@ namespace Mimerex.Hd
             throw new NotImplementedException("issue 12");
         }
 
+        /// <summary>
+        /// The ticket's text of the kind: for Subject its message tag and name.
+        /// </summary>
         public static string GetSharedStringByTicket(SqlConnection connection, SqlTransaction transaction, int ticketId, SharedResourceString resource)
         {
-            throw new NotImplementedException("issue 9");
+            using (SqlCommand command = new SqlCommand("SELECT ISNULL(sHdTicketMessageTag + ' ', '') + ISNULL(sHdTicket, '') FROM tHdTicket WHERE iHdTicketId = @ticketId", connection, transaction))
+            {
+                command.Parameters.AddWithValue("@ticketId", ticketId);
+                return command.ExecuteScalar() as string;
+            }
         }
     }
 }

@@ -22,7 +22,11 @@ namespace Mimerex.Hd
 
         public static int? GetCurrentStateId(SqlConnection connection, SqlTransaction transaction, int ticketId)
         {
-            throw new NotImplementedException("issue 9");
+            using (SqlCommand command = new SqlCommand("SELECT TicketStateId FROM tHdTicket WHERE iHdTicketId = @ticketId", connection, transaction))
+            {
+                command.Parameters.AddWithValue("@ticketId", ticketId);
+                return command.ExecuteScalar() as int?;
+            }
         }
 
         public static int GetTicketStateAfterAssignToSolver(SqlConnection connection, SqlTransaction transaction, int ticketId)

@@ -1,4 +1,6 @@
 using System;
+using Mimerex.API.Common.Model;
+using Mimerex.API.Common.Model.Database;
 
 namespace Mimerex.API.Common
 {
@@ -12,7 +14,8 @@ namespace Mimerex.API.Common
         /// </summary>
         public static int CreateAct(int ticketId, int personId, string subject, string plainBody, string htmlBody, string fromName, string fromAddress, string to, string cc, DateTime created, int actKindId)
         {
-            throw new NotImplementedException("issue 9");
+            return SD.Act.Insert(ticketId, actKindId, subject, new HtmlTextModel(htmlBody, plainBody),
+                new tPerson { iPersonId = personId, sPerson = fromName, sPersonEmail = fromAddress }, created, to, cc, null, null, null);
         }
     }
 }

@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.API.ExternService.WebService;
 using Mimerex.API.SD.Model;
+using Mimerex.API.Setting;
+using Mimerex.Context;
+using Mimerex.Context.DB;
 
 namespace Mimerex.API.SD
 {
@@ -29,24 +36,151 @@ namespace Mimerex.API.SD
             throw new NotImplementedException("issue 7");
         }
 
+        /// <summary>
+        /// Records the ticket in its section's process's initial state, with the requester's SLA in the section when none is given
+        /// and the requester's data when asked, and its starting act; notifies through the web service (NotifyOnHdTicketCreated).
+        /// </summary>
         public static tHdTicket Create(NewTicketModel model)
         {
-            throw new NotImplementedException("issue 9");
+            tHdTicket ticket = model.Ticket;
+            InitialActSettings initialAct = model.InitialActModel;
+            int actId;
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                scope.BeginTransaction();
+                int? requesterId = ticket.liHdTicketUserPersonId > 0 && ticket.liHdTicketUserPersonId != Common.Person.GetGuest().iPersonId ? ticket.liHdTicketUserPersonId : (int?)null;
+                if (Sql.Execute(@"INSERT INTO tHdTicket (sHdTicket, liHdTicketHdSectionId, liHdTicketSlaId, liHdTicketUserPersonId, sHdTicketUser, sHdTicketUserEmail,
+    sHdTicketUserPhone, sHdTicketUserMobile, RequestedForPersonId, TicketStateId, dHdTicketReceived)
+SELECT @subject, s.iHdSectionId,
+    ISNULL(@slaId, (SELECT TOP 1 liSlaAccessSlaId FROM vSlaAccess WHERE liSlaAccessPersonId = @requesterId AND liSlaAccessHdSectionId = s.iHdSectionId ORDER BY liSlaAccessSlaId)),
+    @requesterId, ISNULL(p.sPerson, @name), ISNULL(p.sPersonEmail, @email), p.sPersonPhone, p.sPersonMobile, @requestedFor,
+    (SELECT TOP 1 Id FROM TicketState WHERE TicketProcessId = s.TicketProcessId AND IsInitial = 1 ORDER BY Id), @received
+FROM tHdSection s
+LEFT JOIN tPerson p ON p.iPersonId = @requesterId AND @load = 1
+WHERE s.iHdSectionId = @sectionId",
+                    "@subject", ticket.sHdTicket, "@sectionId", ticket.liHdTicketHdSectionId, "@slaId", ticket.liHdTicketSlaId > 0 ? ticket.liHdTicketSlaId : (int?)null,
+                    "@requesterId", requesterId, "@name", ticket.sHdTicketUser, "@email", ticket.sHdTicketUserEmail, "@requestedFor", ticket.RequestedForPersonId,
+                    "@received", ticket.dHdTicketReceived, "@load", model.LoadRequesterData) == 0)
+                {
+                    throw new ArgumentException(string.Format("Service {0} not found.", ticket.liHdTicketHdSectionId));
+                }
+                ticket.iHdTicketId = Convert.ToInt32(Sql.Scalar("SELECT SCOPE_IDENTITY()"));
+                Sql.Execute("UPDATE tHdTicket SET sHdTicketMessageTag = @tag WHERE iHdTicketId = @ticketId", "@tag", "SD" + ticket.iHdTicketId.ToString("D6"), "@ticketId", ticket.iHdTicketId);
+                actId = Act.Create(ticket.iHdTicketId, ticket.sHdTicket, model.Description, initialAct.ActAuthor, null, initialAct.ActKind, new ActCreateSettings
+                {
+                    ActCreated = initialAct.ActCreated,
+                    ActMark = ActMark.ActMarkId.Start,
+                    IgnoreRights = true,
+                    ActTo = initialAct.ActTo,
+                    ActCc = initialAct.ActCc,
+                }).iActId;
+                scope.CommitTransaction();
+            }
+            Notify(ws => ws.NotifyOnHdTicketCreated(actId, true));
+            return ticket;
         }
 
+        /// <summary>
+        /// Sets the ticket's solver (none for null) and records it with the message; notifies through the web service
+        /// (NotifyOnHdTicketPassed) unless called with ByApi.
+        /// </summary>
         public static void ChangeSolver(int ticketId, int? newSolverId, HtmlTextModel message, object options, int personId, ChangeSolverFlags flags)
         {
-            throw new NotImplementedException("issue 9");
+            int actId;
+            IDictionary<string, object> old;
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                scope.BeginTransaction();
+                old = Sql.Rows("SELECT liHdTicketSolverPersonId, SolverGroupRoleId FROM tHdTicket WHERE iHdTicketId = @ticketId AND dHdTicketRemoved IS NULL", "@ticketId", ticketId).FirstOrDefault();
+                if (old == null)
+                {
+                    throw new ArgumentException(string.Format("Ticket id {0} not found.", ticketId));
+                }
+                string subject = "Solver removed";
+                if (newSolverId != null)
+                {
+                    subject = "Solver: " + (Sql.Scalar("SELECT sPerson FROM tPerson WHERE iPersonId = @personId AND dPersonRemoved IS NULL", "@personId", newSolverId)
+                        ?? throw new ArgumentException(string.Format("Person id {0} not found.", newSolverId)));
+                }
+                Sql.Execute("UPDATE tHdTicket SET liHdTicketSolverPersonId = @solverId WHERE iHdTicketId = @ticketId", "@solverId", newSolverId, "@ticketId", ticketId);
+                actId = Act.InsertEvent(ticketId, personId, subject, message, Act.Operation.SolverChanged);
+                scope.CommitTransaction();
+            }
+            if (!flags.HasFlag(ChangeSolverFlags.ByApi))
+            {
+                int group = old["SolverGroupRoleId"] as int? ?? 0;
+                Notify(ws => ws.NotifyOnHdTicketPassed(actId, old["liHdTicketSolverPersonId"] as int? ?? 0, newSolverId ?? 0, group, group, Act.PlainText(message), message?.Html));
+            }
         }
 
+        /// <summary>
+        /// Moves the open or resolved ticket to the state when its process has that move (TicketStateTransition), records it and
+        /// notifies through the web service (NotifyOnHdTicketStateChange); false when the move is not allowed. A resolved state
+        /// resolves the ticket, another state reopens it.
+        /// </summary>
         public static bool ChangeState(int ticketId, int newStateId, int personId, ChangeTicketStateSettingsModel model)
         {
-            throw new NotImplementedException("issue 9");
+            int actId = 0;
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                scope.BeginTransaction();
+                if ((model?.IgnoreRights == true || Common.PersonRights.IsTicketSolverTeamMember(personId, ticketId)) && Sql.Execute(@"UPDATE tHdTicket
+SET TicketStateId = @stateId,
+    dHdTicketResolved = CASE WHEN (SELECT IsResolved FROM TicketState WHERE Id = @stateId) = 1 THEN ISNULL(dHdTicketResolved, GETUTCDATE()) END
+WHERE iHdTicketId = @ticketId AND dHdTicketRemoved IS NULL
+AND EXISTS (SELECT 1 FROM TicketStateTransition WHERE FromTicketStateId = TicketStateId AND ToTicketStateId = @stateId)", "@stateId", newStateId, "@ticketId", ticketId) > 0)
+                {
+                    actId = Act.InsertEvent(ticketId, personId, "State: " + Sql.Scalar("SELECT Name FROM TicketState WHERE Id = @stateId", "@stateId", newStateId), null, Act.Operation.StateChanged);
+                }
+                scope.CommitTransaction();
+            }
+            if (actId != 0)
+            {
+                Notify(ws => ws.NotifyOnHdTicketStateChange(ticketId, actId, false, newStateId));
+            }
+            return actId != 0;
         }
 
+        /// <summary>
+        /// Resolves the open ticket (its process's resolved state), with the description as the solver's comment when asked;
+        /// notifies through the web service (NotifyOnHdTicketResolved).
+        /// </summary>
         public static void Resolve(int ticketId, int personId, HtmlTextModel description, object options, object settings, ResolveFlags flags)
         {
-            throw new NotImplementedException("issue 9");
+            int actId;
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                scope.BeginTransaction();
+                if (Sql.Execute(@"UPDATE tHdTicket
+SET dHdTicketResolved = GETUTCDATE(),
+    TicketStateId = ISNULL((SELECT TOP 1 st.Id FROM TicketState st JOIN tHdSection s ON s.TicketProcessId = st.TicketProcessId
+        WHERE s.iHdSectionId = liHdTicketHdSectionId AND st.IsResolved = 1 ORDER BY st.Id), TicketStateId)
+WHERE iHdTicketId = @ticketId AND dHdTicketResolved IS NULL AND dHdTicketRemoved IS NULL", "@ticketId", ticketId) == 0)
+                {
+                    throw new InvalidOperationException(string.Format("Ticket id {0} not found or already resolved.", ticketId));
+                }
+                actId = Act.InsertEvent(ticketId, personId, "Resolved", flags.HasFlag(ResolveFlags.AddActCommentSolverResolve) ? description : null, Act.Operation.Resolved);
+                scope.CommitTransaction();
+            }
+            Notify(ws => ws.NotifyOnHdTicketResolved(actId, Act.PlainText(description), description?.Html));
+        }
+   
+        /// <summary>
+        /// Calls the web service's notification; a notification that fails is traced and does not undo the operation.
+        /// </summary>
+        internal static void Notify(Action<ISDWebService> notification)
+        {
+            try
+            {
+                if (ProviderSetting.WebServiceInstance != null)
+                {
+                    notification(ProviderSetting.WebServiceInstance);
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.TraceError("Notification failed: " + e);
+            }
         }
     }
 }
