@@ -30,21 +30,37 @@ namespace Mimerex.API.Common
         }
 
         /// <summary>
-        /// The system person (bPersonSystem), the one the product acts as.
+        /// The system person (tPerson.bPersonSystem), under which the application itself works.
         /// </summary>
         public static tPerson GetSystem()
         {
             using (IConnectionScope scope = MimerexContext.GetConnectionScope())
-            using (var command = new SqlCommand("SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 ORDER BY iPersonId", scope.LegacyConnection, scope.LegacyTransaction))
+            using (var command = new SqlCommand(
+                "SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 AND dPersonRemoved IS NULL ORDER BY iPersonId",
+                scope.LegacyConnection, scope.LegacyTransaction))
             using (SqlDataReader reader = command.ExecuteReader())
             {
-                return reader.Read() ? new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = reader["sPerson"] as string, sPersonEmail = reader["sPersonEmail"] as string } : null;
+                if (!reader.Read())
+                {
+                    throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
+                }
+                return new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = (string)reader["sPerson"], sPersonEmail = reader["sPersonEmail"] as string };
             }
         }
 
+        /// <summary>
+        /// The name of the (not removed) person with the e-mail address (sPersonEmail or Email2, in any case), else the display name, else the address.
+        /// </summary>
         public static string GetNameFromMail(string email, string displayName)
         {
-            throw new NotImplementedException("issue 5");
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            using (var command = new SqlCommand(
+                "SELECT TOP 1 sPerson FROM tPerson WHERE dPersonRemoved IS NULL AND (LOWER(sPersonEmail) = LOWER(@email) OR LOWER(Email2) = LOWER(@email)) ORDER BY iPersonId",
+                scope.LegacyConnection, scope.LegacyTransaction))
+            {
+                command.Parameters.AddWithValue("@email", email ?? string.Empty);
+                return command.ExecuteScalar() as string ?? (string.IsNullOrWhiteSpace(displayName) ? email : displayName);
+            }
         }
 
         public static int Create(string fullName, string login, string email, string phone, string personalNumber)
