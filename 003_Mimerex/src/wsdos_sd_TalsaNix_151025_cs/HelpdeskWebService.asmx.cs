@@ -305,7 +305,7 @@ select k.sActKind as ActKind,
                         else '' end) + 
                   (case when va.sActFrom is not null and va.sActFromEmail is not null and va.sActFromEmail not like '%<%' then ' <' 
                         else '' end) + 
-                  va.sActFromEmail + 
+                  isnull(va.sActFromEmail, '') + 
                   (case when va.sActFrom is not null and va.sActFromEmail is not null and va.sActFromEmail not like '%>%' then '>' 
                         else '' end)) 
        end) as [From],

@@ -13,6 +13,14 @@ namespace Mimerex.API.Common.Model.Database
         {
             Email = 1,
             Telephone = 2,
+            PersonalVisit = 3,
+            RemoteSupport = 4,
+            Note = 5,
+            Work = 6,
+            Chat = 7,
+            Comment = 8,
+            Event = 9,
+            Message = 10,
             InterProcessCommunication = 12,
             Notification = 11,
         }
