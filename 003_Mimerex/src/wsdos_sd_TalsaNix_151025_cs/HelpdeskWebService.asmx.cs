@@ -301,7 +301,7 @@ select k.sActKind as ActKind,
 			 else null
        end) as HtmlText,
 	   (case when va.sActFrom is null and va.sActFromEmail is null then null 
-             else((case when va.sActFromEmail not like '%<%' or va.sActFromEmail is null then va.sActFrom 
+             else((case when va.sActFromEmail not like '%<%' or va.sActFromEmail is null then isnull(va.sActFrom, '') 
                         else '' end) + 
                   (case when va.sActFrom is not null and va.sActFromEmail is not null and va.sActFromEmail not like '%<%' then ' <' 
                         else '' end) + 

@@ -52,7 +52,7 @@ namespace Mimerex.API.SD
                 if (Sql.Execute(@"INSERT INTO tHdTicket (sHdTicket, liHdTicketHdSectionId, liHdTicketSlaId, liHdTicketUserPersonId, sHdTicketUser, sHdTicketUserEmail,
     sHdTicketUserPhone, sHdTicketUserMobile, RequestedForPersonId, TicketStateId, dHdTicketReceived)
 SELECT @subject, s.iHdSectionId,
-    ISNULL(@slaId, (SELECT TOP 1 liSlaAccessSlaId FROM vSlaAccess WHERE liSlaAccessPersonId = @requesterId AND liSlaAccessHdSectionId = s.iHdSectionId ORDER BY liSlaAccessSlaId)),
+    COALESCE(@slaId, (SELECT TOP 1 liSlaAccessSlaId FROM vSlaAccess WHERE liSlaAccessPersonId = @requesterId AND liSlaAccessHdSectionId = s.iHdSectionId ORDER BY liSlaAccessSlaId)),
     @requesterId, ISNULL(p.sPerson, @name), ISNULL(p.sPersonEmail, @email), p.sPersonPhone, p.sPersonMobile, @requestedFor,
     (SELECT TOP 1 Id FROM TicketState WHERE TicketProcessId = s.TicketProcessId AND IsInitial = 1 ORDER BY Id), @received
 FROM tHdSection s
