@@ -800,6 +800,8 @@ SELECT p.iPersonId AS liPersonId, a.sAccount, l.sLocale
 FROM tPerson p
 LEFT JOIN tAccount a ON a.iAccountId = p.liAccountId
 LEFT JOIN tLocale l ON l.iLocaleId = p.iPersonLocaleId
+GO
+
 -- issue 7
 -- An administrator's custom notification templates: by event (Name, e.g. NotifyUserOnHdTicketResolved) and language (LocaleId; NULL =
 -- every language), the subject and the HTML body used instead of the default text. They may hold [$RequestNumber$], [$Subject$]
