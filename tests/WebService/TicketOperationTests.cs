@@ -48,6 +48,8 @@ namespace Mimerex.Tests.WebService
                 Row(@"SELECT liActKindId, dAct, sAct, mActNotice, ActHtml, sActFromEmail, liActFromPersonId, sActTo, bActShowApplicant
 FROM tAct JOIN tHdTicket ON liHdTicketStartingActId = iActId WHERE iHdTicketId = @p0", ticket));
 
+            Assert.Equal(1, Queued(Address("Requester"), 20000));
+
             int guestTicket = CreateTicket("From outside", 0, "Outsider", slaName: "", actKindId: 2);
             Assert.Equal(new object[] { null, "Outsider", null, 2 }, Row(@"SELECT liHdTicketUserPersonId, sHdTicketUser, liHdTicketSlaId, liActKindId
 FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId = @p0", guestTicket));
@@ -83,30 +85,37 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
         {
             SolverOf(section);
             int ticket = CreateTicket("Printer broken", requester);
+            Assign(ticket, Person("Solver"), false);
             int mail = CreateAct(ticket, "", "Any news?", null, "Stranger", Address("stranger"), 1, false);
             Assert.Equal(new object[] { 1, Sent, "SD" + ticket.ToString("D6") + " Printer broken", "Any news?", "<html><body>Any news?</body></html>", "Stranger", Address("stranger"), 2, Address("hd"), "cc@example.com", false },
                 Row("SELECT liActKindId, dAct, sAct, mActNotice, ActHtml, sActFrom, sActFromEmail, liActFromPersonId, sActTo, sActCc, bActShowApplicant FROM tAct WHERE iActId = @p0", mail));
+            Assert.Equal(1, Queued(Address("Solver")));
 
             int note = CreateAct(ticket, "Checked", "Toner\nis empty", "<p>Toner<br>is empty</p>", null, null, 5, true, requester);
             Assert.Equal(new object[] { 5, "Checked", "Toner\r\nis empty", "<p>Toner<br>is empty</p>", "Requester " + u, requester, "", "", true, true },
                 Row("SELECT liActKindId, sAct, mActNotice, ActHtml, sActFrom, liActFromPersonId, sActTo, sActCc, bActShowApplicant, dAct > @p1 FROM tAct WHERE iActId = @p0", note, DateTime.UtcNow.AddHours(-1)));
+            Assert.Equal(1, Queued(Address("Solver")));
 
             Assert.Contains("It is not allowed to create notifications", Assert.Throws<SoapFault>(() => CreateAct(ticket, "S", "M", null, null, null, 11, true)).Message);
             Assert.Contains("Ticket id -1 not found.", Assert.Throws<SoapFault>(() => CreateAct(-1, "S", "M", null, null, null, 5, true)).Message);
         }
 
         [Fact]
-        public void AssignTicketToSolverSetsOrRemovesTheSolverWithTheMessage()
+        public void AssignTicketToSolverSetsOrRemovesTheSolverWithTheMessageAndNotifiesWhenAsked()
         {
             SolverOf(section);
             int ticket = CreateTicket("Printer broken", requester);
-            int solver = Person("Solver");
-            Service.Call("AssignTicketToSolver", ("ticketId", ticket), ("newPersonId", solver), ("personId", 0), ("message", "Please have a look"), ("htmlMessage", ""), ("sendNotification", false));
+            int solver = Person("Solver"), other = Person("Other");
+            Assign(ticket, solver, true, "Please have a look");
             Assert.Equal(solver, ServiceDatabase.Scalar("SELECT liHdTicketSolverPersonId FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
             Assert.Equal(new object[] { 9, 2, "Solver: Solver " + u, "Please have a look", "System", 1 }, LastAct(ticket, "ActOperationId, sAct, mActNotice, sActFrom, liActFromPersonId"));
-            Assert.Equal(0, Queued(Address("Solver")));
+            Assert.Equal(1, Queued(Address("Solver")));
 
-            Service.Call("AssignTicketToSolver", ("ticketId", ticket), ("newPersonId", 0), ("personId", 0), ("message", "back"), ("htmlMessage", "<b>Back</b>"), ("sendNotification", false));
+            Assign(ticket, other, false);
+            Assert.Equal(other, ServiceDatabase.Scalar("SELECT liHdTicketSolverPersonId FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
+            Assert.Equal(new[] { 1, 0 }, new[] { Queued(Address("Solver")), Queued(Address("Other")) });
+
+            Assign(ticket, 0, false, "back", "<b>Back</b>");
             Assert.Equal(DBNull.Value, ServiceDatabase.Scalar("SELECT liHdTicketSolverPersonId FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
             Assert.Equal(new object[] { 9, "Solver removed", "Back", "<b>Back</b>" }, LastAct(ticket, "sAct, mActNotice, ActHtml"));
         }
@@ -119,10 +128,13 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
             SetState(ticket, 2);
             Assert.Equal(new object[] { 2, null }, Row("SELECT TicketStateId, dHdTicketResolved FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
             Assert.Equal(new object[] { 9, 3, "State: In progress" }, LastAct(ticket, "ActOperationId, sAct"));
+            Assert.Equal(0, Queued(Address("Requester"), 1000));
 
             Assert.Contains("Ticket " + ticket + " can not be moved to state 5", Assert.Throws<SoapFault>(() => SetState(ticket, 5)).Message);
             Assert.Equal(2, ServiceDatabase.Scalar("SELECT TicketStateId FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
 
+            SetState(ticket, 3);
+            Assert.Equal(1, Queued(Address("Requester"), 1000));
             SetState(ticket, 4);
             Assert.Equal(true, ServiceDatabase.Scalar("SELECT dHdTicketResolved IS NOT NULL FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
             SetState(ticket, 2);
@@ -137,6 +149,7 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
             Service.Call("ResolveTicket", ("ticketId", ticket), ("message", "Toner replaced"));
             Assert.Equal(new object[] { 4, true }, Row("SELECT TicketStateId, dHdTicketResolved > @p1 FROM tHdTicket WHERE iHdTicketId = @p0", ticket, DateTime.UtcNow.AddHours(-1)));
             Assert.Equal(new object[] { 9, 14, "Resolved", "Toner replaced", "System" }, LastAct(ticket, "ActOperationId, sAct, mActNotice, sActFrom"));
+            Assert.Equal(1, Queued(Address("Requester"), 1000));
             Assert.Contains("not found or already resolved", Assert.Throws<SoapFault>(() => Service.Call("ResolveTicket", ("ticketId", ticket), ("message", "again"))).Message);
         }
 
@@ -276,6 +289,11 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
                 ("actKindId", kind), ("showApplicant", showApplicant)));
         }
 
+        private static void Assign(int ticket, int solver, bool notify, string message = "", string html = "")
+        {
+            Service.Call("AssignTicketToSolver", ("ticketId", ticket), ("newPersonId", solver), ("personId", 0), ("message", message), ("htmlMessage", html), ("sendNotification", notify));
+        }
+
         private static void SetState(int ticket, int state)
         {
             Service.Call("SetTicketState", ("ticketId", ticket), ("personId", 0), ("newStateId", state));
@@ -324,9 +342,12 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
             return name.ToLowerInvariant() + "-" + u + "@example.com";
         }
 
-        private static int Queued(string address)
+        /// <summary>
+        /// The number of queued messages to the address (with the priority).
+        /// </summary>
+        private static int Queued(string address, int? priority = null)
         {
-            return (int)ServiceDatabase.Scalar("SELECT COUNT(*) FROM MailQueue WHERE Recipients LIKE @p0", "%" + address + "%");
+            return (int)ServiceDatabase.Scalar("SELECT COUNT(*) FROM MailQueue WHERE Recipients LIKE @p0" + (priority == null ? "" : " AND Priority = " + priority), "%" + address + "%");
         }
 
         private static int Insert(string sql, params object[] values)
