@@ -700,21 +700,6 @@ RETURN
 )
 GO
 
--- issue 10
-ALTER TABLE tPerson ADD sPersonPersonalNumber NVARCHAR(255) NULL
-GO
-
--- The audit log: one record per event (MessageTypeId = Mimerex.API.Common.AuditLog.MessageType), the person who caused it
--- and its properties as "name: value" lines.
-CREATE TABLE AuditLog
-(
-    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    Created DATETIME NOT NULL DEFAULT GETUTCDATE(),
-    MessageTypeId INT NOT NULL,
-    PersonId INT NULL,
-    Message NVARCHAR(MAX) NULL
-)
-GO
 -- issue 6
 -- The mail queue: whole messages (Mime) for the product's mail sender, which delivers them by Priority (lower first), then Created.
 -- Recipients: the To and Cc (and Bcc) addresses, separated by "; ".
@@ -734,6 +719,59 @@ GO
 ALTER TABLE tPerson ADD TimeZoneId NVARCHAR(100) NULL
 GO
 ALTER TABLE tHdSection ADD TimeZoneId NVARCHAR(100) NULL
+GO
+
+-- issue 10
+ALTER TABLE tPerson ADD sPersonPersonalNumber NVARCHAR(255) NULL
+GO
+
+-- The audit log: one record per event (MessageTypeId = Mimerex.API.Common.AuditLog.MessageType), the person who caused it
+-- and its properties as "name: value" lines.
+CREATE TABLE AuditLog
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Created DATETIME NOT NULL DEFAULT GETUTCDATE(),
+    MessageTypeId INT NOT NULL,
+    PersonId INT NULL,
+    Message NVARCHAR(MAX) NULL
+)
+GO
+
+-- issue 9
+-- Ticket processes (workflows). A section's tickets follow its process; a new ticket gets the process's IsInitial state,
+-- Ticket.Resolve moves it to the IsResolved state, Ticket.ChangeState only along TicketStateTransition.
+-- Event acts (tAct kind 9) of ticket operations carry ActOperationId: 2 solver changed, 3 state changed, 8 relation created, 14 resolved.
+CREATE TABLE TicketProcess
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Name NVARCHAR(255) NOT NULL
+)
+GO
+
+ALTER TABLE TicketState ADD TicketProcessId INT NOT NULL DEFAULT 1, IsInitial BIT NOT NULL DEFAULT 0, IsResolved BIT NOT NULL DEFAULT 0
+GO
+
+ALTER TABLE tHdSection ADD TicketProcessId INT NOT NULL DEFAULT 1
+GO
+
+CREATE TABLE TicketStateTransition
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FromTicketStateId INT NOT NULL,
+    ToTicketStateId INT NOT NULL
+)
+GO
+
+-- Related-ticket rules (TicketProcess.EvaluateRelatedTicketRules): a ticket in TicketStateId (NULL = any open ticket) moves to
+-- NewTicketStateId when all its related tickets of the relation type are resolved: for type 2 its children, for type 4 the
+-- tickets that block it.
+CREATE TABLE RelatedTicketRule
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    TicketRelationTypeId INT NOT NULL,
+    TicketStateId INT NULL,
+    NewTicketStateId INT NOT NULL
+)
 GO
 
 -- issue 5
