@@ -712,3 +712,28 @@ CREATE TABLE AuditLog
     Message NVARCHAR(MAX) NULL
 )
 GO
+
+-- issue 11
+-- Uploads in parts (Mimerex.API.SD.Upload): a session from BeginUpload until EndUpload, EndEmailUpload or CancelUpload, with
+-- the parts received so far (numbered from 0). The content id names an inline picture of an act's HTML (cid:...).
+CREATE TABLE UploadSession
+(
+    Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+    FileName NVARCHAR(255) NOT NULL,
+    FileType NVARCHAR(50) NOT NULL,
+    PartsCount INT NOT NULL DEFAULT 0,
+    Created DATETIME NOT NULL DEFAULT GETUTCDATE()
+)
+GO
+
+CREATE TABLE UploadSessionPart
+(
+    UploadSessionId UNIQUEIDENTIFIER NOT NULL,
+    PartSequenceNumber INT NOT NULL,
+    Data VARBINARY(MAX) NOT NULL,
+    PRIMARY KEY (UploadSessionId, PartSequenceNumber)
+)
+GO
+
+ALTER TABLE tDocument ADD sDocumentContentId NVARCHAR(255) NULL
+GO
