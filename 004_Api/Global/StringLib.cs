@@ -18,9 +18,23 @@ namespace Mimerex.Global
             return newLinesToBr ? ReplaceNewLinesWithBr(encoded) : encoded;
         }
 
+        /// <summary>
+        /// The HTML with each run of MS Office list paragraphs (class MsoListParagraph..., the bullet in an "if !supportLists"
+        /// block) as an HTML list: ol when the bullets are numbers or letters, else ul.
+        /// </summary>
         public static string ConvertMSOListToHTML(string html)
         {
-            throw new NotImplementedException("issue 9");
+            return html == null ? null : Regex.Replace(html, @"(?:<p\b[^>]*class=[""']?MsoListParagraph[^>]*>.*?</p>\s*)+", run =>
+            {
+                bool ordered = false;
+                string items = Regex.Replace(run.Value, @"<p\b[^>]*>(.*?)</p>\s*", p => "<li>" + Regex.Replace(p.Groups[1].Value,
+                    @"<!(?:--)?\[if !supportLists\](?:--)?>(.*?)<!(?:--)?\[endif\](?:--)?>", bullet =>
+                    {
+                        ordered |= Regex.IsMatch(StripHtml(bullet.Groups[1].Value), @"^\w+[.)]");
+                        return string.Empty;
+                    }, RegexOptions.Singleline) + "</li>", RegexOptions.Singleline);
+                return (ordered ? "<ol>" : "<ul>") + items + (ordered ? "</ol>" : "</ul>");
+            }, RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
         /// <summary>
@@ -32,9 +46,14 @@ namespace Mimerex.Global
             return body.Success ? body.Groups[1].Value : html;
         }
 
+        /// <summary>
+        /// The text of the HTML: without head, style and script, line breaks for br and the ends of blocks, entities decoded.
+        /// </summary>
         public static string StripHtml(string html)
         {
-            throw new NotImplementedException("issue 6");
+            string text = Regex.Replace(html ?? string.Empty, @"<(head|style|script)\b.*?</\1\s*>", string.Empty, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            text = Regex.Replace(text, @"<(br|hr)\b[^>]*>|</(p|div|tr|table|h[1-6]|li)\s*>", "\r\n", RegexOptions.IgnoreCase);
+            return HttpUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", string.Empty)).Trim();
         }
 
         public static string ReplaceNewLinesWithBr(string text)
