@@ -745,8 +745,7 @@ CREATE TABLE UploadSession
     Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     FileName NVARCHAR(255) NOT NULL,
     FileType NVARCHAR(50) NOT NULL,
-    PartsCount INT NOT NULL DEFAULT 0,
-    Created DATETIME NOT NULL DEFAULT GETUTCDATE()
+    PartsCount INT NOT NULL DEFAULT 0
 )
 GO
 
@@ -760,6 +759,8 @@ CREATE TABLE UploadSessionPart
 GO
 
 ALTER TABLE tDocument ADD sDocumentContentId NVARCHAR(255) NULL
+GO
+
 -- issue 9
 -- Ticket processes (workflows). A section's tickets follow its process; a new ticket gets the process's IsInitial state,
 -- Ticket.Resolve moves it to the IsResolved state, Ticket.ChangeState only along TicketStateTransition.

@@ -151,7 +151,7 @@ AND dRoleCreated = '2024-05-06 07:08:09' AND sRoleAdGuid = '0f8fad5b-d9cb-469f-a
             string name = Unique("right");
             foreach (int behavior in behaviors)
             {
-                ServiceDatabase.Scalar("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES (@p0, @p1); INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) VALUES (SCOPE_IDENTITY(), 1)", name, behavior);
+                ServiceDatabase.Scalar("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES (@p0, @p1); INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) SELECT MAX(iRoleId), 1 FROM tRole WHERE sRole = @p0", name, behavior);
             }
             return (int)ServiceDatabase.Scalar("SELECT MIN(iRoleId) FROM tRole WHERE sRole = @p0", name);
         }
