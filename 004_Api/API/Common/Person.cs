@@ -30,21 +30,15 @@ namespace Mimerex.API.Common
         }
 
         /// <summary>
-        /// The system person (tPerson.bPersonSystem), under which the application itself works.
+        /// The system person (bPersonSystem), the one the product acts as.
         /// </summary>
         public static tPerson GetSystem()
         {
             using (IConnectionScope scope = MimerexContext.GetConnectionScope())
-            using (var command = new SqlCommand(
-                "SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 AND dPersonRemoved IS NULL ORDER BY iPersonId",
-                scope.LegacyConnection, scope.LegacyTransaction))
+            using (var command = new SqlCommand("SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 ORDER BY iPersonId", scope.LegacyConnection, scope.LegacyTransaction))
             using (SqlDataReader reader = command.ExecuteReader())
             {
-                if (!reader.Read())
-                {
-                    throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
-                }
-                return new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = (string)reader["sPerson"], sPersonEmail = reader["sPersonEmail"] as string };
+                return reader.Read() ? new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = reader["sPerson"] as string, sPersonEmail = reader["sPersonEmail"] as string } : null;
             }
         }
 
