@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the Mimerex Service Desk web service: PostgreSQL, the SQL Server stand-in (stubs/SqlServer), the database
 # (created and loaded from 003_Mimerex/Database on the first start) and the web host (nginx + mono-fastcgi-server4).
-# It also starts the SMTP server (aiosmtpd, messages into the Maildir .run/maildir) and points the database's SMTP settings at it.
+# It also starts the SMTP server (aiosmtpd, messages into the Maildir .run/mail) and points the database's SMTP settings at it.
 # Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT, MIMEREX_HTTP_PORT and MIMEREX_SMTP_PORT.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
@@ -10,7 +10,7 @@ PG_PORT=${MIMEREX_PG_PORT:-54330}
 TDS_PORT=${MIMEREX_TDS_PORT:-14330}
 FCGI_PORT=${MIMEREX_FCGI_PORT:-9000}
 HTTP_PORT=${MIMEREX_HTTP_PORT:-8080}
-SMTP_PORT=${MIMEREX_SMTP_PORT:-$((HTTP_PORT + 17000))}
+SMTP_PORT=${MIMEREX_SMTP_PORT:-2525}
 PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
 PGBIN=/usr/lib/postgresql/15/bin
 SITE=$ROOT/003_Mimerex/site
@@ -32,8 +32,8 @@ fi
 
 psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -d mimerex -qc "DELETE FROM dbo.tproperty WHERE sproperty IN ('SmtpServer', 'SmtpPort');
     INSERT INTO dbo.tproperty (sproperty, spropertyvalue, ipropertyvalue) VALUES ('SmtpServer', '127.0.0.1', NULL), ('SmtpPort', NULL, $SMTP_PORT)"
-mkdir -p "$RUN/maildir"
-nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$RUN/maildir" > "$RUN/smtp.log" 2>&1 &
+mkdir -p "$RUN"/mail/{cur,new,tmp}
+nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$RUN/mail" > "$RUN/smtp.log" 2>&1 &
 echo $! > "$RUN/smtp.pid"
 
 nohup dotnet "$STANDIN" --port "$TDS_PORT" --pg "$PG" > "$RUN/sqlserver.log" 2>&1 &
