@@ -736,3 +736,39 @@ CREATE TABLE AuditLog
     Message NVARCHAR(MAX) NULL
 )
 GO
+
+-- issue 12
+-- An SLA alert rule that sends by e-mail mails the ticket's people of its role (liInactiveRoleStringId) and these addresses ("; ").
+ALTER TABLE tSlaAlertRule ADD sSendTo NVARCHAR(MAX) NULL
+GO
+
+-- The highest severity of the ticket's alerts (TicketAlert), kept by spUpdateTicketAlert.
+ALTER TABLE tHdTicket ADD TicketAlertSeverityId INT NULL
+GO
+
+CREATE PROCEDURE spUpdateTicketAlert @TicketId INT
+AS
+UPDATE tHdTicket SET TicketAlertSeverityId = (SELECT MAX(SeverityId) FROM TicketAlert WHERE TicketId = @TicketId) WHERE iHdTicketId = @TicketId
+GO
+
+-- Today (server time) at the hour given as a number of hours (8.5 = 08:30).
+CREATE FUNCTION dbo.fnTodayHour(@Hour FLOAT)
+RETURNS DATETIME
+AS
+BEGIN
+    RETURN DATEADD(minute, CAST(@Hour * 60 AS INT), CAST(CAST(GETDATE() AS DATE) AS DATETIME))
+END
+GO
+
+-- Periodic alerts (SendPeriodicAlert): the Query's result mailed to each of the Recipients ("; ") when it has rows;
+-- ErrorMessage is the last run's error.
+CREATE TABLE PeriodicAlert
+(
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Subject NVARCHAR(255) NOT NULL,
+    Query NVARCHAR(MAX) NOT NULL,
+    Recipients NVARCHAR(MAX) NOT NULL,
+    ErrorMessage NVARCHAR(MAX) NULL,
+    LastSent DATETIME NULL
+)
+GO

@@ -176,29 +176,202 @@ namespace Mimerex.Helpdesk
             }
         }
 
+        /// <summary>
+        /// The most recipients of one SMTP transaction (RFC 5321 servers take at least 100).
+        /// </summary>
+        private const int BccBatchSize = 100;
+
+        /// <summary>
+        /// Sends the message through SMTP at once to the addresses as blind copies (only in the envelope), in batches of
+        /// BccBatchSize; entries that are not addresses are left out.
+        /// </summary>
         public static void SendMailAsBccInBatches(MailMessage mail, List<string> emails)
         {
-            throw new NotImplementedException("issue 12");
+            List<string> addresses = emails.Select(e => TryMailAddress(e)?.Address).Where(a => a != null).ToList();
+            if (addresses.Count == 0)
+            {
+                return;
+            }
+            Send(mail, Enumerable.Range(0, (addresses.Count + BccBatchSize - 1) / BccBatchSize).Select(i => addresses.Skip(i * BccBatchSize).Take(BccBatchSize)));
         }
 
+        /// <summary>
+        /// Sends the message with MailKit to the SMTP server of GetSmtpClient's settings, once to each batch of recipients.
+        /// </summary>
+        private static void Send(MailMessage mail, IEnumerable<IEnumerable<string>> batches)
+        {
+            MimeKit.MimeMessage message = mail.ToMimeMessage();
+            using (System.Net.Mail.SmtpClient settings = GetSmtpClient())
+            using (var client = new MailKit.Net.Smtp.SmtpClient())
+            {
+                client.Connect(settings.Host, settings.Port, settings.EnableSsl ? MailKit.Security.SecureSocketOptions.Auto : MailKit.Security.SecureSocketOptions.None);
+                if (settings.Credentials is NetworkCredential credential)
+                {
+                    client.Authenticate(credential.UserName, credential.Password);
+                }
+                foreach (IEnumerable<string> batch in batches)
+                {
+                    client.Send(message, message.From.Mailboxes.First(), batch.Select(a => MimeKit.MailboxAddress.Parse(a)));
+                }
+                client.Disconnect(true);
+            }
+        }
+
+        /// <summary>
+        /// The e-mails of an SLA alert rule that sends by e-mail (tSlaAlertRule.SendByEmail), through SMTP at once: for each ticket
+        /// that meets the rule and has no alert of it yet for the same deadline, one message to the ticket's people of the rule's
+        /// role and the rule's addresses (sSendTo), recorded in tSlaAlert with its recipients and the sending error.
+        /// </summary>
         public static void SendAlert(int alertId)
         {
-            throw new NotImplementedException("issue 12");
+            SendSlaAlert(alertId, false);
         }
 
-        public static void SendCheckSettingsAlert()
-        {
-            throw new NotImplementedException("issue 12");
-        }
-
+        /// <summary>
+        /// The summary of an SLA alert rule: one message to each recipient, listing all the tickets that meet the rule now.
+        /// </summary>
         public static void SendSummaryAlert(int alertId)
         {
-            throw new NotImplementedException("issue 12");
+            SendSlaAlert(alertId, true);
         }
 
+        /// <summary>
+        /// Asks the administrators (News.GetAllAdministratorsEmails) to check the Service Desk's settings.
+        /// </summary>
+        public static void SendCheckSettingsAlert()
+        {
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                var mail = new MailMessage();
+                mail.From = TryMailAddress(Hd.Db.GetStandardSenderAddress(scope.LegacyConnection));
+                mail.Subject = Resources.GlobalResource.SendCheckSettingsAlertSubject;
+                AddAlertContent(ref mail, Resources.GlobalResource.SendCheckSettingsAlertMessage);
+                SendMailAsBccInBatches(mail, News.GetAllAdministratorsEmails(scope.LegacyConnection));
+            }
+        }
+
+        /// <summary>
+        /// The suffix of the view vSlaAlertInactive&lt;role&gt; of an inactivity rule; "" when the role has none.
+        /// </summary>
         public static string GetSlaInactiveViewRoleString(HdRole role)
         {
-            throw new NotImplementedException("issue 12");
+            return role == HdRole.Operator || role == HdRole.Requester ? role.ToString() : "";
+        }
+
+        /// <summary>
+        /// The people of the role in a ticket: its solver (else its solver group's members), the section's operators for the
+        /// requester's groups, its requester.
+        /// </summary>
+        private static readonly Dictionary<HdRole, string> RolePeople = new Dictionary<HdRole, string>
+        {
+            { HdRole.Solver, "SELECT ISNULL(t.liHdTicketSolverPersonId, rp.liRolePersonPersonId) FROM tHdTicket t LEFT JOIN tRolePerson rp ON t.liHdTicketSolverPersonId IS NULL AND rp.liRolePersonRoleId = t.SolverGroupRoleId WHERE t.iHdTicketId = @ticket" },
+            { HdRole.Operator, "SELECT o.PersonId FROM tHdTicket t JOIN tRolePerson rp ON rp.liRolePersonPersonId = t.liHdTicketUserPersonId JOIN vHdSectionOperator o ON o.RequesterRoleId = rp.liRolePersonRoleId AND o.HdSectionId = t.liHdTicketHdSectionId WHERE t.iHdTicketId = @ticket" },
+            { HdRole.Requester, "SELECT t.liHdTicketUserPersonId FROM tHdTicket t WHERE t.iHdTicketId = @ticket" },
+        };
+
+        private static void SendSlaAlert(int ruleId, bool summary)
+        {
+            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
+            {
+                DataRow rule = Fill(scope, "SELECT * FROM tSlaAlertRule WHERE Id = @rule AND SendByEmail = 1", ruleId, 0).Rows.Cast<DataRow>().FirstOrDefault();
+                var role = (HdRole)((rule?["liInactiveRoleStringId"] as int?) ?? 0);
+                string viewRole = GetSlaInactiveViewRoleString(role);
+                if (rule == null || (role != HdRole.Solver && viewRole == ""))
+                {
+                    return;
+                }
+                // the kind of alert as DisplayTicketAlert takes it: its view, the ticket's deadline (and tSlaAlert's column of it), the texts
+                (string View, string Due, string Saved, string Subject, string Text, string SummarySubject, string SummaryText) kind = role != HdRole.Solver
+                    ? ("vSlaAlertInactive" + viewRole, null, null, role == HdRole.Operator ? "RequestIsNotBeingSolve" : "NotificationForInactiveTickets",
+                        role == HdRole.Operator ? "RequestParamSquareBracketParamSquareBracketIsNotBeingSolvedDot" : "SolvingOfYourRequestParamSquareaBracketParamSquareBracketWasSuspendedBecauseWeAreWaitingForYourAnswerDotBrWeWillContinueAfterYouRespondToOurLastMessageDot",
+                        "SendSummaryAlertNotSolvedSubject", "FollowingRequestsAreNotBeingSolvedColonBrBrParamBr")
+                    : rule["fDeadlineExpireHours"] is DBNull && rule["FirstReactionExpireHours"] is DBNull
+                    ? ("vSlaAlertInternalTarget", "InternalTargetDeadline", "InternalTargetDeadline", "InternalTargetExceeded", "InternalTargetDeadlineOfRequestParamSquareaBracketParamSquareBracketIsParamDot",
+                        "SendSummaryAlertInternalTargetDeadlineSubject", "NotificationToTheInternalTargetDeadlinesOfTheFollowingRequestsColonBrBrParamBr")
+                    : rule["InternalTargetExpireHours"] is DBNull && rule["FirstReactionExpireHours"] is DBNull
+                    ? ("vSlaAlertDeadline", "dHdTicketDeadline", "dHdTicketDeadline", "DeadlineExceeded", "DeadlineOfRequestParamSquareaBracketParamSquareBracketIsParamDot",
+                        "SendSummaryAlertDeadlineSubject", "NotificationToTheTermsOfSolvingTheFollowingRequestsColonBrBrParamBr")
+                    : ("vSlaAlertFirstReaction", "NextActionDeadline", "FirstReactionDeadline", "FirstReactionExceeded", "FirstReactionDeadlineOfRequestParamSquareaBracketParamSquareBracketIsParamDot",
+                        "SendSummaryAlertFirstReactionSubject", "NotificationToTheFirstEactionDeadlinesOfTheFollowingRequestsColonBrBrParamBr");
+                string text(string key) => Resources.GlobalResource.ResourceManager.GetString(key, System.Globalization.CultureInfo.CurrentUICulture);
+                DataTable tickets = Fill(scope, "SELECT t.iHdTicketId, t.sHdTicketMessageTag, t.sHdTicket, t.liHdTicketHdSectionId, " + (kind.Due == null ? "NULL" : "t." + kind.Due) + " AS Due FROM tHdTicket t"
+                    + " WHERE t.iHdTicketId IN (SELECT v.liHdTicketId FROM " + kind.View + " v WHERE v." + (kind.Due == null ? "liSlaAlertRuleId" : "iSlaAlertRuleId") + " = @rule)"
+                    + (summary ? "" : " AND NOT EXISTS (SELECT 1 FROM tSlaAlert a WHERE a.liHdTicketId = t.iHdTicketId AND a.liSlaAlertRuleId = @rule" + (kind.Due == null ? "" : " AND a." + kind.Saved + " = t." + kind.Due) + ")")
+                    + " ORDER BY t.iHdTicketId", ruleId, 0);
+                MailAddress sender = TryMailAddress(Hd.Db.GetStandardSenderAddress(scope.LegacyConnection));
+                var lists = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+                foreach (DataRow ticket in tickets.Rows)
+                {
+                    int ticketId = (int)ticket["iHdTicketId"];
+                    List<string> recipients = Fill(scope, "SELECT sPersonEmail FROM tPerson WHERE sPersonEmail IS NOT NULL AND dPersonRemoved IS NULL AND iPersonId IN (" + RolePeople[role] + ")", ruleId, ticketId)
+                        .Rows.Cast<DataRow>().Select(r => (string)r[0]).Concat((rule["sSendTo"] as string ?? "").Split(';'))
+                        .Select(a => TryMailAddress(a)?.Address).Where(a => a != null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                    string due = UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone(ticket["Due"] as DateTime?, (int)ticket["liHdTicketHdSectionId"], false);
+                    string link = string.Format(Resources.GlobalResource.ForMoreDetailsSeeColonBrParamHdTicketAspxParam, DbProperty.WebAppUrl, ticketId);
+                    if (summary)
+                    {
+                        string line = string.Format(Resources.GlobalResource.ParamSquareBracketParamSquareBracket, ticket["sHdTicketMessageTag"], ticket["sHdTicket"]) + " " + due + "\r\n" + link;
+                        recipients.ForEach(r => (lists.TryGetValue(r, out List<string> list) ? list : lists[r] = new List<string>()).Add(line));
+                        continue;
+                    }
+                    string error = null;
+                    if (recipients.Count > 0)
+                    {
+                        var mail = new MailMessage();
+                        mail.From = sender;
+                        recipients.ForEach(r => mail.To.Add(new MailAddress(r)));
+                        mail.Subject = string.Format(Resources.GlobalResource.ParamParam, text(kind.Subject), ticket["sHdTicketMessageTag"]);
+                        AddAlertContent(ref mail, string.Format(text(kind.Text), ticket["sHdTicketMessageTag"], ticket["sHdTicket"], due) + "\r\n\r\n" + link);
+                        try
+                        {
+                            Send(mail, new[] { recipients });
+                        }
+                        catch (Exception e)
+                        {
+                            error = e.Message;
+                        }
+                    }
+                    using (var command = new SqlCommand("INSERT INTO tSlaAlert (liHdTicketId, liSlaAlertRuleId, dHdTicketDeadline, InternalTargetDeadline, FirstReactionDeadline, dSent, sTo, sError) "
+                        + "SELECT iHdTicketId, @rule, dHdTicketDeadline, InternalTargetDeadline, NextActionDeadline, GETUTCDATE(), @to, @error FROM tHdTicket WHERE iHdTicketId = @ticket", scope.LegacyConnection, scope.LegacyTransaction))
+                    {
+                        command.Parameters.AddWithValue("@rule", ruleId);
+                        command.Parameters.AddWithValue("@ticket", ticketId);
+                        command.Parameters.AddWithValue("@to", StringLib.Trunc(string.Join("; ", recipients), 1024));
+                        command.Parameters.AddWithValue("@error", (object)error ?? DBNull.Value);
+                        command.ExecuteNonQuery();
+                    }
+                }
+                foreach (KeyValuePair<string, List<string>> list in lists)
+                {
+                    var mail = new MailMessage();
+                    mail.From = sender;
+                    mail.To.Add(new MailAddress(list.Key));
+                    mail.Subject = text(kind.SummarySubject);
+                    AddAlertContent(ref mail, string.Format(text(kind.SummaryText), string.Join("\r\n\r\n", list.Value)));
+                    Send(mail, new[] { new[] { list.Key } });
+                }
+            }
+        }
+
+        /// <summary>
+        /// The alert's text as the plain body and, when HTML notifications are on, as the HTML body.
+        /// </summary>
+        private static void AddAlertContent(ref MailMessage mail, string text)
+        {
+            AddContentToEmail(ref mail, text, NotificationHelper.HTMLNotificationsEnabled() ? GetClearHtmlHead() + GetHtmlFriendly(text) + GetHtmlEnd() : "");
+        }
+
+        private static DataTable Fill(IConnectionScope scope, string sql, int ruleId, int ticketId)
+        {
+            using (var command = new SqlCommand(sql, scope.LegacyConnection, scope.LegacyTransaction))
+            using (var adapter = new SqlDataAdapter(command))
+            {
+                command.Parameters.AddWithValue("@rule", ruleId);
+                command.Parameters.AddWithValue("@ticket", ticketId);
+                var table = new DataTable();
+                adapter.Fill(table);
+                return table;
+            }
         }
     }
 }

@@ -6,5 +6,7 @@ namespace Mimerex.Global
     public enum HdRole
     {
         Solver = 1,
+        Operator = 2,
+        Requester = 3,
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using Mimerex.API.Common;
 
 namespace Mimerex.Hd
 {
@@ -19,14 +20,23 @@ namespace Mimerex.Hd
             throw new NotImplementedException("issue 8");
         }
 
+        /// <summary>
+        /// The database's language (tDb.iDbLocaleId).
+        /// </summary>
         public static int GetDBLocaleId(SqlConnection connection, SqlTransaction transaction)
         {
-            throw new NotImplementedException("issue 12");
+            using (var command = new SqlCommand("SELECT iDbLocaleId FROM tDb", connection, transaction))
+            {
+                return (int)command.ExecuteScalar();
+            }
         }
 
+        /// <summary>
+        /// The address the Service Desk's own mails (news, alerts) are sent from (tProperty StandardSenderAddress).
+        /// </summary>
         public static string GetStandardSenderAddress(SqlConnection connection)
         {
-            throw new NotImplementedException("issue 12");
+            return DbProperty.GetValue<string>(connection, null, "StandardSenderAddress");
         }
 
         public static string GetSharedStringByTicket(SqlConnection connection, SqlTransaction transaction, int ticketId, SharedResourceString resource)

@@ -239,7 +239,7 @@ namespace Mimerex.Helpdesk
 
             string htmlTextBody = news["HtmlText"].ToString();
             if (string.IsNullOrEmpty(htmlTextBody)) {
-                htmlTextBody = news["Text"].ToString();
+                htmlTextBody = null;
             }
 
             string htmlPageBody = Mail.GetClearHtmlHead();
