@@ -2,7 +2,7 @@
 # Starts the Mimerex Service Desk web service: PostgreSQL, the SQL Server stand-in (stubs/SqlServer), the database
 # (created and loaded from 003_Mimerex/Database on the first start), the web host (nginx + mono-fastcgi-server4) and slapd
 # standing in for Active Directory (loaded from ldap/directory.ldif on the first start).
-# It also starts the SMTP server (aiosmtpd, messages into the Maildir .run/maildir) and points the database's SMTP settings at it.
+# It also starts the SMTP server (aiosmtpd, messages into the Maildir .run/mail) and points the database's SMTP settings at it.
 # Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT, MIMEREX_HTTP_PORT, MIMEREX_SMTP_PORT and MIMEREX_LDAP_PORT.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
@@ -11,7 +11,7 @@ PG_PORT=${MIMEREX_PG_PORT:-54330}
 TDS_PORT=${MIMEREX_TDS_PORT:-14330}
 FCGI_PORT=${MIMEREX_FCGI_PORT:-9000}
 HTTP_PORT=${MIMEREX_HTTP_PORT:-8080}
-SMTP_PORT=${MIMEREX_SMTP_PORT:-$((HTTP_PORT + 17000))}
+SMTP_PORT=${MIMEREX_SMTP_PORT:-2525}
 LDAP_PORT=${MIMEREX_LDAP_PORT:-3890}
 PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
 PGBIN=/usr/lib/postgresql/15/bin
@@ -34,8 +34,8 @@ fi
 
 psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -d mimerex -qc "DELETE FROM dbo.tproperty WHERE sproperty IN ('SmtpServer', 'SmtpPort');
     INSERT INTO dbo.tproperty (sproperty, spropertyvalue, ipropertyvalue) VALUES ('SmtpServer', '127.0.0.1', NULL), ('SmtpPort', NULL, $SMTP_PORT)"
-mkdir -p "$RUN/maildir"
-nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$RUN/maildir" > "$RUN/smtp.log" 2>&1 &
+mkdir -p "$RUN"/mail/{cur,new,tmp}
+nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$RUN/mail" > "$RUN/smtp.log" 2>&1 &
 echo $! > "$RUN/smtp.pid"
 mkdir -p "$RUN/ldap"
 sed -e "s|@RUN@|$RUN|g" "$ROOT/ldap/slapd.conf" > "$RUN/ldap/slapd.conf"
