@@ -880,3 +880,11 @@ CREATE TABLE PeriodicAlert
     LastSent DATETIME NULL
 )
 GO
+
+-- issue 9: a state with an approval schema starts the ticket's approval (HdTicket.EnterApprovalDuringChangeState); the approver of
+-- each schema item.
+ALTER TABLE TicketState ADD ApprovalSchemaId INT NULL
+GO
+
+ALTER TABLE tApprovalSchemaItem ADD liApprovalSchemaItemPersonId INT NULL
+GO

@@ -18,9 +18,24 @@ namespace Mimerex.Hd
             return (int)Scalar("SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId = @ticketId AND dHdTicketRemoved IS NULL", connection, transaction, "@ticketId", ticketId) > 0;
         }
 
+        /// <summary>
+        /// Starts the ticket's approval when the state has an approval schema (TicketState.ApprovalSchemaId): the approval, with one
+        /// item for each approver of the schema's first step.
+        /// </summary>
         public static void EnterApprovalDuringChangeState(SqlConnection connection, SqlTransaction transaction, int ticketId, int stateId)
         {
-            throw new NotImplementedException("issue 9");
+            if (!(Scalar("SELECT ApprovalSchemaId FROM TicketState WHERE Id = @stateId", connection, transaction, "@stateId", stateId) is int schemaId))
+            {
+                return;
+            }
+
+            object approvalId = Scalar(@"INSERT INTO tHdTicketApproval (liHdTicketApprovalHdTicketId, liHdTicketApprovalApprovalSchemaId, dHdTicketApprovalStarted)
+VALUES (@ticketId, " + schemaId + ", GETUTCDATE()); SELECT CAST(SCOPE_IDENTITY() AS INT)", connection, transaction, "@ticketId", ticketId);
+            Scalar(@"INSERT INTO tHdTicketApprovalItem (liHdTicketApprovalItemHdTicketApprovalId, liHdTicketApprovalItemApprovalSchemaItemId, liHdTicketApprovalItemPersonId)
+SELECT @approvalId, iApprovalSchemaItemId, liApprovalSchemaItemPersonId FROM tApprovalSchemaItem
+WHERE liApprovalSchemaItemApprovalSchemaId = " + schemaId + @" AND iApprovalSchemaItemOrder =
+    (SELECT MIN(iApprovalSchemaItemOrder) FROM tApprovalSchemaItem WHERE liApprovalSchemaItemApprovalSchemaId = " + schemaId + ")",
+                connection, transaction, "@approvalId", approvalId);
         }
 
         public static int? GetCurrentStateId(SqlConnection connection, SqlTransaction transaction, int ticketId)

@@ -273,6 +273,25 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
                 .Select(v => v is byte[] bytes ? BitConverter.ToString(bytes).Replace("-", "") : v)))));
         }
 
+        [Fact]
+        public void AStartingActInAStateWithAnApprovalSchemaStartsTheApproval()
+        {
+            SolverOf(section);
+            int ticket = CreateTicket("New laptop", requester);
+            int schema = 9000 + new Random().Next(1000), approver = Person("Approver");
+            int state = Insert("INSERT INTO TicketState (Name, ApprovalSchemaId) VALUES (@p0, @p1)", "Approval " + u, schema);
+            Insert("INSERT INTO tApprovalSchemaItem (liApprovalSchemaItemApprovalSchemaId, iApprovalSchemaItemOrder, liApprovalSchemaItemPersonId) VALUES (@p0, 1, @p1), (@p0, 2, @p2)",
+                schema, approver, requester);
+            ServiceDatabase.Scalar("UPDATE tHdTicket SET TicketStateId = @p0 WHERE iHdTicketId = @p1", state, ticket);
+            MimerexContext.DbContextProvider = new AsyncDbContextProvider(() => ServiceDatabase.ConnectionString);
+
+            int act = Helpdesk.Act.CreateAct(ticket, 1, "New laptop", "Please.", null, null, null, null, null, Sent, 5, true, true, false);
+
+            Assert.Equal(act, ServiceDatabase.Scalar("SELECT liHdTicketStartingActId FROM tHdTicket WHERE iHdTicketId = @p0", ticket));
+            Assert.Equal(new object[] { schema, approver }, Row(@"SELECT liHdTicketApprovalApprovalSchemaId, liHdTicketApprovalItemPersonId FROM tHdTicketApproval
+JOIN tHdTicketApprovalItem ON liHdTicketApprovalItemHdTicketApprovalId = iHdTicketApprovalId WHERE liHdTicketApprovalHdTicketId = @p0", ticket));
+        }
+
         private int CreateTicket(string subject, int requesterId, string requesterName = null, string message = "My printer\nis broken.", string service = null,
             string slaName = null, int actKindId = 1, int? requestedFor = null)
         {
