@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.Linq;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
@@ -194,20 +193,13 @@ WHERE iHdTicketId = @ticketId AND dHdTicketResolved IS NULL AND dHdTicketRemoved
         }
    
         /// <summary>
-        /// Calls the web service's notification; a notification that fails is traced and does not undo the operation.
+        /// Calls the web service's notification of the operation (after its transaction is committed).
         /// </summary>
         internal static void Notify(Action<ISDWebService> notification)
         {
-            try
+            if (ProviderSetting.WebServiceInstance != null)
             {
-                if (ProviderSetting.WebServiceInstance != null)
-                {
-                    notification(ProviderSetting.WebServiceInstance);
-                }
-            }
-            catch (Exception e)
-            {
-                Trace.TraceError("Notification failed: " + e);
+                notification(ProviderSetting.WebServiceInstance);
             }
         }
     }
