@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using MimeKit;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -18,11 +19,6 @@ namespace Mimerex.Tests.WebService
         public AlertTests()
         {
             section = Insert("INSERT INTO tHdSection (sHdSection) VALUES (@p0)", "Alerts " + u);
-        }
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
         }
 
         private string Address(string name)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using MimeKit;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -14,11 +15,6 @@ namespace Mimerex.Tests.WebService
     {
         private readonly string u = Guid.NewGuid().ToString("N").Substring(0, 8);
         private int section, requester, ticket, approval, schemaItem;
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
-        }
 
         private string Address(string name)
         {

@@ -1,6 +1,7 @@
 using System;
 using Xunit;
 using static Mimerex.Tests.WebService.LookupTests;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {

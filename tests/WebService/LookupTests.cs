@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -153,11 +154,6 @@ namespace Mimerex.Tests.WebService
         internal static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
-        internal static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT CAST(SCOPE_IDENTITY() AS INT)", values));
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using MimeKit;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -15,11 +16,6 @@ namespace Mimerex.Tests.WebService
     public class NewsTests
     {
         private readonly string u = Guid.NewGuid().ToString("N").Substring(0, 8);
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
-        }
 
         private string Address(string name)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -189,11 +190,6 @@ namespace Mimerex.Tests.WebService
         private static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT CAST(SCOPE_IDENTITY() AS INT)", values));
         }
 
         private static int NewPerson(string name, string email)

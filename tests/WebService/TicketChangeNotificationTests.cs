@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using MimeKit;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -34,11 +35,6 @@ namespace Mimerex.Tests.WebService
             {
                 ServiceDatabase.Scalar("DELETE FROM tProperty WHERE sProperty = 'SmtpServer'");
             }
-        }
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
         }
 
         private string Address(string name)

@@ -1,5 +1,6 @@
 using System;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -10,11 +11,6 @@ namespace Mimerex.Tests.WebService
     {
         private readonly string u = Guid.NewGuid().ToString("N").Substring(0, 8);
         private int section, requester, solver, subscriber, ticket, act;
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
-        }
 
         private string Address(string name)
         {

@@ -9,6 +9,7 @@ using System.Xml.Linq;
 using Mimerex.Context;
 using Mimerex.Context.Provider;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -367,11 +368,6 @@ JOIN tHdTicketApprovalItem ON liHdTicketApprovalItemHdTicketApprovalId = iHdTick
         private static int Queued(string address, int? priority = null)
         {
             return (int)ServiceDatabase.Scalar("SELECT COUNT(*) FROM MailQueue WHERE Recipients LIKE @p0" + (priority == null ? "" : " AND Priority = " + priority), "%" + address + "%");
-        }
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
         }
 
         private static object[] Row(string sql, params object[] values)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Xunit;
+using static Mimerex.Tests.WebService.ServiceDatabase;
 
 namespace Mimerex.Tests.WebService
 {
@@ -137,11 +138,6 @@ namespace Mimerex.Tests.WebService
         private static int NewTicket(string tag)
         {
             return Insert("INSERT INTO tHdTicket (sHdTicketMessageTag, sHdTicket, liHdTicketHdSectionId) VALUES (@p0, 'Printer', 1)", tag);
-        }
-
-        private static int Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt32(ServiceDatabase.Scalar(sql + "; SELECT CAST(SCOPE_IDENTITY() AS INT)", values));
         }
 
         private static string Unique(string prefix)
