@@ -63,15 +63,8 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
         {
             using (SqlCommand command = new SqlCommand(
                 "SELECT TOP 1 iPersonId, iPersonLocaleId FROM tPerson WHERE bPersonSystem = 1 AND dPersonRemoved IS NULL ORDER BY iPersonId", connection))
-            using (SqlDataReader reader = command.ExecuteReader())
             {
-                if (!reader.Read())
-                {
-                    throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
-                }
-                Person person = new Person(connection);
-                person.Load(reader);
-                return person;
+                return Read(connection, command) ?? throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
             }
         }
 
@@ -83,16 +76,7 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
             using (SqlCommand command = new SqlCommand("SELECT iPersonId, iPersonLocaleId FROM tPerson WHERE iPersonId = @id", connection, transaction))
             {
                 command.Parameters.AddWithValue("@id", personId);
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    if (!reader.Read())
-                    {
-                        return null;
-                    }
-                    Person person = new Person(connection);
-                    person.Load(reader);
-                    return person;
-                }
+                return Read(connection, command);
             }
         }
 
@@ -107,16 +91,7 @@ WHERE dPersonRemoved IS NULL AND (LOWER(sPersonEmail) = @email OR LOWER(Email2) 
 ORDER BY iPersonId", connection, transaction))
             {
                 command.Parameters.Add("@email", System.Data.SqlDbType.NVarChar, 255).Value = (email ?? string.Empty).Trim().ToLower();
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    if (!reader.Read())
-                    {
-                        return null;
-                    }
-                    Person person = new Person(connection);
-                    person.Load(reader);
-                    return person;
-                }
+                return Read(connection, command);
             }
         }
 
@@ -147,6 +122,23 @@ ORDER BY iPersonId", connection, transaction))
                 command.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = name ?? string.Empty;
                 command.Parameters.Add("@email", System.Data.SqlDbType.NVarChar, 255).Value = email ?? string.Empty;
                 return command.ExecuteScalar() as int? ?? 0;
+            }
+        }
+
+        /// <summary>
+        /// The person of the command's first row, or null.
+        /// </summary>
+        private static Person Read(SqlConnection connection, SqlCommand command)
+        {
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                if (!reader.Read())
+                {
+                    return null;
+                }
+                Person person = new Person(connection);
+                person.Load(reader);
+                return person;
             }
         }
 
