@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Dynamic;
 using System.Linq;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.API.SD;
 using Mimerex.Context;
 using Mimerex.Context.DB;
 
@@ -34,18 +34,8 @@ namespace Mimerex.API.Common
         /// </summary>
         public static tPerson GetSystem()
         {
-            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
-            using (var command = new SqlCommand(
-                "SELECT TOP 1 iPersonId, sPerson, sPersonEmail FROM tPerson WHERE bPersonSystem = 1 AND dPersonRemoved IS NULL ORDER BY iPersonId",
-                scope.LegacyConnection, scope.LegacyTransaction))
-            using (SqlDataReader reader = command.ExecuteReader())
-            {
-                if (!reader.Read())
-                {
-                    throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
-                }
-                return new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = (string)reader["sPerson"], sPersonEmail = reader["sPersonEmail"] as string };
-            }
+            return Get("bPersonSystem = 1 AND dPersonRemoved IS NULL", null)
+                ?? throw new InvalidOperationException("The database has no system person (tPerson.bPersonSystem = 1).");
         }
 
         /// <summary>
@@ -81,8 +71,9 @@ SELECT CAST(SCOPE_IDENTITY() AS INT)", scope.LegacyConnection, scope.LegacyTrans
 
         public static void AddToGroup(int personId, int roleId)
         {
-            Execute(@"INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId)
-SELECT @roleId, @personId WHERE NOT EXISTS (SELECT 1 FROM tRolePerson WHERE liRolePersonRoleId = @roleId AND liRolePersonPersonId = @personId)", personId, roleId);
+            Sql.Execute(@"INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId)
+SELECT @roleId, @personId WHERE NOT EXISTS (SELECT 1 FROM tRolePerson WHERE liRolePersonRoleId = @roleId AND liRolePersonPersonId = @personId)",
+                "@personId", personId, "@roleId", roleId);
         }
 
         /// <summary>
@@ -95,7 +86,7 @@ SELECT @roleId, @personId WHERE NOT EXISTS (SELECT 1 FROM tRolePerson WHERE liRo
 
         public static void RemoveFromGroup(int personId, int roleId)
         {
-            Execute("DELETE FROM tRolePerson WHERE liRolePersonRoleId = @roleId AND liRolePersonPersonId = @personId", personId, roleId);
+            Sql.Execute("DELETE FROM tRolePerson WHERE liRolePersonRoleId = @roleId AND liRolePersonPersonId = @personId", "@personId", personId, "@roleId", roleId);
         }
 
         /// <summary>
@@ -107,22 +98,7 @@ SELECT @roleId, @personId WHERE NOT EXISTS (SELECT 1 FROM tRolePerson WHERE liRo
             string sql = "SELECT " + columns + " FROM tPerson LEFT JOIN tPersonCust ON liPersonId = iPersonId"
                 + (string.IsNullOrWhiteSpace(filterCondition) ? "" : " WHERE " + filterCondition)
                 + (string.IsNullOrWhiteSpace(sorting) ? "" : " ORDER BY " + sorting);
-            var rows = new List<dynamic>();
-            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
-            using (var command = new SqlCommand(sql, scope.LegacyConnection, scope.LegacyTransaction))
-            using (SqlDataReader reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    IDictionary<string, object> row = new ExpandoObject();
-                    for (int i = 0; i < reader.FieldCount; i++)
-                    {
-                        row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                    }
-                    rows.Add(row);
-                }
-            }
-            return rows;
+            return Sql.Rows(sql);
         }
 
         /// <summary>
@@ -181,17 +157,6 @@ SELECT @roleId, @personId WHERE NOT EXISTS (SELECT 1 FROM tRolePerson WHERE liRo
                         ? new tPerson { iPersonId = (int)reader["iPersonId"], sPerson = reader["sPerson"] as string, sPersonEmail = reader["sPersonEmail"] as string }
                         : null;
                 }
-            }
-        }
-
-        private static void Execute(string sql, int personId, int roleId)
-        {
-            using (IConnectionScope scope = MimerexContext.GetConnectionScope())
-            using (var command = new SqlCommand(sql, scope.LegacyConnection, scope.LegacyTransaction))
-            {
-                command.Parameters.AddWithValue("@personId", personId);
-                command.Parameters.AddWithValue("@roleId", roleId);
-                command.ExecuteNonQuery();
             }
         }
     }
