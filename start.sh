@@ -55,7 +55,8 @@ if [ -d "$SITE/bin" ]; then
 </connectionStrings>
 CONFIG
     sed -e "s|@HTTP_PORT@|$HTTP_PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@RUN@|$RUN|g; s|@SITE@|$SITE|" "$ROOT/nginx.conf" > "$RUN/nginx.conf"
-    nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
+    mkdir -p "$RUN/eventlog"
+    MONO_EVENTLOG_TYPE="local:$RUN/eventlog" nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"
     nohup nginx -c "$RUN/nginx.conf" > "$RUN/nginx.log" 2>&1 &
     echo $! > "$RUN/nginx.pid"

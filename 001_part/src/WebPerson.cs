@@ -263,6 +263,10 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
                     // Toto je nutne kvuli zachyceni error stavu domain controlleru, jinak by 
                     // se stalo, ze v teto transakci selze dalsi a to uz se nerozjede
                 }
+                catch (Exception e) when (e.GetType().FullName == "Novell.Directory.Ldap.LdapException")
+                {
+                    // Mono's DirectoryServices raises the directory's refusal as Novell's LdapException, not as a COMException
+                }
 
             }
 

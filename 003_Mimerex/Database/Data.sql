@@ -9,8 +9,11 @@ GO
 INSERT INTO tPerson (sPerson, bPersonGuest, App) VALUES (N'Guest', 1, 0)
 GO
 
--- The languages the *Loc views give names in: English (the database's locale), Czech, Slovak.
+-- The languages the *Loc views give names in: English (the database's locale), Czech, Slovak, and the invariant language 127
+-- (Locale's default, the language of the invariant resources).
 INSERT INTO tLocale (iLocaleId, sLocale) VALUES (1033, N'English')
+GO
+INSERT INTO tLocale (iLocaleId, sLocale) VALUES (127, N'Invariant Language')
 GO
 INSERT INTO tLocale (iLocaleId, sLocale) VALUES (1029, N'Czech')
 GO
@@ -50,7 +53,6 @@ GO
 INSERT INTO TicketRelationType (Id, Name) VALUES (4, N'Blocks')
 GO
 
--- issue 9
 -- The default ticket process (tHdSection.TicketProcessId 1) with its states, by id: 1 New, 2 In progress, 3 Waiting for requester,
 -- 4 Resolved, 5 Closed, and the moves between them.
 INSERT INTO TicketProcess (Name) VALUES (N'Default')

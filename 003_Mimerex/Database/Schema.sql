@@ -700,7 +700,6 @@ RETURN
 )
 GO
 
--- issue 6
 -- The mail queue: whole messages (Mime) for the product's mail sender, which delivers them by Priority (lower first), then Created.
 -- Recipients: the To and Cc (and Bcc) addresses, separated by "; ".
 CREATE TABLE MailQueue
@@ -721,7 +720,6 @@ GO
 ALTER TABLE tHdSection ADD TimeZoneId NVARCHAR(100) NULL
 GO
 
--- issue 10
 ALTER TABLE tPerson ADD sPersonPersonalNumber NVARCHAR(255) NULL
 GO
 
@@ -737,7 +735,6 @@ CREATE TABLE AuditLog
 )
 GO
 
--- issue 11
 -- Uploads in parts (Mimerex.API.SD.Upload): a session from BeginUpload until EndUpload, EndEmailUpload or CancelUpload, with
 -- the parts received so far (numbered from 0). The content id names an inline picture of an act's HTML (cid:...).
 CREATE TABLE UploadSession
@@ -761,7 +758,6 @@ GO
 ALTER TABLE tDocument ADD sDocumentContentId NVARCHAR(255) NULL
 GO
 
--- issue 9
 -- Ticket processes (workflows). A section's tickets follow its process; a new ticket gets the process's IsInitial state,
 -- Ticket.Resolve moves it to the IsResolved state, Ticket.ChangeState only along TicketStateTransition.
 -- Event acts (tAct kind 9) of ticket operations carry ActOperationId: 2 solver changed, 3 state changed, 8 relation created, 14 resolved.
@@ -798,7 +794,6 @@ CREATE TABLE RelatedTicketRule
 )
 GO
 
--- issue 5
 -- The state a ticket in this state moves to when a solver takes it (NULL: it keeps its state).
 ALTER TABLE TicketState ADD AssignToSolverStateId INT NULL
 GO
@@ -826,7 +821,6 @@ LEFT JOIN tAccount a ON a.iAccountId = p.liAccountId
 LEFT JOIN tLocale l ON l.iLocaleId = p.iPersonLocaleId
 GO
 
--- issue 7
 -- An administrator's custom notification templates: by event (Name, e.g. NotifyUserOnHdTicketResolved) and language (LocaleId; NULL =
 -- every language), the subject and the HTML body used instead of the default text. They may hold [$RequestNumber$], [$Subject$]
 -- and [$Message$] (the event's message); the body also [$FeedbackGeneralForm$] (the satisfaction feedback, when licensed).
@@ -845,7 +839,6 @@ GO
 ALTER TABLE TicketState ADD RequesterTemplate NVARCHAR(MAX) NULL
 GO
 
--- issue 12
 -- An SLA alert rule that sends by e-mail mails the ticket's people of its role (liInactiveRoleStringId) and these addresses ("; ").
 ALTER TABLE tSlaAlertRule ADD sSendTo NVARCHAR(MAX) NULL
 GO
@@ -881,7 +874,7 @@ CREATE TABLE PeriodicAlert
 )
 GO
 
--- issue 9: a state with an approval schema starts the ticket's approval (HdTicket.EnterApprovalDuringChangeState); the approver of
+-- A state with an approval schema starts the ticket's approval (HdTicket.EnterApprovalDuringChangeState); the approver of
 -- each schema item.
 ALTER TABLE TicketState ADD ApprovalSchemaId INT NULL
 GO

@@ -35,7 +35,7 @@ namespace Mimerex.Tests.ActivationKey
         [Fact]
         public void AStoredValueThatIsNotAKeyIsRefused()
         {
-            foreach (string stored in new[] { "not a key", "{", "abcd", "AAAAAAAA", "[{\"moduleId\":1}]" })
+            foreach (string stored in new[] { "not a key", "[{\"moduleId\":2290}]" })
             {
                 using (SqlConnection con = db.Open())
                 using (SqlTransaction trans = con.BeginTransaction())

@@ -19,7 +19,7 @@ namespace Mimerex.Tests.PortalLibs
         }
 
         [Fact]
-        public void AuthenticateWithADBindsToTheDirectoryWithTheLoginAndPassword()
+        public void AuthenticateWithADAcceptsOnlyTheRightPassword()
         {
             string server = "LDAP://127.0.0.1:" + (Environment.GetEnvironmentVariable("MIMEREX_LDAP_PORT") ?? "3890");
             db.Scalar("INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('Authentication.LdapServer', @p0)", server);
@@ -30,11 +30,8 @@ VALUES ('AD User', 'cn=ad.user,cn=Users,dc=mimerex,dc=test', 'mimerex.test/Users
                 using (SqlConnection con = db.Open())
                 {
                     Assert.True(WebPerson.AuthenticateWithAD(id, "Secret-123", con, null));
-
-                    // Mono's DirectoryServices gives the directory's refusal as Novell's LdapException, not the COMException the method catches.
-                    Exception refusal = Record.Exception(() => WebPerson.AuthenticateWithAD(id, "secret-123", con, null));
-                    Assert.Equal("LdapException", refusal?.GetType().Name);
-                    Assert.Contains("Invalid Credentials", refusal.Message);
+                    Assert.False(WebPerson.AuthenticateWithAD(id, "secret-123", con, null));
+                    Assert.False(WebPerson.AuthenticateWithAD(id, "", con, null));
                 }
             }
             finally

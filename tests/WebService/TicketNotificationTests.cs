@@ -100,7 +100,9 @@ namespace Mimerex.Tests.WebService
             {
                 Service.Call("NotifyOnHdTicketCreated", ("actId", act), ("notifyUser", true));
 
-                Assert.Contains("Your request was recorded. The request ID is #" + u + ".", Mail(Address("Requester"), "#" + u + " Printer broken"));
+                string confirmation = Mail(Address("Requester"), "#" + u + " Printer broken");
+                Assert.Contains("Your request was recorded. The request ID is #" + u + ".", confirmation);
+                Assert.Contains("Service: Section " + u, confirmation);
                 string mail = Mail(Address("Solver"), "#" + u + " Printer broken (Requester " + u + ")");
                 Assert.Contains("A new request was received.", mail);
                 Assert.Contains("My printer is broken.", mail);

@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using Mimerex.ActivationKey.Modules;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace Mimerex.ActivationKey
 {
     /// <summary>
-    /// The activation key stored in the database, decoded into license modules.
+    /// The activation key stored in the database (tProperty 'ActivationKey').
+    /// A real key is verified with what only the product's maker holds, and that is no part of this code: so every stored key is
+    /// refused, as a licence server that cannot be reached would refuse it, and no module is ever loaded. Without a stored key no
+    /// module is valid either; the licence check stays in force.
     /// </summary>
     public class ActivationKey
     {
@@ -19,25 +20,9 @@ namespace Mimerex.ActivationKey
         public const string PROPERTYNAME = "ActivationKey";
 
         /// <summary>
-        /// Module classes by module ID number.
+        /// Modules of the loaded key (always empty: no key can be verified).
         /// </summary>
-        private static readonly Dictionary<int, Func<LicenseModule>> ModuleFactory = new Dictionary<int, Func<LicenseModule>>
-        {
-            { SWLibLicense.MODULENUMBER, () => new SWLibLicense() },
-            { ServiceDeskCombinedLicense.MODULENUMBER, () => new ServiceDeskCombinedLicense() },
-            { SCCMConnectorModule.MODULENUMBER, () => new SCCMConnectorModule() },
-            { ServiceDeskLicense.MODULENUMBER, () => new ServiceDeskLicense() },
-            { SDFeedbackModule.MODULENUMBER, () => new SDFeedbackModule() },
-            { UsageMonitoringLicense.MODULENUMBER, () => new UsageMonitoringLicense() },
-            { RequestFormsModule.MODULENUMBER, () => new RequestFormsModule() },
-            { SAMAssistantModule.MODULENUMBER, () => new SAMAssistantModule() },
-            { MonitoringLicense.MODULENUMBER, () => new MonitoringLicense() }
-        };
-
-        /// <summary>
-        /// Modules of the loaded key (empty when no key is loaded).
-        /// </summary>
-        private List<LicenseModule> Modules = new List<LicenseModule>();
+        private readonly List<LicenseModule> Modules = new List<LicenseModule>();
 
         /// <summary>
         /// Default constructor: no key loaded, no module valid.
@@ -47,8 +32,8 @@ namespace Mimerex.ActivationKey
         }
 
         /// <summary>
-        /// Reads the activation key from the database (tProperty, sProperty = 'ActivationKey', column sPropertyValue) and decodes it.
-        /// When no key is stored, no module is loaded.
+        /// Reads the activation key from the database (tProperty, sProperty = 'ActivationKey', column sPropertyValue).
+        /// When no key is stored, no module is loaded; a stored key cannot be verified and is refused.
         /// </summary>
         /// <param name="connection">Database connection</param>
         /// <param name="transaction">Current transaction of the connection, or null</param>
@@ -56,7 +41,8 @@ namespace Mimerex.ActivationKey
         {
             if (connection == null) throw new ArgumentNullException("connection");
 
-            LoadKey(ReadStoredKey(connection, transaction));
+            if (!string.IsNullOrWhiteSpace(ReadStoredKey(connection, transaction)))
+                throw new ActivationKeyException("The activation key cannot be verified.");
         }
 
         /// <summary>
@@ -71,32 +57,6 @@ namespace Mimerex.ActivationKey
                 if (module.GetModuleNo() == moduleId && module.isValid()) return true;
             }
             return false;
-        }
-
-        /// <summary>
-        /// Returns the modules of the loaded key.
-        /// </summary>
-        /// <returns>Loaded modules</returns>
-        internal IList<LicenseModule> GetModules()
-        {
-            return Modules.AsReadOnly();
-        }
-
-        /// <summary>
-        /// Decodes the stored key text into modules. Null or blank text means no key.
-        /// </summary>
-        /// <param name="storedKey">Stored key text (JSON, or base64 of the binary blocks)</param>
-        internal void LoadKey(string storedKey)
-        {
-            Modules = new List<LicenseModule>();
-
-            if (string.IsNullOrWhiteSpace(storedKey)) return;
-
-            string text = storedKey.Trim();
-            if (text[0] == '{' || text[0] == '[')
-                Modules = DecodeJson(text);
-            else
-                Modules = DecodeBinary(text);
         }
 
         /// <summary>
@@ -128,107 +88,6 @@ namespace Mimerex.ActivationKey
             {
                 if (opened) connection.Close();
             }
-        }
-
-        /// <summary>
-        /// Creates an empty module of the class for the module number.
-        /// </summary>
-        /// <param name="moduleNo">Module ID number</param>
-        /// <returns>New module</returns>
-        private static LicenseModule CreateModule(int moduleNo)
-        {
-            Func<LicenseModule> create;
-            if (!ModuleFactory.TryGetValue(moduleNo, out create))
-                throw new ActivationKeyException("Unknown module number " + moduleNo + " in the activation key.");
-            return create();
-        }
-
-        /// <summary>
-        /// Decodes the binary key: base64 of a sequence of blocks, each starting with the common header.
-        /// </summary>
-        /// <param name="text">Base64 text</param>
-        /// <returns>Decoded modules</returns>
-        private static List<LicenseModule> DecodeBinary(string text)
-        {
-            byte[] data;
-            try
-            {
-                data = Convert.FromBase64String(text);
-            }
-            catch (FormatException)
-            {
-                throw new ActivationKeyException("The activation key is neither JSON nor base64.");
-            }
-
-            if (data.Length == 0) throw new ActivationKeyException();
-
-            List<LicenseModule> modules = new List<LicenseModule>();
-            int index = 0;
-            while (index < data.Length)
-            {
-                LicenseModule header = new LicenseModule();
-                header.ParseBlock(data, index);
-
-                LicenseModule module = CreateModule(header.GetModuleNo());
-                module.ParseBlock(data, index);
-                modules.Add(module);
-
-                index += module.GetBlockLength();
-            }
-            return modules;
-        }
-
-        /// <summary>
-        /// Decodes the JSON key: an array of modules, or an object whose "modules" property is that array.
-        /// Each module is an object with "moduleId" and "moduleProperties".
-        /// </summary>
-        /// <param name="text">JSON text</param>
-        /// <returns>Decoded modules</returns>
-        private static List<LicenseModule> DecodeJson(string text)
-        {
-            JToken root;
-            try
-            {
-                root = JToken.Parse(text);
-            }
-            catch (JsonException)
-            {
-                throw new ActivationKeyException("The activation key is not valid JSON.");
-            }
-
-            JArray moduleArray = root as JArray;
-            if (moduleArray == null && root is JObject)
-                moduleArray = root["modules"] as JArray;
-            if (moduleArray == null) throw new ActivationKeyException("The activation key holds no module array.");
-
-            List<LicenseModule> modules = new List<LicenseModule>();
-            foreach (JToken moduleToken in moduleArray)
-            {
-                JToken idToken = moduleToken is JObject ? moduleToken["moduleId"] : null;
-                if (idToken == null || idToken.Type != JTokenType.Integer) throw new ActivationKeyException();
-
-                int moduleNo;
-                try
-                {
-                    moduleNo = idToken.ToObject<int>();
-                }
-                catch (OverflowException)
-                {
-                    throw new ActivationKeyException();
-                }
-
-                LicenseModule module = CreateModule(moduleNo);
-                try
-                {
-                    module.ParseJsonModule(moduleToken);
-                }
-                catch (Exception e) when (!(e is ActivationKeyException))
-                {
-                    throw new ActivationKeyException("Module " + moduleNo + " of the activation key cannot be read.");
-                }
-                modules.Add(module);
-            }
-            return modules;
         }
     }
 }

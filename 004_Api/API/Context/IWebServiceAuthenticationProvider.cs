@@ -1,7 +1,8 @@
 namespace Mimerex.API.Context
 {
     /// <summary>
-    /// Authentication of the library's calls towards the web service (Azure AD); its members come with the Azure AD sign-in (issue 13).
+    /// Authentication of the library's calls towards the web service (Azure AD), handed in by the web service while AAD is on;
+    /// the library calls none of its members, so it declares none.
     /// </summary>
     public interface IWebServiceAuthenticationProvider
     {
