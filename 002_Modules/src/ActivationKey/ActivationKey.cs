@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using Mimerex.ActivationKey.Modules;
 
 namespace Mimerex.ActivationKey
 {
@@ -18,11 +16,6 @@ namespace Mimerex.ActivationKey
         /// Name of the tProperty row (sProperty) whose sPropertyValue holds the activation key.
         /// </summary>
         public const string PROPERTYNAME = "ActivationKey";
-
-        /// <summary>
-        /// Modules of the loaded key (always empty: no key can be verified).
-        /// </summary>
-        private readonly List<LicenseModule> Modules = new List<LicenseModule>();
 
         /// <summary>
         /// Default constructor: no key loaded, no module valid.
@@ -46,16 +39,12 @@ namespace Mimerex.ActivationKey
         }
 
         /// <summary>
-        /// Returns true if the loaded key holds the module and the module is valid.
+        /// Returns true if the loaded key holds the module and the module is valid: never, since no key is ever loaded.
         /// </summary>
         /// <param name="moduleId">Module ID number</param>
-        /// <returns>True if the module is licensed and valid</returns>
+        /// <returns>False</returns>
         public bool CheckModuleValidity(int moduleId)
         {
-            foreach (LicenseModule module in Modules)
-            {
-                if (module.GetModuleNo() == moduleId && module.isValid()) return true;
-            }
             return false;
         }
 
