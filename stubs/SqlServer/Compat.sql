@@ -93,7 +93,8 @@ CREATE FUNCTION dbo.suser_sname() RETURNS text LANGUAGE sql STABLE AS 'SELECT cu
 CREATE FUNCTION dbo.user_name() RETURNS text LANGUAGE sql STABLE AS $$SELECT 'dbo'::text$$;
 CREATE FUNCTION dbo.newid() RETURNS uuid LANGUAGE sql VOLATILE AS 'SELECT gen_random_uuid()';
 
--- SCOPE_IDENTITY() / @@IDENTITY: the last identity value generated in this session (NULL when there is none).
+-- SCOPE_IDENTITY() / @@IDENTITY: the last identity value generated in this session (NULL when there is none); the rewriter
+-- gives NULL for SCOPE_IDENTITY() in a scope (batch, sp_executesql, procedure) that has inserted no row yet.
 CREATE FUNCTION dbo.scope_identity() RETURNS numeric LANGUAGE plpgsql VOLATILE AS $$
 BEGIN RETURN lastval(); EXCEPTION WHEN object_not_in_prerequisite_state THEN RETURN NULL; END $$;
 

@@ -33,7 +33,7 @@ sealed class Session : IAsyncDisposable
     public NpgsqlConnection Pg; public string Database; public ISink Sink = new NullSink();
     public CancellationToken Ct; public bool InRpc, Verbose; public string LastSql;
     NpgsqlTransaction tx; long txId; int tranDepth; static long nextTx; readonly HashSet<string> savepoints = new();
-    bool noCount, fmtOnly, bookkeeping; long rowCount; int procDepth;
+    bool noCount, fmtOnly, bookkeeping, scopeInserted; long rowCount; int procDepth;
     readonly Dictionary<string, string> schemaNames = new();
     readonly Dictionary<string, (List<TSql.RParam> Ps, string Body)> procs = new();
 
@@ -65,7 +65,7 @@ sealed class Session : IAsyncDisposable
         await cmd.ExecuteNonQueryAsync(CancellationToken.None);
     }
 
-    RewriteCtx Ctx() => new() { RowCount = rowCount, TranCount = tranDepth };
+    RewriteCtx Ctx() => new() { RowCount = rowCount, TranCount = tranDepth, NoScopeIdentity = !scopeInserted };
     bool InProc => InRpc || procDepth > 0;
     void Done0() => Sink.Done(0, 0, false, InProc);
 
@@ -85,12 +85,17 @@ sealed class Session : IAsyncDisposable
 
     public async Task ExecuteBatchAsync(string sql, List<Param> ps)
     {
+        bool outerInserted = scopeInserted;
         try
         {
             foreach (var batch in TSql.SplitGo(sql))
+            {
+                scopeInserted = false;   // each batch is a scope of its own: SCOPE_IDENTITY() is NULL until it inserts a row
                 foreach (var node in TSql.Parse(batch)) await ExecAsync(node, ps);
+            }
         }
         catch (ReturnSignal) { }
+        finally { scopeInserted = outerInserted; }
     }
 
     async Task ExecAsync(Node n, List<Param> ps)
@@ -195,6 +200,7 @@ sealed class Session : IAsyncDisposable
         else
         {
             rowCount = Math.Max(r.Affected, 0);
+            scopeInserted |= cmd == 0xC3 && rowCount > 0;
             Sink.Done(cmd, rowCount, !noCount && cmd is 0xC3 or 0xC4 or 0xC5, InProc);
         }
     }
@@ -484,10 +490,10 @@ sealed class Session : IAsyncDisposable
             var r = await RunSqlAsync(TSql.Rewrite(sel, Ctx()).Sql, callerPs);
             for (int i = 0; i < proc.Ps.Count; i++) ps.Add(ParamOfType(proc.Ps[i].Name, proc.Ps[i].PgType, r.Rows[0][i]));
         }
-        bool savedNoCount = noCount, savedFmtOnly = fmtOnly; procDepth++;
+        bool savedNoCount = noCount, savedFmtOnly = fmtOnly, savedInserted = scopeInserted; procDepth++; scopeInserted = false;
         try { foreach (var node in TSql.Parse(proc.Body)) await ExecAsync(node, ps); }
         catch (ReturnSignal) { }
-        finally { procDepth--; noCount = savedNoCount; fmtOnly = savedFmtOnly; }
+        finally { procDepth--; noCount = savedNoCount; fmtOnly = savedFmtOnly; scopeInserted = savedInserted; }
     }
 
     static Param ParamOfType(string name, string pgType, object value)

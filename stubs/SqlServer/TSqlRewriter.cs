@@ -33,7 +33,7 @@ sealed class BlockNode : Node { public List<Node> Body = new(); }
 
 sealed class RewriteCtx
 {
-    public long RowCount; public int TranCount;
+    public long RowCount; public int TranCount; public bool NoScopeIdentity;   // no row inserted yet in this scope
     public Dictionary<string, string> VarMap;   // @name (lower, without @) -> replacement SQL (function bodies)
 }
 
@@ -334,6 +334,11 @@ static class TSql
                     "@@LANGUAGE" => "'us_english'", _ => null
                 };
                 if (r != null) t[i] = new Tok(K.Raw, r) { Pre = k.Pre };
+            }
+            else if (ctx?.NoScopeIdentity == true && k.Is("SCOPE_IDENTITY") && i + 2 < t.Count && t[i + 1].IsOp("(") && t[i + 2].IsOp(")"))
+            {
+                t.RemoveRange(i, 3);
+                t.Insert(i, new Tok(K.Raw, "NULL::numeric") { Pre = k.Pre });
             }
             else if (k.Is("NEXT") && i + 3 < t.Count && t[i + 1].Is("VALUE") && t[i + 2].Is("FOR"))
             {

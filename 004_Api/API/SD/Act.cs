@@ -51,20 +51,21 @@ namespace Mimerex.API.SD
 
         internal static int Insert(int ticketId, int actKindId, string subject, HtmlTextModel text, tPerson from, DateTime created, string to, string cc, bool? showToRequester, int? operationId, int? relationId)
         {
-            if (Sql.Execute(@"INSERT INTO tAct (liActHdTicketId, liActKindId, dAct, sAct, mActNotice, ActHtml, sActFrom, sActFromEmail, liActFromPersonId,
+            object actId = Sql.Scalar(@"INSERT INTO tAct (liActHdTicketId, liActKindId, dAct, sAct, mActNotice, ActHtml, sActFrom, sActFromEmail, liActFromPersonId,
     sActTo, sActCc, CreatedByPersonId, bActShowApplicant, ActOperationId, RelationId)
 SELECT @ticketId, iActKindId, @created, @subject, @text, @html, @from, @fromEmail, @fromId, @to, @cc, @createdBy, "
                 + (showToRequester == null ? "bActKindShowApplicant" : "@show") + @", @operationId, @relationId
-FROM tActKind WHERE iActKindId = @kindId",
+FROM tActKind WHERE iActKindId = @kindId; SELECT CAST(SCOPE_IDENTITY() AS INT)",
                 "@ticketId", ticketId, "@kindId", actKindId, "@created", created == default(DateTime) ? DateTime.UtcNow : created,
                 "@subject", StringLib.Trunc(subject, 255), "@text", PlainText(text), "@html", text?.Html, "@from", from?.sPerson, "@fromEmail", from?.sPersonEmail,
                 "@fromId", from?.iPersonId > 0 ? from.iPersonId : (int?)null, "@to", to, "@cc", cc,
                 "@createdBy", ProviderSetting.ApplicationContextProvider?.GetCurrentPersonId(), "@show", showToRequester,
-                "@operationId", operationId, "@relationId", relationId) == 0)
+                "@operationId", operationId, "@relationId", relationId);
+            if (actId == null)
             {
                 throw new ArgumentException(string.Format("Unsupported ActKind id {0}.", actKindId));
             }
-            return Convert.ToInt32(Sql.Scalar("SELECT SCOPE_IDENTITY()"));
+            return (int)actId;
         }
 
         internal static string PlainText(HtmlTextModel text)

@@ -21,14 +21,15 @@ namespace Mimerex.API.SD
             using (IConnectionScope scope = MimerexContext.GetConnectionScope())
             {
                 scope.BeginTransaction();
-                if (Sql.Execute(@"INSERT INTO TicketRelation (BeginHdTicketId, EndHdTicketId, TicketRelationTypeId)
+                object newId = Sql.Scalar(@"INSERT INTO TicketRelation (BeginHdTicketId, EndHdTicketId, TicketRelationTypeId)
 SELECT @beginId, @endId, Id FROM TicketRelationType
-WHERE Id = @typeId AND (SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId IN (@beginId, @endId) AND dHdTicketRemoved IS NULL) = 2",
-                    "@beginId", beginTicketId, "@endId", endTicketId, "@typeId", relationTypeId) == 0)
+WHERE Id = @typeId AND (SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId IN (@beginId, @endId) AND dHdTicketRemoved IS NULL) = 2; SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    "@beginId", beginTicketId, "@endId", endTicketId, "@typeId", relationTypeId);
+                if (newId == null)
                 {
                     throw new ArgumentException(string.Format("Ticket id {0} or {1}, or relation type {2} not found.", beginTicketId, endTicketId, relationTypeId));
                 }
-                int relationId = Convert.ToInt32(Sql.Scalar("SELECT SCOPE_IDENTITY()"));
+                int relationId = (int)newId;
                 string subject = "Relation: " + Sql.Scalar("SELECT Name FROM TicketRelationType WHERE Id = @typeId", "@typeId", relationTypeId);
                 Act.InsertEvent(beginTicketId, personId, subject, null, Act.Operation.RelationCreated, relationId);
                 Act.InsertEvent(endTicketId, personId, subject, null, Act.Operation.RelationCreated, relationId);

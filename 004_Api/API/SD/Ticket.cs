@@ -76,7 +76,7 @@ WHERE t.iHdTicketId = @ticketId", scope.LegacyConnection, scope.LegacyTransactio
             {
                 scope.BeginTransaction();
                 int? requesterId = ticket.liHdTicketUserPersonId > 0 && ticket.liHdTicketUserPersonId != Common.Person.GetGuest().iPersonId ? ticket.liHdTicketUserPersonId : (int?)null;
-                if (Sql.Execute(@"INSERT INTO tHdTicket (sHdTicket, liHdTicketHdSectionId, liHdTicketSlaId, liHdTicketUserPersonId, sHdTicketUser, sHdTicketUserEmail,
+                object ticketId = Sql.Scalar(@"INSERT INTO tHdTicket (sHdTicket, liHdTicketHdSectionId, liHdTicketSlaId, liHdTicketUserPersonId, sHdTicketUser, sHdTicketUserEmail,
     sHdTicketUserPhone, sHdTicketUserMobile, RequestedForPersonId, TicketStateId, dHdTicketReceived)
 SELECT @subject, s.iHdSectionId,
     COALESCE(@slaId, (SELECT TOP 1 liSlaAccessSlaId FROM vSlaAccess WHERE liSlaAccessPersonId = @requesterId AND liSlaAccessHdSectionId = s.iHdSectionId ORDER BY liSlaAccessSlaId)),
@@ -84,14 +84,15 @@ SELECT @subject, s.iHdSectionId,
     (SELECT TOP 1 Id FROM TicketState WHERE TicketProcessId = s.TicketProcessId AND IsInitial = 1 ORDER BY Id), @received
 FROM tHdSection s
 LEFT JOIN tPerson p ON p.iPersonId = @requesterId AND @load = 1
-WHERE s.iHdSectionId = @sectionId",
+WHERE s.iHdSectionId = @sectionId; SELECT CAST(SCOPE_IDENTITY() AS INT)",
                     "@subject", ticket.sHdTicket, "@sectionId", ticket.liHdTicketHdSectionId, "@slaId", ticket.liHdTicketSlaId > 0 ? ticket.liHdTicketSlaId : (int?)null,
                     "@requesterId", requesterId, "@name", ticket.sHdTicketUser, "@email", ticket.sHdTicketUserEmail, "@requestedFor", ticket.RequestedForPersonId,
-                    "@received", ticket.dHdTicketReceived, "@load", model.LoadRequesterData) == 0)
+                    "@received", ticket.dHdTicketReceived, "@load", model.LoadRequesterData);
+                if (ticketId == null)
                 {
                     throw new ArgumentException(string.Format("Service {0} not found.", ticket.liHdTicketHdSectionId));
                 }
-                ticket.iHdTicketId = Convert.ToInt32(Sql.Scalar("SELECT SCOPE_IDENTITY()"));
+                ticket.iHdTicketId = (int)ticketId;
                 Sql.Execute("UPDATE tHdTicket SET sHdTicketMessageTag = @tag WHERE iHdTicketId = @ticketId", "@tag", "SD" + ticket.iHdTicketId.ToString("D6"), "@ticketId", ticket.iHdTicketId);
                 actId = Act.Create(ticket.iHdTicketId, ticket.sHdTicket, model.Description, initialAct.ActAuthor, null, initialAct.ActKind, new ActCreateSettings
                 {
