@@ -21,10 +21,11 @@ namespace Mimerex.PortalLibs
         /// </summary>
         private static void LoadFallbackLocalMap()
         {
-            _fallbackLocalMap = new Dictionary<int, int>();
+            var fallbackLocalMap = new Dictionary<int, int>();
 
             // Slovensky jazyk nahradime jeho nejblizsim narodnim bratrem, na hodnotu 1029 
-            _fallbackLocalMap.Add(1051, 1029);
+            fallbackLocalMap.Add(1051, 1029);
+            _fallbackLocalMap = fallbackLocalMap;
         }
 
         /// <summary>

@@ -239,6 +239,12 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
                     sLdapServer += ldapDomainBuilder.ToString();
                 }
 
+                // the directory takes a bind without a password as an anonymous one
+                if (string.IsNullOrEmpty(password))
+                {
+                    return false;
+                }
+
                 try
                 {
                     using (DirectoryEntry directoryEntry = new DirectoryEntry(sLdapServer, sPersonLogin ?? SamAccountName, password))

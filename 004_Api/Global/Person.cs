@@ -1,5 +1,7 @@
 using System;
 using System.Data.SqlClient;
+using System.DirectoryServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -29,11 +31,14 @@ namespace Mimerex.Global
         }
 
         public Person(SqlConnection con, SqlTransaction transaction, string login, string password, string ldapPath)
-            : this(con, transaction, login, password, true)
+            : this(con, transaction, login, password, true, ldapPath)
         {
         }
 
-        private Person(SqlConnection con, SqlTransaction transaction, string login, string password, bool checkPassword)
+        /// <summary>
+        /// A person of the directory (sPersonAdGuid) signs in only when given the directory's path, which checks the password.
+        /// </summary>
+        private Person(SqlConnection con, SqlTransaction transaction, string login, string password, bool checkPassword, string ldapPath = null)
         {
             using (SqlCommand command = new SqlCommand(@"
 SELECT p.iPersonId, p.iPersonLocaleId, p.sPersonPswd, p.sPersonAdGuid
@@ -45,8 +50,9 @@ JOIN tPerson p ON PFL.id = p.iPersonId", con, transaction))
                 {
                     if (reader.Read())
                     {
-                        if (checkPassword
-                            && (reader["sPersonAdGuid"] != DBNull.Value || password == null || !Hash(password).Equals(reader["sPersonPswd"])))
+                        if (checkPassword && (reader["sPersonAdGuid"] != DBNull.Value
+                            ? !AuthenticateWithDirectory(ldapPath, login, password)
+                            : password == null || !Hash(password).Equals(reader["sPersonPswd"])))
                         {
                             return;
                         }
@@ -146,6 +152,27 @@ ORDER BY iPersonId", connection, transaction))
         {
             Id = (int)reader["iPersonId"];
             LocaleId = reader["iPersonLocaleId"] as int?;
+        }
+
+        private static bool AuthenticateWithDirectory(string ldapPath, string login, string password)
+        {
+            if (ldapPath == null || string.IsNullOrEmpty(password))
+            {
+                return false;
+            }
+            try
+            {
+                using (var entry = new DirectoryEntry(ldapPath, login, password))
+                using (var searcher = new DirectorySearcher(entry, "(objectClass=*)") { SearchScope = SearchScope.Base })
+                {
+                    return searcher.FindOne() != null;
+                }
+            }
+            catch (Exception e) when (e is COMException || e.GetType().FullName == "Novell.Directory.Ldap.LdapException")
+            {
+                // the directory refused the name or the password (Mono raises Novell's LdapException)
+                return false;
+            }
         }
 
         private static string Hash(string password)

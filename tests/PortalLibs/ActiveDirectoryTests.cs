@@ -32,6 +32,11 @@ VALUES ('AD User', 'cn=ad.user,cn=Users,dc=mimerex,dc=test', 'mimerex.test/Users
                     Assert.True(WebPerson.AuthenticateWithAD(id, "Secret-123", con, null));
                     Assert.False(WebPerson.AuthenticateWithAD(id, "secret-123", con, null));
                     Assert.False(WebPerson.AuthenticateWithAD(id, "", con, null));
+
+                    // signing in with the directory's path: the directory checks the password
+                    string login = "cn=ad.user,cn=Users,dc=mimerex,dc=test", path = server + "/dc=mimerex,dc=test";
+                    Assert.NotEqual(0, new WebPerson(con, null, login, "Secret-123", path).Id);
+                    Assert.Equal(0, new WebPerson(con, null, login, "secret-123", path).Id);
                 }
             }
             finally

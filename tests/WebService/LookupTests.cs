@@ -34,7 +34,7 @@ namespace Mimerex.Tests.WebService
         [Fact]
         public void GetLastSectionChangeIsTheSetting()
         {
-            ServiceDatabase.Scalar("INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('ServiceDesk_LastSectionsChange', '2024-01-02 03:04:05')");
+            ServiceDatabase.Scalar("INSERT INTO tProperty (sProperty, sPropertyValue, iPropertyValue) VALUES ('ServiceDesk_LastSectionsChange', '2024-01-02 03:04:05', 1)");
             try
             {
                 Assert.Equal("2024-01-02T03:04:05", Service.Text("GetLastSectionChange"));

@@ -71,7 +71,7 @@ namespace Mimerex.API.Common
             }
 
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            object value = type == typeof(string) ? text ?? number : number ?? text;
+            object value = type == typeof(DateTime) ? text : type == typeof(string) ? text ?? number : number ?? text;
             if (value == null)
             {
                 return default(T);

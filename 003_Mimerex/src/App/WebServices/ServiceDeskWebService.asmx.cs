@@ -484,6 +484,15 @@ ORDER BY sHdSection",
                 using(var connScope = MimerexContext.GetConnectionScope())
                 {
                     Database.CheckVersion();
+                    var currentPerson = GetCallingPersonId();
+                    if(currentPerson != null)
+                    {
+                        if(!PersonRights.IsTicketSolverTeamMember((int)currentPerson, ticketId))
+                        {
+                            throw new WsApiOperationException("User does not have permission to edit the request.");
+                        }
+                        creatorId = (int)currentPerson;
+                    }
                     connScope.BeginTransaction();
 
                     //Common db checks
