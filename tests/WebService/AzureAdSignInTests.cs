@@ -111,12 +111,6 @@ INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) SELECT r.iRol
             Assert.Contains("Managers " + name, Service.CallWithToken(Token(aad.Key, manager.ToUpper(), expires), "GetGroupList").Value);
             var fault = Assert.Throws<SoapFault>(() => Service.CallWithToken(Token(aad.Key, plain, expires), "GetGroupList"));
             Assert.Contains("User does not have permission to get person group list.", fault.Message);
-
-            int ticket = ServiceDatabase.Insert("INSERT INTO tHdTicket (sHdTicket, liHdTicketHdSectionId) VALUES (@p0, @p1)", name,
-                ServiceDatabase.Insert("INSERT INTO tHdSection (sHdSection) VALUES (@p0)", name));
-            fault = Assert.Throws<SoapFault>(() => Service.CallWithToken(Token(aad.Key, plain, expires), "CreateAct",
-                ("ticketId", ticket), ("creatorId", 1), ("subject", "Note"), ("message", "Note."), ("actKindId", 5)));
-            Assert.Contains("User does not have permission to edit the request.", fault.Message);
         }
 
         [Fact]

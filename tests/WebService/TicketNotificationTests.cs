@@ -238,15 +238,16 @@ namespace Mimerex.Tests.WebService
         {
             Ticket(true);
             ServiceDatabase.Scalar("INSERT INTO Subscriber (TicketId, PersonId) VALUES (@p0, @p1)", ticket, Person("Copied"));
-            int message = Act(ticket, solver, "Please restart it.", Address("Requester"), Address("Copied"));
-            With("SmtpServer", "127.0.0.1", () =>
+            int message = Act(ticket, solver, "Please restart <it>.", Address("Requester"), Address("Copied"));
+            With("SmtpServer", "127.0.0.1", () => With("HTMLNotifications", 1, () =>
             {
                 Service.Call("NotifySubscribersOnMessageSent", ("actId", message));
 
                 string mail = Mail(Address("Subscriber"), "#" + u + " Printer broken");
-                Assert.Contains("A new message was sent in the request #" + u + ".\r\nPlease restart it.", mail);
+                Assert.Contains("A new message was sent in the request #" + u + ".\r\nPlease restart <it>.", mail);
+                Assert.Contains("Please restart &lt;it&gt;.", mail);
                 Assert.Equal(0, Queued(Address("Copied")));
-            });
+            }));
         }
 
         [Fact]

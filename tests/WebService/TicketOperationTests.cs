@@ -98,7 +98,7 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
             Assert.Equal(1, Queued(Address("Solver")));
 
             Assert.Contains("It is not allowed to create notifications", Assert.Throws<SoapFault>(() => CreateAct(ticket, "S", "M", null, null, null, 11, true)).Message);
-            Assert.Contains("Ticket id -1 not found.", Assert.Throws<SoapFault>(() => CreateAct(-1, "S", "M", null, null, null, 5, true)).Message);
+            Assert.Contains("User does not have permission to edit the request.", Assert.Throws<SoapFault>(() => CreateAct(-1, "S", "M", null, null, null, 5, true)).Message);
         }
 
         [Fact]
@@ -272,6 +272,9 @@ FROM tHdTicket JOIN tAct ON iActId = liHdTicketStartingActId WHERE iHdTicketId =
             Assert.Equal("pic|image/png|010203;log.txt|text/plain|6C6F67", string.Join(";", new[] { "pic", "log.txt" }.Select(name => string.Join("|",
                 Row("SELECT sDocument, sDocumentContentType, oDocument FROM tDocument WHERE liDocumentActId = @p0 AND sDocument = @p1", notification, name)
                 .Select(v => v is byte[] bytes ? BitConverter.ToString(bytes).Replace("-", "") : v)))));
+
+            service.SendMail(new MailMessage(Address("hd"), Address("Requester"), "Reply " + u, "Done."), ticket, true, false);
+            Assert.Equal(new object[] { 1, "Reply " + u, 1 }, LastAct(ticket, "sAct, liActFromPersonId"));
         }
 
         [Fact]

@@ -154,7 +154,7 @@ namespace Mimerex.Helpdesk
             string newLineReplacement = " ";
             if (string.IsNullOrEmpty(body))
             {
-                body = row["mActNotice"].ToString();
+                body = Mail.GetHtmlFriendly(row["mActNotice"].ToString(), false);
                 newLineReplacement = "<br>";
             }
 
@@ -212,7 +212,7 @@ namespace Mimerex.Helpdesk
             int iBodyBegin = htmlMsg.IndexOf("<body", StringComparison.CurrentCultureIgnoreCase);
             int iBodyEnd = htmlMsg.IndexOf("</body>", StringComparison.CurrentCultureIgnoreCase);
 
-            if (iBodyBegin == -1 && iBodyEnd == -1)
+            if (iBodyBegin == -1)
             {
                 return htmlMsg;
             }
@@ -337,7 +337,7 @@ namespace Mimerex.Helpdesk
                                 {
                                     LinkedResourceAttachment attachment = new LinkedResourceAttachment(dbReader["sDocument"] as string, Guid.NewGuid(), id, dbReader["sDocumentContentType"] as string, new MemoryStream((byte[])dbReader["oDocument"]));
                                     attachments.Add(attachment);
-                                    body = body.Replace(match.Value, string.Format("\"cid:{0}\"", attachment.UniqueName));
+                                    body = regex.Replace(body, m => m.Groups[1].Value == match.Groups[1].Value ? string.Format("\"cid:{0}\"", attachment.UniqueName) : m.Value);
                                 }
                             }
                         }
@@ -412,7 +412,7 @@ namespace Mimerex.Helpdesk
                 {
                     bool isMsgNull = string.IsNullOrEmpty(message);
                     bool isHMTLMsgNull = string.IsNullOrEmpty(HTMLmessage);
-                    if (isMsgNull || isHMTLMsgNull)
+                    if (isMsgNull && isHMTLMsgNull)
                     {
                         throw new ArgumentException("Email message body can not be empty.");
                     }

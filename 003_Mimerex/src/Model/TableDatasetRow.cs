@@ -376,8 +376,9 @@ namespace Mimerex.Helpdesk
 
             if (row[account.DatabaseField].ToString().Length > 0)
             {
-                table += @", " + System.Net.WebUtility.HtmlEncode(row[account.DatabaseField].ToString()) + "</span>";
+                table += @", " + System.Net.WebUtility.HtmlEncode(row[account.DatabaseField].ToString());
             }
+            table += "</span>";
 
             table += @"<br><span class =""ticket_table_header_name_font"">" + System.Net.WebUtility.HtmlEncode(row[caption.DatabaseField].ToString() + " " + row[name.DatabaseField].ToString());
 

@@ -518,6 +518,10 @@ order by va.dAct Asc";
                             }
                         }
                     }
+                    if (personId == 0)
+                    {
+                        personId = API.Common.Person.GetSystem().iPersonId;
+                    }
 
                     string bodyPlain = null;
                     string bodyHtml = null;

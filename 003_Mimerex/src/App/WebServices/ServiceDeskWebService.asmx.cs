@@ -485,13 +485,9 @@ ORDER BY sHdSection",
                 {
                     Database.CheckVersion();
                     var currentPerson = GetCallingPersonId();
-                    if(currentPerson != null)
+                    if(currentPerson != null && !PersonRights.IsTicketSolverTeamMember((int)currentPerson, ticketId))
                     {
-                        if(!PersonRights.IsTicketSolverTeamMember((int)currentPerson, ticketId))
-                        {
-                            throw new WsApiOperationException("User does not have permission to edit the request.");
-                        }
-                        creatorId = (int)currentPerson;
+                        throw new WsApiOperationException("User does not have permission to edit the request.");
                     }
                     connScope.BeginTransaction();
 

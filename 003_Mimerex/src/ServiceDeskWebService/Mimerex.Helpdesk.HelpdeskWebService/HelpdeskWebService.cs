@@ -65,13 +65,14 @@ namespace Mimerex.Helpdesk
                     tblGroupMembers = TableDatasetRow.GetGroupMembers(
                         "bHdSectionPersonNotifySolverOnHdTicketPassed = 1", oldSolverGroupId, hdSectionId);
 
-                if (wasSolverPerson && oldSolverPersonId != newSolverPersonId && oldSolverPersonId != actFromPersonId && (hasNewSolverPersonId && NotificationHelper.CanNotifyOnTicketPassed(hdSectionId) || !hasNewSolverPersonId && NotificationHelper.CanNotifyOnReturnedToOperators(hdSectionId))  ||  wasSolverGroup && tblGroupMembers.Rows.Count > 0)
+                bool notifyOldSolverPerson = wasSolverPerson && oldSolverPersonId != newSolverPersonId && oldSolverPersonId != actFromPersonId && (hasNewSolverPersonId && NotificationHelper.CanNotifyOnTicketPassed(hdSectionId) || !hasNewSolverPersonId && NotificationHelper.CanNotifyOnReturnedToOperators(hdSectionId));
+                if (notifyOldSolverPerson  ||  wasSolverGroup && tblGroupMembers.Rows.Count > 0)
                 {
                     int langIndex = LangIndex();
                     int cultureId;
                     int personId;
 
-                    if (wasSolverPerson)
+                    if (notifyOldSolverPerson)
                     {
                         cultureId = SetCulture(rowOldSolverPerson["iPersonLocaleId"] as int?, langIndex);
                         personId = oldSolverPersonId;
@@ -88,7 +89,7 @@ namespace Mimerex.Helpdesk
 
                     if (opEmail != null)
                         email.From = opEmail;
-                    if (wasSolverPerson)
+                    if (notifyOldSolverPerson)
                     {
                         if (String.IsNullOrEmpty(rowOldSolverPerson["dPersonRemoved"].ToString())
                             && (bool)rowOldSolverPerson["bHidden"] == false)
@@ -123,8 +124,8 @@ namespace Mimerex.Helpdesk
                     }
 
                     textBody += Environment.NewLine;
-                    textBody += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, wasSolverPerson, !isSelfNotice);
-                    html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, wasSolverPerson, !isSelfNotice);
+                    textBody += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, notifyOldSolverPerson, !isSelfNotice);
+                    html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, notifyOldSolverPerson, !isSelfNotice);
                     html += "<br /><br /></td></tr></table></body></html>";
                     html = html.Replace("\r\n", "<br />");
 

@@ -330,7 +330,7 @@ namespace Mimerex.Helpdesk
                         mailMessage.Subject = string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject((int)row["iHdTicketId"]);
                         mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
 
-                        var plainText = Mail.GetHtmlFriendly(RequestWasRejectedDot);
+                        var plainText = RequestWasRejectedDot;
 
                         string msgHtml = Mail.GetClearHtmlHead();
                         msgHtml += Mail.GetHtmlFriendly(RequestWasRejectedDot);
@@ -614,7 +614,7 @@ namespace Mimerex.Helpdesk
                         }
 
                         //*** Stuktura emailu
-                        Mail.AddContentToEmail(ref mailMessage, plainText, msgHtml, linkedResourceAttachments, approvalDocuments.Tables["Document"]);
+                        Mail.AddContentToEmail(ref mailMessage, plainText, htmlEnabled ? msgHtml : string.Empty, linkedResourceAttachments, approvalDocuments.Tables["Document"]);
 
                         if (htmlEnabled && !string.IsNullOrEmpty(msgHtml) && feedbackEnabled)
                         {
