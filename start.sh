@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the Mimerex Service Desk web service: PostgreSQL, the SQL Server stand-in (stubs/SqlServer), the database
-# (created and loaded from 003_Mimerex/Database on the first start), the web host (nginx + mono-fastcgi-server4) and slapd
+# (created and loaded from Mimerex.Helpdesk/Database on the first start), the web host (nginx + mono-fastcgi-server4) and slapd
 # standing in for Active Directory (loaded from ldap/directory.ldif on the first start).
 # It also starts the SMTP server (aiosmtpd, messages into the Maildir .run/mail) and points the database's SMTP settings at it.
 # Ports can be set with MIMEREX_PG_PORT, MIMEREX_TDS_PORT, MIMEREX_FCGI_PORT, MIMEREX_HTTP_PORT, MIMEREX_SMTP_PORT and MIMEREX_LDAP_PORT.
@@ -15,7 +15,7 @@ SMTP_PORT=${MIMEREX_SMTP_PORT:-2525}
 LDAP_PORT=${MIMEREX_LDAP_PORT:-3890}
 PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
 PGBIN=/usr/lib/postgresql/15/bin
-SITE=$ROOT/003_Mimerex/site
+SITE=$ROOT/Mimerex.Helpdesk/site
 mkdir -p "$RUN"
 
 dotnet build "$ROOT/Mimerex.sln" -nologo -v q
@@ -29,7 +29,7 @@ su postgres -c "$PGBIN/pg_ctl -D '$RUN/pg/data' -o '-p $PG_PORT -c listen_addres
 
 if [ -z "$(psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -tAc "SELECT 1 FROM pg_database WHERE datname = 'mimerex'")" ]; then
     dotnet "$STANDIN" --pg "$PG" --create mimerex \
-        --script "$ROOT/003_Mimerex/Database/Schema.sql" --script "$ROOT/003_Mimerex/Database/Data.sql"
+        --script "$ROOT/Mimerex.Helpdesk/Database/Schema.sql" --script "$ROOT/Mimerex.Helpdesk/Database/Data.sql"
 fi
 
 psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -d mimerex -qc "DELETE FROM dbo.tproperty WHERE sproperty IN ('SmtpServer', 'SmtpPort');

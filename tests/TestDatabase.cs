@@ -10,7 +10,7 @@ using Xunit;
 namespace Mimerex.Tests
 {
     /// <summary>
-    /// A fresh database "mimerex_test", created and loaded from 003_Mimerex/Database through the SQL Server stand-in that start.sh runs.
+    /// A fresh database "mimerex_test", created and loaded from Mimerex.Helpdesk/Database through the SQL Server stand-in that start.sh runs.
     /// </summary>
     public class TestDatabase
     {
@@ -26,7 +26,7 @@ namespace Mimerex.Tests
         {
             string standIn = Directory.GetFiles(Path.Combine(Root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
-            string database = Path.Combine(Root, "003_Mimerex", "Database");
+            string database = Path.Combine(Root, "Mimerex.Helpdesk", "Database");
             string pg = "Host=127.0.0.1;Username=postgres;Port=" + (Environment.GetEnvironmentVariable("MIMEREX_PG_PORT") ?? "54330");
             var start = new ProcessStartInfo("dotnet",
                 $"\"{standIn}\" --pg \"{pg}\" --create {Name} --script \"{Path.Combine(database, "Schema.sql")}\" --script \"{Path.Combine(database, "Data.sql")}\"")

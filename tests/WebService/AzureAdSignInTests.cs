@@ -18,7 +18,7 @@ namespace Mimerex.Tests.WebService
         public const string TenantId = "3e9a7b1d-5c2f-4e88-b6a0-8d4c1e2f9a17";
         private const string SecretKeySetting = "<add key=\"SecretKeyAuth.Key\" value=\"local-secret-key\" />";
 
-        private readonly string webConfig = Path.Combine(TestDatabase.Root, "003_Mimerex", "site", "web.config");
+        private readonly string webConfig = Path.Combine(TestDatabase.Root, "Mimerex.Helpdesk", "site", "web.config");
         private readonly string original;
 
         public RSA Key { get; } = new RSACryptoServiceProvider(2048);

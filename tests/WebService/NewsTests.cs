@@ -138,7 +138,7 @@ namespace Mimerex.Tests.WebService
             string root = SmtpServer.Root;
             using (Process load = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" --pg \"Host=127.0.0.1;Port={1};Username=postgres\" --create mimerex_tenant --script \"{2}\" --script \"{3}\"",
                 Path.Combine(root, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll"), Environment.GetEnvironmentVariable("MIMEREX_PG_PORT") ?? "54330",
-                Path.Combine(root, "003_Mimerex", "Database", "Schema.sql"), Path.Combine(root, "003_Mimerex", "Database", "Data.sql"))) { UseShellExecute = false }))
+                Path.Combine(root, "Mimerex.Helpdesk", "Database", "Schema.sql"), Path.Combine(root, "Mimerex.Helpdesk", "Database", "Data.sql"))) { UseShellExecute = false }))
             {
                 load.WaitForExit();
                 Assert.Equal(0, load.ExitCode);
@@ -148,7 +148,7 @@ namespace Mimerex.Tests.WebService
             Tenant("INSERT INTO tPerson (sPerson, sPersonEmail, sPersonLogin) VALUES ('Admin', @p0, 'admin'), ('User', @p1, 'user'), ('No login', @p2, NULL)", Address("Admin"), Address("User"), Address("NoLogin"));
             Tenant("INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) SELECT 1, iPersonId FROM tPerson WHERE sPersonLogin = 'admin'");
 
-            string webConfig = Path.Combine(root, "003_Mimerex", "site", "web.config");
+            string webConfig = Path.Combine(root, "Mimerex.Helpdesk", "site", "web.config");
             string original = File.ReadAllText(webConfig);
             using (new SmtpServer())
             {
