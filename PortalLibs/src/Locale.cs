@@ -14,23 +14,23 @@ namespace Mimerex.PortalLibs
         /// Dictionary pro jazyky, ktere jsou podporovany na DB, pouzivaji se i v systemech, ale 
         /// pouzit se neda to, kvuli tomu, ze v .Net atp nejsou podporovany
         /// </summary>
-        static Dictionary<int, int> _fallbackLocalMap;
+        static Dictionary<int, int> _fallbackLocaleMap;
 
         /// <summary>
         /// Metoda, ktera naplni kolekci s parovanim LCID jazyk:jazyk, ktery je aktualne podporovan.
         /// </summary>
-        private static void LoadFallbackLocalMap()
+        private static void LoadFallbackLocaleMap()
         {
-            var fallbackLocalMap = new Dictionary<int, int>();
+            var fallbackLocaleMap = new Dictionary<int, int>();
 
             // Slovensky jazyk nahradime jeho nejblizsim narodnim bratrem, na hodnotu 1029 
-            fallbackLocalMap.Add(1051, 1029);
-            _fallbackLocalMap = fallbackLocalMap;
+            fallbackLocaleMap.Add(1051, 1029);
+            _fallbackLocaleMap = fallbackLocaleMap;
         }
 
         /// <summary>
         /// Metoda, ktera vrati, ktery z LCID je aktualne podporovany. Pokud existuje resource soubor pro pozadovany jazyk,
-        /// LCID nemenime, jinak se pouzije nahrada z mapy LoadFallbackLocalMap, pripadne invariantni jazyk.
+        /// LCID nemenime, jinak se pouzije nahrada z mapy LoadFallbackLocaleMap, pripadne invariantni jazyk.
         /// </summary>
         /// <param name="globalResourcesPath">cesta k resources, muze byt jiny nez v projektech dane firmy</param>
         /// <param name="requestedLCID">LCID, ktery je v DB</param>
@@ -42,7 +42,7 @@ namespace Mimerex.PortalLibs
 
         /// <summary>
         /// Metoda, ktera vrati, ktery z LCID je aktualne podporovany. Pokud existuje resource soubor pro pozadovany jazyk,
-        /// LCID nemenime, jinak se pouzije nahrada z mapy LoadFallbackLocalMap, pripadne invariantni jazyk.
+        /// LCID nemenime, jinak se pouzije nahrada z mapy LoadFallbackLocaleMap, pripadne invariantni jazyk.
         /// </summary>
         /// <param name="globalResourcesPath">cesta k resources, muze byt jiny nez v projektech dane firmy</param>
         /// <param name="requestedLCID">LCID, ktery je v DB</param>
@@ -53,9 +53,9 @@ namespace Mimerex.PortalLibs
             int locale = requestedLCID;
 
             // Nacteni mapy s parovanim pro jazyky
-            if (_fallbackLocalMap == null)
+            if (_fallbackLocaleMap == null)
             {
-                LoadFallbackLocalMap();
+                LoadFallbackLocaleMap();
             }
 
             string cultureFilePath;
@@ -77,14 +77,14 @@ namespace Mimerex.PortalLibs
 
             if (!File.Exists(cultureFilePath))
             {
-                if (_fallbackLocalMap.ContainsKey(locale))
+                if (_fallbackLocaleMap.ContainsKey(locale))
                 {
-                    locale = _fallbackLocalMap[locale];
+                    locale = _fallbackLocaleMap[locale];
                 }
                 else
                 {
                     // Defaultni jazyk je invariantni (vychozi resources)
-                    locale = 127;
+                    locale = CultureInfo.InvariantCulture.LCID;
                 }
             }
 
