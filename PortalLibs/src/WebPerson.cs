@@ -142,8 +142,8 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
                     passwordParameter.Value = CalculateSha1(password);
                 }
                 object result = getPasswordCommand.ExecuteScalar();
-                if (result is int)
-                    return ((int)result) == 1;
+                if (result is int count)
+                    return count == 1;
                 return false;
             }
         }
@@ -180,8 +180,8 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
         public static string CalculateSha1(string text)
         {
             Byte[] bytes = Encoding.GetEncoding(1250).GetBytes(text);
-            SHA1CryptoServiceProvider shaM = new SHA1CryptoServiceProvider();
-            return BitConverter.ToString(shaM.ComputeHash(bytes)).Replace("-", "");
+            SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+            return BitConverter.ToString(sha1.ComputeHash(bytes)).Replace("-", "");
         }
 
         public static bool AuthenticateWithAD(int PersonId, string password, SqlConnection connection, SqlTransaction transaction)
@@ -227,11 +227,11 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
             {
                 if (sLdapDomain.Length > 0)
                 {
-                    foreach (string domainDomain in aDomains)
+                    foreach (string domainComponent in aDomains)
                     {
                         if (!firstDomainElement) ldapDomainBuilder.Append(",DC=");
                         else ldapDomainBuilder.Append("DC=");
-                        ldapDomainBuilder.Append(domainDomain);
+                        ldapDomainBuilder.Append(domainComponent);
                         firstDomainElement = false;
                     }
 
