@@ -46,7 +46,7 @@ namespace Mimerex.API.SD
         internal static int InsertEvent(int ticketId, int personId, string subject, HtmlTextModel text, Operation operation, int? relationId = null)
         {
             tPerson author = Common.Person.GetById(personId) ?? new tPerson { iPersonId = personId };
-            return Insert(ticketId, 9, subject, text, author, DateTime.UtcNow, null, null, null, (int)operation, relationId);
+            return Insert(ticketId, (int)tActKind.ActKind.Event, subject, text, author, DateTime.UtcNow, null, null, null, (int)operation, relationId);
         }
 
         internal static int Insert(int ticketId, int actKindId, string subject, HtmlTextModel text, tPerson from, DateTime created, string to, string cc, bool? showToRequester, int? operationId, int? relationId)
