@@ -601,14 +601,14 @@ namespace Mimerex.Helpdesk
 
                         rtfBody = msgHtml;
 
-                        Rebex.Mail.LinkedResource resynote = null;
-                        Rebex.Mail.LinkedResource resynknow = null;
+                        Rebex.Mail.LinkedResource satisfiedImage = null;
+                        Rebex.Mail.LinkedResource unsatisfiedImage = null;
 
                         if (requesterAuthorityInvolved)
                         {
-                            (resynote, resynknow) = NotificationHelper.SatisfactionFeedbackHelper();
+                            (satisfiedImage, unsatisfiedImage) = NotificationHelper.SatisfactionFeedbackHelper();
 
-                            NotificationHelper.ProcessFeedback(ticketId, ref plainText, ref msgHtml, out feedbackEnabled, resynote.ContentId.Id, resynknow.ContentId.Id);
+                            NotificationHelper.ProcessFeedback(ticketId, ref plainText, ref msgHtml, out feedbackEnabled, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id);
 
                             rtfBody = rtfBody.Replace("[$FeedbackGeneralForm$]", "");
                         }
@@ -618,8 +618,8 @@ namespace Mimerex.Helpdesk
 
                         if (htmlEnabled && !string.IsNullOrEmpty(msgHtml) && feedbackEnabled)
                         {
-                            mailMessage.Resources.Add(resynote);
-                            mailMessage.Resources.Add(resynknow);
+                            mailMessage.Resources.Add(satisfiedImage);
+                            mailMessage.Resources.Add(unsatisfiedImage);
                         }
 
                         mailMessages.Add(address.Address, mailMessage);

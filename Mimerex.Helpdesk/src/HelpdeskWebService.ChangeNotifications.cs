@@ -396,21 +396,21 @@ namespace Mimerex.Helpdesk
                     string html = "";
                     List<LinkedResourceAttachment> resources = new List<LinkedResourceAttachment>();
 
-                    LinkedResource poziceImg = null;
-                    LinkedResource necoJinehoImg = null;
-                    string tableActionUrl = "";
-                    bool pridatObrazky = false;
+                    LinkedResource satisfiedImage = null;
+                    LinkedResource unsatisfiedImage = null;
+                    string subject = "";
+                    bool hasSatisfactionFeedback = false;
 
                     var pictures = NotificationHelper.SatisfactionFeedbackHelper();
-                    poziceImg = pictures.Item1;
-                    necoJinehoImg = pictures.Item2;
+                    satisfiedImage = pictures.Item1;
+                    unsatisfiedImage = pictures.Item2;
 
                     bool customNotificationUsed = NotificationHelper.CustomNotification(actTableRow, cultureId, "NotifyUserOnHdTicketDeadlineChanged",
-                            message ?? "", htmlMessage ?? "", out tableActionUrl, out textBody, out html, out pridatObrazky, out _, poziceImg.ContentId.Id, necoJinehoImg.ContentId.Id);
+                            message ?? "", htmlMessage ?? "", out subject, out textBody, out html, out hasSatisfactionFeedback, out _, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id);
 
                     if (customNotificationUsed)
                     {
-                        email.Subject = tableActionUrl;
+                        email.Subject = subject;
                         email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
                         string plainText = textBody;
                         string hhtml = html;
@@ -418,10 +418,10 @@ namespace Mimerex.Helpdesk
                         hhtml += Mail.GetHtmlEnd();
 
                         Mail.AddContentToEmail(ref email, plainText, notifyHTML ? hhtml : string.Empty, resources, null);
-                        if (notifyHTML && !string.IsNullOrEmpty(hhtml) && pridatObrazky)
+                        if (notifyHTML && !string.IsNullOrEmpty(hhtml) && hasSatisfactionFeedback)
                         {
-                            email.Resources.Add(poziceImg);
-                            email.Resources.Add(necoJinehoImg);
+                            email.Resources.Add(satisfiedImage);
+                            email.Resources.Add(unsatisfiedImage);
                         }
                     }
                     else

@@ -91,7 +91,7 @@ namespace Mimerex.Helpdesk
 						Convert.ToInt32(row["iHdTicketId"]),
 						true);
 					List<LinkedResourceAttachment> clientAttachedImages = new List<LinkedResourceAttachment>();
-					bool customTemplateWithCollaborationLinksExists, hasSupportRelatedInfo;
+					bool hasSatisfactionFeedback, htmlNotificationsEnabled;
 					if (NotificationHelper.CustomNotification(
 						actRow,
 						personId,
@@ -101,8 +101,8 @@ namespace Mimerex.Helpdesk
 						out subject,
 						out plainMsg,
 						out htmlMsg,
-						out customTemplateWithCollaborationLinksExists,
-						out hasSupportRelatedInfo, null, null))
+						out hasSatisfactionFeedback,
+						out htmlNotificationsEnabled, null, null))
 					{
 						mail.Subject = subject;
 						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
@@ -436,12 +436,12 @@ namespace Mimerex.Helpdesk
 					plainMsg = ""; htmlHeader = ""; htmlMsg = ""; subject = "";
 					List<LinkedResourceAttachment> clientAttachedImages = new List<LinkedResourceAttachment>();
 
-					Rebex.Mail.LinkedResource imageSmileEnabled = null;
-					Rebex.Mail.LinkedResource imageSmileDisabled = null;
+					Rebex.Mail.LinkedResource satisfiedImage = null;
+					Rebex.Mail.LinkedResource unsatisfiedImage = null;
 					bool customTemplateWithSatisfactionFeedbackExists;
 
 					// SatisfactionFeedback images
-					(imageSmileEnabled, imageSmileDisabled) = NotificationHelper.SatisfactionFeedbackHelper();
+					(satisfiedImage, unsatisfiedImage) = NotificationHelper.SatisfactionFeedbackHelper();
 
 					if (NotificationHelper.CustomNotification(
 						actRow,
@@ -453,7 +453,7 @@ namespace Mimerex.Helpdesk
 						out plainMsg,
 						out htmlMsg,
 						out customTemplateWithSatisfactionFeedbackExists,
-						out var hasSupportRelatedInfo, imageSmileEnabled.ContentId.Id, imageSmileDisabled.ContentId.Id))
+						out var htmlNotificationsEnabled, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id))
 					{
 						mail.Subject = subject;
 						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
@@ -467,8 +467,8 @@ namespace Mimerex.Helpdesk
 						// if HTML notification is desired AND we have something to notify AND custom template HTML contains satisfaction feedback
 						if ((htmlEnabled && !string.IsNullOrEmpty(htmlMsg)) && customTemplateWithSatisfactionFeedbackExists)
 						{
-							mail.Resources.Add(imageSmileEnabled);
-							mail.Resources.Add(imageSmileDisabled);
+							mail.Resources.Add(satisfiedImage);
+							mail.Resources.Add(unsatisfiedImage);
 						}
 					}
 					else
@@ -596,7 +596,7 @@ namespace Mimerex.Helpdesk
 						Convert.ToInt32(row["iHdTicketId"]),
 						true);
 					List<LinkedResourceAttachment> clientAttachedImages = new List<LinkedResourceAttachment>();
-					bool customTemplateWithCollaborationLinksExists, hasSupportRelatedInfo;
+					bool hasSatisfactionFeedback, htmlNotificationsEnabled;
 					if (NotificationHelper.CustomNotification(
 						actRow,
 						personId,
@@ -606,8 +606,8 @@ namespace Mimerex.Helpdesk
 						out subject,
 						out plainMsg,
 						out htmlMsg,
-						out customTemplateWithCollaborationLinksExists,
-						out hasSupportRelatedInfo, null, null))
+						out hasSatisfactionFeedback,
+						out htmlNotificationsEnabled, null, null))
 					{
 						mail.Subject = subject;
 						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);

@@ -263,24 +263,24 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     textMessage = StringLib.StripHtml(embeddedHtmlMessage);
                     embeddedHtmlMessage = embeddedHtmlMessage.Replace("\r\n", "<br />");
 
-                    LinkedResource grin = null;
-                    LinkedResource grout = null;
+                    LinkedResource satisfiedImage = null;
+                    LinkedResource unsatisfiedImage = null;
                     bool hasSatisfactionFeedback = false;
                     if (int.Parse(row["requester"].ToString()) == 1 && iAddSatisfactionFeedback)
                     {
-                        (grin, grout) = NotificationHelper.SatisfactionFeedbackHelper();
+                        (satisfiedImage, unsatisfiedImage) = NotificationHelper.SatisfactionFeedbackHelper();
                         
                         // add satisfaction feedback to notification to requestor 
 
-                        NotificationHelper.ProcessFeedback(ticketId, ref textMessage, ref embeddedHtmlMessage, out hasSatisfactionFeedback, grin.ContentId.Id, grout.ContentId.Id);
+                        NotificationHelper.ProcessFeedback(ticketId, ref textMessage, ref embeddedHtmlMessage, out hasSatisfactionFeedback, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id);
                         // remove the comment after replace
                         cannedPlainResponse = cannedPlainResponse.Replace("[$FeedbackGeneralForm$]", "");
                     }
                     Mail.AddContentToEmail(ref message, textMessage, bHtmlNotificationsEnabled ? embeddedHtmlMessage : string.Empty, mailAttachments, attachments.Tables["Document"]);
                     if (bHtmlNotificationsEnabled && !string.IsNullOrEmpty(embeddedHtmlMessage) && hasSatisfactionFeedback)
                     {
-                        message.Resources.Add(grin);
-                        message.Resources.Add(grout);
+                        message.Resources.Add(satisfiedImage);
+                        message.Resources.Add(unsatisfiedImage);
                     }
 
                     MailAddress to;
@@ -467,16 +467,16 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                         string limitedReopenLineMessage = NotificationHelper.CreateReopenLimitLine((int)row["iHdTicketId"], (int)row["iPersonId"]);
                         List<LinkedResourceAttachment> mailAttachments = new List<LinkedResourceAttachment>();
 
-                        LinkedResource grin = null;
-                        LinkedResource grout = null;
+                        LinkedResource satisfiedImage = null;
+                        LinkedResource unsatisfiedImage = null;
 
                         bool hasSatisfactionFeedback = false;
 
 
-                        (grin, grout) = NotificationHelper.SatisfactionFeedbackHelper();
+                        (satisfiedImage, unsatisfiedImage) = NotificationHelper.SatisfactionFeedbackHelper();
 
                         if (NotificationHelper.CustomNotification(row2, previousLangId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
-                            out subject, out textBody, out htmlBody, out hasSatisfactionFeedback,out bool htmlNotificationsEnabled, grin.ContentId.Id, grout.ContentId.Id))
+                            out subject, out textBody, out htmlBody, out hasSatisfactionFeedback,out bool htmlNotificationsEnabled, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id))
                         {
                             // The messages for notifications are defined in the settings
 
@@ -512,8 +512,8 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                             if (feedbackUrl != null)
                             {
                                 resolvedMessage = resolvedMessage + "<p class=\"base_font\" style=\"margin-bottom:4px;\">" + Res.GlobalResource.FeedbackSatisfied + "</p>";
-                                resolvedMessage = resolvedMessage + "<table style=\"margin-bottom:10px;\"><tr><td class=\"img_satisfied\" style=\"text-align:center;padding:0px 12px 6px 12px;margin-right:14px;\"><a style=\"text-decoration:none;color:#0868a3;\" href=\"" + feedbackUrl + "&FeedbackGeneral=satisfied\"><img src='cid:" + grin.ContentId.Id + "' alt=\"" + Res.GlobalResource.FeedbackValue1 + "\"/><br>" + Res.GlobalResource.FeedbackValue1 + "</a></td>";
-                                resolvedMessage = resolvedMessage + "<td class=\"img_satisfied\" style=\"text-align:center;padding:0px 12px 6px 12px;\"><a style=\"text-decoration:none;color:#0868a3;\" href=\"" + feedbackUrl + "&FeedbackGeneral=unsatisfied\"><img src='cid:" + grout.ContentId.Id + "' alt=\"" + Res.GlobalResource.FeedbackValue2 + "\"/><br>" + Res.GlobalResource.FeedbackValue2 + "</a></td></tr></table>";
+                                resolvedMessage = resolvedMessage + "<table style=\"margin-bottom:10px;\"><tr><td class=\"img_satisfied\" style=\"text-align:center;padding:0px 12px 6px 12px;margin-right:14px;\"><a style=\"text-decoration:none;color:#0868a3;\" href=\"" + feedbackUrl + "&FeedbackGeneral=satisfied\"><img src='cid:" + satisfiedImage.ContentId.Id + "' alt=\"" + Res.GlobalResource.FeedbackValue1 + "\"/><br>" + Res.GlobalResource.FeedbackValue1 + "</a></td>";
+                                resolvedMessage = resolvedMessage + "<td class=\"img_satisfied\" style=\"text-align:center;padding:0px 12px 6px 12px;\"><a style=\"text-decoration:none;color:#0868a3;\" href=\"" + feedbackUrl + "&FeedbackGeneral=unsatisfied\"><img src='cid:" + unsatisfiedImage.ContentId.Id + "' alt=\"" + Res.GlobalResource.FeedbackValue2 + "\"/><br>" + Res.GlobalResource.FeedbackValue2 + "</a></td></tr></table>";
                                 hasSatisfactionFeedback = true;
                             }
 
@@ -528,8 +528,8 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                         Mail.AddContentToEmail(ref emailMessage, textBody, bHtmlNotificationsEnabled ? resolvedMessage : string.Empty, mailAttachments, null);
                         if (bHtmlNotificationsEnabled && !string.IsNullOrEmpty(resolvedMessage) && hasSatisfactionFeedback)
                         {
-                            emailMessage.Resources.Add(grin);
-                            emailMessage.Resources.Add(grout);
+                            emailMessage.Resources.Add(satisfiedImage);
+                            emailMessage.Resources.Add(unsatisfiedImage);
                         }
 
                         Act.SetAttachments(emailMessage, actId, htmlMessage); //so that requester gets the final notification with attachments aswell
