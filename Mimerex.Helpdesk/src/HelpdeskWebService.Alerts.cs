@@ -240,8 +240,8 @@ namespace Mimerex.Helpdesk
                     mm.From.Add(sectionAddress);
                 }
                 int ticketId = (int)drOper["iHdTicketId"];
-                bool ccSolvers;
-                Mail.GetRecipients(operTable, sectionAddress, ref mm, out ccSolvers);
+                bool isSelfNotice;
+                Mail.GetRecipients(operTable, sectionAddress, ref mm, out isSelfNotice);
                 List<LinkedResourceAttachment> embeddedAttachments = new List<LinkedResourceAttachment>(); // embedded attachments
                 if (mm.To.Count > 0)
                 {
@@ -250,8 +250,8 @@ namespace Mimerex.Helpdesk
 
                     if (!NotificationHelper.ComposeCustomNotification(ref mm, "NotifySolverOnHdTicketOpen", htmlEnabled, message ?? "", htmlMessage ?? "", drAct, langId))
                     {
-                        string ticketTable = TableDatasetRow.GetHdTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, hdSectionId, false, !ccSolvers, null);
-                        string ticketTableHtml = TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, hdSectionId, false, !ccSolvers);
+                        string ticketTable = TableDatasetRow.GetHdTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, hdSectionId, false, !isSelfNotice, null);
+                        string ticketTableHtml = TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, hdSectionId, false, !isSelfNotice);
 
                         mm.Subject = string.Format(Resources.GlobalResource.ParamParam, drOper["sHdTicketMessageTag"].ToString(), drOper["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject(ticketId);
                         mm.Subject = mm.Subject.Length > 160 ? mm.Subject.Remove(160) : mm.Subject;

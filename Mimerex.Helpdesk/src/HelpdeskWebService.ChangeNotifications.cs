@@ -70,17 +70,17 @@ namespace Mimerex.Helpdesk
                 {
                     int langIndex = LangIndex();
                     int cultureId;
-                    int personId;
+                    int recordId;
 
                     if (notifyOldSolverPerson)
                     {
                         cultureId = SetCulture(rowOldSolverPerson["iPersonLocaleId"] as int?, langIndex);
-                        personId = oldSolverPersonId;
+                        recordId = oldSolverPersonId;
                     }
                     else
                     {
                         cultureId = SetCulture(tblGroupMembers.Rows[0]["DefaultLanguageId"] as int?, langIndex);
-                        personId = hdSectionId;
+                        recordId = hdSectionId;
                     }
 
                     MailMessage email = new MailMessage();
@@ -124,8 +124,8 @@ namespace Mimerex.Helpdesk
                     }
 
                     textBody += Environment.NewLine;
-                    textBody += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, notifyOldSolverPerson, !isSelfNotice);
-                    html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, notifyOldSolverPerson, !isSelfNotice);
+                    textBody += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, recordId, notifyOldSolverPerson, !isSelfNotice);
+                    html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, recordId, notifyOldSolverPerson, !isSelfNotice);
                     html += "<br /><br /></td></tr></table></body></html>";
                     html = html.Replace("\r\n", "<br />");
 
@@ -142,18 +142,18 @@ namespace Mimerex.Helpdesk
                     DataRow rowOperator = tblOperators.Rows[0];
 
                     int cultureId;
-                    int personId;
+                    int recordId;
                     int langIndex = LangIndex();
 
                     if (hasNewSolverPersonId)
                     {
                         cultureId = SetCulture(rowOperator["iPersonLocaleId"] as int?, langIndex);
-                        personId = newSolverPersonId;
+                        recordId = newSolverPersonId;
                     }
                     else
                     {
                         cultureId = SetCulture(rowOperator["DefaultLanguageId"] as int?, langIndex);
-                        personId = hdSectionId;
+                        recordId = hdSectionId;
                     }
 
                     MailMessage email = new MailMessage();
@@ -211,21 +211,21 @@ namespace Mimerex.Helpdesk
                             textBody += string.Format(GlobalResource.BrBrMessageColonBrParamBrBr, message);
 
                             textBody += Environment.NewLine;
-                            textBody += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, hasNewSolverPersonId, !isSelfNotice);
+                            textBody += TableDatasetRow.GetHdTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, recordId, hasNewSolverPersonId, !isSelfNotice);
                             textBody += GetTicketUrl(iHdTicketId);
 
                             html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBrBrBr) + "</span>";
                             html = Act.insertHtmlIncludingPictures(html, htmlMessage, message, actId, ref resources);
-                            html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, personId, hasNewSolverPersonId, !isSelfNotice);
+                            html += TableDatasetRow.GetHtmlTicketTable(iHdTicketId, TableDatasetRow.TicketField.AllFields, recordId, hasNewSolverPersonId, !isSelfNotice);
 
                             if (rowAct != null)
                             {
                                 textBody += Environment.NewLine;
-                                textBody += Act.GetOriginalMessage(rowAct, personId, false, true);
+                                textBody += Act.GetOriginalMessage(rowAct, recordId, false, true);
                                 html += "<br />";
-                                string origHtmlMsg = Act.GetOriginalMessageHtml(rowAct, personId, false, true);
+                                string origHtmlMsg = Act.GetOriginalMessageHtml(rowAct, recordId, false, true);
                                 origHtmlMsg = StringLib.ExtractBody(origHtmlMsg);
-                                html = Act.insertHtmlIncludingPictures(html, origHtmlMsg, Act.GetOriginalMessage(rowAct, personId, false, true), (int)rowAct["iActId"], ref resources);
+                                html = Act.insertHtmlIncludingPictures(html, origHtmlMsg, Act.GetOriginalMessage(rowAct, recordId, false, true), (int)rowAct["iActId"], ref resources);
                             }
 
                             html += "<br /><br /></td></tr></table></body></html>";
@@ -287,17 +287,17 @@ namespace Mimerex.Helpdesk
                 {
                     int langIndex = LangIndex();
                     int cultureId;
-                    int personId;
+                    int recordId;
 
                     if (isSolverInDatabase)
                     {
                         cultureId = SetCulture(tblRow["iPersonLocaleId"] as int?, langIndex);
-                        personId = (int)iPersonId;
+                        recordId = (int)iPersonId;
                     }
                     else
                     {
                         cultureId = SetCulture(tblRow["DefaultLanguageId"] as int?, langIndex);
-                        personId = iHdSectionId;
+                        recordId = iHdSectionId;
                     }
 
 
@@ -311,9 +311,9 @@ namespace Mimerex.Helpdesk
                         string html;
 
                         string hdTicketTable = TableDatasetRow.GetHdTicketTable(iHdTicketId,
-                            TableDatasetRow.TicketField.AllFields, personId, isSolverInDatabase, !isSelfNotice);
+                            TableDatasetRow.TicketField.AllFields, recordId, isSolverInDatabase, !isSelfNotice);
                         string htmlHdTicketTable = TableDatasetRow.GetHtmlTicketTable(iHdTicketId,
-                            TableDatasetRow.TicketField.AllFields, personId, isSolverInDatabase, !isSelfNotice);
+                            TableDatasetRow.TicketField.AllFields, recordId, isSolverInDatabase, !isSelfNotice);
 
                         DataRow sectionRow = TableDatasetRow.GetHdSectionRow(newHdSectionId, cultureId);
 

@@ -59,7 +59,7 @@ namespace Mimerex.Helpdesk
 			int defaultLanguageIndex = LangIndex(null);
 			foreach (DataRow row in subscribersTable.Rows)
 			{
-				int personId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
+				int localeId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
 
 				Rebex.Mail.MailMessage mail = new Rebex.Mail.MailMessage();
 
@@ -94,7 +94,7 @@ namespace Mimerex.Helpdesk
 					bool hasSatisfactionFeedback, htmlNotificationsEnabled;
 					if (NotificationHelper.CustomNotification(
 						actRow,
-						personId,
+						localeId,
 						"NotifyUserOnHdTicketDeadlineChanged",
 						message ?? "",
 						htmlMessage ?? "",
@@ -257,7 +257,7 @@ namespace Mimerex.Helpdesk
 				DataRow row = dt.Rows[0];
 				int? solverPersonId = row["liHdTicketSolverPersonId"] as int?;
 				int tmpSolverPersonId = solverPersonId ?? 0;
-				int hdSectionDefaultSolverPersonId = (int)row["liHdTicketHdSectionId"];
+				int hdSectionId = (int)row["liHdTicketHdSectionId"];
 
 				bool solverExist = tmpSolverPersonId > 0;
 
@@ -271,8 +271,8 @@ namespace Mimerex.Helpdesk
 				int hdTicketId = (int)row["iHdTicketId"];
 
 				// Get recipients
-				bool defaultSolverSelected;
-				Mail.GetRecipients(dt, senderAddress, ref mail, out defaultSolverSelected);
+				bool isSelfNotice;
+				Mail.GetRecipients(dt, senderAddress, ref mail, out isSelfNotice);
 
 				// HTML messages support
 				List<LinkedResourceAttachment> clientAttachedImages = new List<LinkedResourceAttachment>();
@@ -282,37 +282,37 @@ namespace Mimerex.Helpdesk
 					solverPersonId = null;
 					int defaultLanguageIndex = LangIndex(solverPersonId);
 
-					int personId;
-					int selectedSolverPersonId;
+					int localeId;
+					int recordId;
 					if (solverExist)
 					{
-						personId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
-						selectedSolverPersonId = tmpSolverPersonId;
+						localeId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
+						recordId = tmpSolverPersonId;
 						isOutOfOffice = GetIsSolverOutOfOffice(tmpSolverPersonId);
 					}
 					else
 					{
-						personId = SetCulture(row["DefaultLanguageId"] as int?, defaultLanguageIndex);
-						selectedSolverPersonId = hdSectionDefaultSolverPersonId;
+						localeId = SetCulture(row["DefaultLanguageId"] as int?, defaultLanguageIndex);
+						recordId = hdSectionId;
 					}
 
 					if ( ! NotificationHelper.ComposeCustomNotification(
 					ref mail, "NotifySolverOnHdTicketOpen", htmlEnabled, message ?? "",
-					htmlMessage ?? "", actRow, personId))
+					htmlMessage ?? "", actRow, localeId))
 					{
 						string plainMsg;
 						string plainTable = TableDatasetRow.GetHdTicketTable(hdTicketId,
 							TableDatasetRow.TicketField.AllFields,
-							selectedSolverPersonId,
+							recordId,
 							solverExist,
-							!defaultSolverSelected, null);
+							!isSelfNotice, null);
 
 						string htmlTable = TableDatasetRow.GetHtmlTicketTable(
 							hdTicketId,
 							TableDatasetRow.TicketField.AllFields,
-							selectedSolverPersonId,
+							recordId,
 							solverExist,
-							!defaultSolverSelected);
+							!isSelfNotice);
 
 						//set [Subject] header
 						mail.Subject = string.Format(Resources.GlobalResource.ParamParam,
@@ -393,7 +393,7 @@ namespace Mimerex.Helpdesk
 			int defaultLanguageIndex = LangIndex(null);
 			foreach (DataRow row in userTable.Rows)
 			{
-				int personId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
+				int localeId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
 
 				Rebex.Mail.MailMessage mail = new Rebex.Mail.MailMessage();
 
@@ -445,7 +445,7 @@ namespace Mimerex.Helpdesk
 
 					if (NotificationHelper.CustomNotification(
 						actRow,
-						personId,
+						localeId,
 						"NotifyUserOnHdTicketSolverOpen",
 						message ?? "",
 						htmlMessage ?? "",
@@ -562,7 +562,7 @@ namespace Mimerex.Helpdesk
 			int defaultLanguageIndex = LangIndex(null);
 			foreach (DataRow row in subscribersTable.Rows)
 			{
-				int personId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
+				int localeId = SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageIndex);
 
 				Rebex.Mail.MailMessage mail = new Rebex.Mail.MailMessage();
 
@@ -599,7 +599,7 @@ namespace Mimerex.Helpdesk
 					bool hasSatisfactionFeedback, htmlNotificationsEnabled;
 					if (NotificationHelper.CustomNotification(
 						actRow,
-						personId,
+						localeId,
 						"NotifyUserOnHdTicketSolverOpen",
 						message ?? "",
 						htmlMessage ?? "",

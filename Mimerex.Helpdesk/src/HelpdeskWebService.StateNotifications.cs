@@ -192,7 +192,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                 
                 foreach (DataRow row in ticketUserAndSubscribers.Rows)
                 {
-                    int previousLangIndex = SetCulture(row["iPersonLocaleId"] as int?, langIndex);
+                    int localeId = SetCulture(row["iPersonLocaleId"] as int?, langIndex);
 
                     MailMessage message = new MailMessage();
                     message.Subject = string.Format(Res.GlobalResource.ParamParam, ticketMessageTag, ticketBody);
@@ -207,7 +207,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     List<LinkedResourceAttachment> mailAttachments = new List<LinkedResourceAttachment>();
                     string textMessage;
                     string embeddedHtmlMessage = Mail.GetClearHtmlHead(); //HTML head only if enabled
-                    string embeddedHtmlBody = GetNotificationForRequesterOnTicketStateChange(ticketId, stateId.Value, previousLangIndex, true, isAfterApproval, requestedActId);
+                    string embeddedHtmlBody = GetNotificationForRequesterOnTicketStateChange(ticketId, stateId.Value, localeId, true, isAfterApproval, requestedActId);
 
                     // Find images from the message that are coming from new linked documents to the case
                     List<int> newlyReffrencedActIds = GetDataActIdsFromMessage(embeddedHtmlBody);
@@ -432,7 +432,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
 
                 foreach (DataRow row in reportedEmails.Rows)
                 {
-                    int previousLangId = SetCulture(row["iPersonLocaleId"] as int?, langIndex);
+                    int localeId = SetCulture(row["iPersonLocaleId"] as int?, langIndex);
 
                     MailMessage emailMessage = new MailMessage();
                     if ((from = Mail.TryMailAddress(row["sHdSectionEmail"].ToString())) != null)
@@ -475,7 +475,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
 
                         (satisfiedImage, unsatisfiedImage) = NotificationHelper.SatisfactionFeedbackHelper();
 
-                        if (NotificationHelper.CustomNotification(row2, previousLangId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
+                        if (NotificationHelper.CustomNotification(row2, localeId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
                             out subject, out textBody, out htmlBody, out hasSatisfactionFeedback,out bool htmlNotificationsEnabled, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id))
                         {
                             // The messages for notifications are defined in the settings
@@ -577,7 +577,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
 
             foreach (DataRow row in reportedEmails.Rows)
             {
-                int previousLangId = SetCulture(row["iPersonLocaleId"] as int?, langIndex);
+                int localeId = SetCulture(row["iPersonLocaleId"] as int?, langIndex);
 
                 MailMessage emailMessage = new MailMessage();
                 if ((from = Mail.TryMailAddress(row["sHdSectionEmail"].ToString())) != null)
@@ -597,7 +597,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     string cancelLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(row["iPersonId"]), Convert.ToInt32(row["iHdTicketId"]), false);
                     string cancelLinkHtml = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(row["iPersonId"]), Convert.ToInt32(row["iHdTicketId"]), true);
                     List<LinkedResourceAttachment> mailAttachments = new List<LinkedResourceAttachment>();
-                    if (NotificationHelper.CustomNotification(row2, previousLangId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
+                    if (NotificationHelper.CustomNotification(row2, localeId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
                         out subject, out textBody, out htmlBody, out bool desiresSatisfactionFeedback, out bool htmlNotificationsEnabled, null, null))
                     {
                         //The messages for notifications are defined in the settings
