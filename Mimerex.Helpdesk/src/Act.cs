@@ -243,24 +243,24 @@ namespace Mimerex.Helpdesk
         internal static void SetAttachments(MailMessage m, int actId, string originalHtml)
         {
             using (var connectionScope = MimerexContext.GetConnectionScope())
-            using (SqlCommand dbCmd8 = new SqlCommand("SELECT * FROM tDocument WHERE liDocumentActId = @ActId", connectionScope.LegacyConnection, connectionScope.LegacyTransaction))
+            using (SqlCommand command = new SqlCommand("SELECT * FROM tDocument WHERE liDocumentActId = @ActId", connectionScope.LegacyConnection, connectionScope.LegacyTransaction))
             {
-                dbCmd8.Parameters.Add("@ActId", System.Data.SqlDbType.Int).Value = actId;
+                command.Parameters.Add("@ActId", System.Data.SqlDbType.Int).Value = actId;
 
-                using (SqlDataReader dbReader8 = dbCmd8.ExecuteReader())
+                using (SqlDataReader reader = command.ExecuteReader())
                 {
-                    while (dbReader8.Read())
+                    while (reader.Read())
                     {
-                        if (!((object)dbReader8["oDocument"] is System.DBNull))
+                        if (!((object)reader["oDocument"] is System.DBNull))
                         {
-                            if (!IsAttachmentInlineImage(originalHtml, (int)dbReader8["iDocumentId"]))
+                            if (!IsAttachmentInlineImage(originalHtml, (int)reader["iDocumentId"]))
                             {
                                 Attachment attachment = new Attachment();
 
                                 attachment.Options = Rebex.Mime.MimeOptions.CreateMimeMultiparts;
 
                                 //there is same miming in Rebex lib v7. If you change this, change also version requirement in dlls and update MIMEREX wiki page MIMEREX supported software and utilities
-                                attachment.SetContent(new MemoryStream((byte[])dbReader8["oDocument"]), dbReader8["sDocument"].ToString(), dbReader8["sDocumentContentType"].ToString());
+                                attachment.SetContent(new MemoryStream((byte[])reader["oDocument"]), reader["sDocument"].ToString(), reader["sDocumentContentType"].ToString());
                                 m.Attachments.Add(attachment);
                             }
                         }
@@ -293,14 +293,14 @@ namespace Mimerex.Helpdesk
         {
             string attachmentsString = "";
             using (var connectionScope = MimerexContext.GetConnectionScope())
-            using (SqlCommand dbCmd8 = new SqlCommand("SELECT * FROM tDocument WHERE liDocumentActId = @ActId", connectionScope.LegacyConnection, connectionScope.LegacyTransaction))
+            using (SqlCommand command = new SqlCommand("SELECT * FROM tDocument WHERE liDocumentActId = @ActId", connectionScope.LegacyConnection, connectionScope.LegacyTransaction))
             {
-                dbCmd8.Parameters.Add("@ActId", System.Data.SqlDbType.Int).Value = actId;
-                using (SqlDataReader dbReader8 = dbCmd8.ExecuteReader())
+                command.Parameters.Add("@ActId", System.Data.SqlDbType.Int).Value = actId;
+                using (SqlDataReader reader = command.ExecuteReader())
                 {
-                    while (dbReader8.Read())
+                    while (reader.Read())
                     {
-                        attachmentsString += dbReader8["sDocument"].ToString() + ", ";
+                        attachmentsString += reader["sDocument"].ToString() + ", ";
                     }
                 }
             }
@@ -326,16 +326,16 @@ namespace Mimerex.Helpdesk
                         continue;
 
                     fetchedItems.Add(id);
-                    using (SqlCommand dbCmd8 = new SqlCommand("SELECT sDocument, oDocument, sDocumentContentType FROM tDocument WHERE iDocumentId = @attachmentId", connectionScope.LegacyConnection, connectionScope.LegacyTransaction))
+                    using (SqlCommand command = new SqlCommand("SELECT sDocument, oDocument, sDocumentContentType FROM tDocument WHERE iDocumentId = @attachmentId", connectionScope.LegacyConnection, connectionScope.LegacyTransaction))
                     {
-                        dbCmd8.Parameters.Add("@attachmentId", System.Data.SqlDbType.Int).Value = id;
-                        using (SqlDataReader dbReader = dbCmd8.ExecuteReader())
+                        command.Parameters.Add("@attachmentId", System.Data.SqlDbType.Int).Value = id;
+                        using (SqlDataReader reader = command.ExecuteReader())
                         {
-                            while (dbReader.Read())
+                            while (reader.Read())
                             {
-                                if (!((object)dbReader["oDocument"] is System.DBNull))
+                                if (!((object)reader["oDocument"] is System.DBNull))
                                 {
-                                    LinkedResourceAttachment attachment = new LinkedResourceAttachment(dbReader["sDocument"] as string, Guid.NewGuid(), id, dbReader["sDocumentContentType"] as string, new MemoryStream((byte[])dbReader["oDocument"]));
+                                    LinkedResourceAttachment attachment = new LinkedResourceAttachment(reader["sDocument"] as string, Guid.NewGuid(), id, reader["sDocumentContentType"] as string, new MemoryStream((byte[])reader["oDocument"]));
                                     attachments.Add(attachment);
                                     body = regex.Replace(body, m => m.Groups[1].Value == match.Groups[1].Value ? string.Format("\"cid:{0}\"", attachment.UniqueName) : m.Value);
                                 }

@@ -84,21 +84,21 @@ namespace Mimerex.Helpdesk
                 int langIndex = LangIndex();
                 SetCulture(visitor != null ? visitor.LocaleId : drSection["DefaultLanguageId"] as int?, langIndex);
 
-                MailMessage mailToSolvers = new MailMessage();
+                MailMessage mailToSender = new MailMessage();
                 MailAddress ma;
 
                 //from: section
                 if ((ma = Helpdesk.Mail.TryMailAddress(drSection["sHdSectionEmail"].ToString(), null)) != null)
                 {
-                    mailToSolvers.From.Add(ma);
+                    mailToSender.From.Add(ma);
                 }
                 //to: visitor
                 if ((ma = Helpdesk.Mail.TryMailAddress(fromEmail, fromName)) != null)
                 {
-                    mailToSolvers.To.Add(ma);
+                    mailToSender.To.Add(ma);
                 }
-                mailToSolvers.Subject = "RE: " + Helpdesk.Mail.TrimLeft_Re_Fw(mailSubject);
-                mailToSolvers.Subject = mailToSolvers.Subject.Length > 160 ? mailToSolvers.Subject.Remove(160) : mailToSolvers.Subject;
+                mailToSender.Subject = "RE: " + Helpdesk.Mail.TrimLeft_Re_Fw(mailSubject);
+                mailToSender.Subject = mailToSender.Subject.Length > 160 ? mailToSender.Subject.Remove(160) : mailToSender.Subject;
 
                 string messageDetail;
                 string messageDetailHtml = Helpdesk.Mail.GetClearHtmlHead();
@@ -148,16 +148,16 @@ namespace Mimerex.Helpdesk
                 messageDetailHtml += "<br /><br /></td></tr></table></body></html>";
                 messageDetailHtml = messageDetailHtml.Replace("\r\n", "<br />");
 
-                Helpdesk.Mail.AddContentToEmail(ref mailToSolvers, messageDetail, htmlEnabled ? messageDetailHtml : string.Empty, null, null);
+                Helpdesk.Mail.AddContentToEmail(ref mailToSender, messageDetail, htmlEnabled ? messageDetailHtml : string.Empty, null, null);
                 // mark email as auto-submitted
-                mailToSolvers.Headers.Add("Auto-Submitted", "auto-replied");
+                mailToSender.Headers.Add("Auto-Submitted", "auto-replied");
 
                 if ((mailMessageId.Length > 0) && (mailMessageId.Trim().Length > 0))
                 {
-                    mailToSolvers.Headers.Add("In-Reply-To", mailMessageId);
+                    mailToSender.Headers.Add("In-Reply-To", mailMessageId);
                 }
 
-                string truncSubject = mailToSolvers.Subject;
+                string truncSubject = mailToSender.Subject;
                 try
                 {
 
@@ -192,17 +192,17 @@ namespace Mimerex.Helpdesk
                     cmdIns.Parameters.Add("@mActNotice", SqlDbType.NText).Value = messageDetail;
                     cmdIns.Parameters.Add("@sActTo", SqlDbType.NVarChar).Value = Global.Db.ObjectOrDBNull(fromName);
                     cmdIns.Parameters.Add("@sActToEmail", SqlDbType.NVarChar).Value = Global.Db.ObjectOrDBNull(fromEmail);
-                    cmdIns.Parameters.Add("@sActMessageId", SqlDbType.NVarChar, 255).Value = mailToSolvers.Headers["Message-ID"] != null ? Global.StringLib.Trunc(mailToSolvers.Headers["Message-ID"].Raw.Trim(), 254) : (object)DBNull.Value;
+                    cmdIns.Parameters.Add("@sActMessageId", SqlDbType.NVarChar, 255).Value = mailToSender.Headers["Message-ID"] != null ? Global.StringLib.Trunc(mailToSender.Headers["Message-ID"].Raw.Trim(), 254) : (object)DBNull.Value;
 
                     // add Auto-Submitted header (auto-replied: message was automatically replied by the application from mail server)
-                    cmdIns.Parameters.Add("@sActAutoSubmitted", SqlDbType.NVarChar, 255).Value = mailToSolvers.Headers["Auto-Submitted"] != null ? Global.StringLib.Trunc(mailToSolvers.Headers["Auto-Submitted"].Raw.Trim(), 254) : (object)DBNull.Value;
+                    cmdIns.Parameters.Add("@sActAutoSubmitted", SqlDbType.NVarChar, 255).Value = mailToSender.Headers["Auto-Submitted"] != null ? Global.StringLib.Trunc(mailToSender.Headers["Auto-Submitted"].Raw.Trim(), 254) : (object)DBNull.Value;
                     cmdIns.ExecuteNonQuery();
 
                     connectionScope.CommitTransaction();
 
-                    if (mailToSolvers.To.Count > 0)
+                    if (mailToSender.To.Count > 0)
                     {
-                        API.Common.Email.Queue(mailToSolvers, API.Common.Email.MailQueuePriority.Normal);
+                        API.Common.Email.Queue(mailToSender, API.Common.Email.MailQueuePriority.Normal);
                     }
                 }
                 catch

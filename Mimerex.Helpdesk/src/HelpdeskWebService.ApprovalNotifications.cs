@@ -53,12 +53,12 @@ namespace Mimerex.Helpdesk
 
         internal static string GetTicketUrl(int ticketId)
         {
-            var wUrl = API.Common.DbProperty.WebAppUrl;
+            var webAppUrl = API.Common.DbProperty.WebAppUrl;
             // pokud je webappurl prazdny, tak link by byl taky prazdny
-            if (wUrl == null)
+            if (webAppUrl == null)
                 return null;
 
-            return string.Format(ForMoreDetailsSeeColonBrParamHdTicketAspxParam + " ", wUrl, ticketId);
+            return string.Format(ForMoreDetailsSeeColonBrParamHdTicketAspxParam + " ", webAppUrl, ticketId);
         }
 
         internal static string GetMessageForApprover(int approvalItemId, int personId, bool html)
@@ -176,8 +176,8 @@ namespace Mimerex.Helpdesk
 
             // Check call from SD WebClient
             int? thisPersonId = HttpContext.Current.Items["personId"] as int?;
-            int wsDuserId = API.Common.Person.GetSystem().iPersonId;
-            return thisPersonId == wsDuserId && thisPersonId != null;
+            int systemPersonId = API.Common.Person.GetSystem().iPersonId;
+            return thisPersonId == systemPersonId && thisPersonId != null;
         }
 
         /// <summary>
@@ -585,14 +585,14 @@ namespace Mimerex.Helpdesk
                         // create message
 
                         List<LinkedResourceAttachment> linkedResourceAttachments = new List<LinkedResourceAttachment>();
-                        var value = GetMessageForApprover(ticketApprovalItemId, int.Parse(row["iPersonId"].ToString()), true);
+                        var approverMessage = GetMessageForApprover(ticketApprovalItemId, int.Parse(row["iPersonId"].ToString()), true);
 
                         mailMessage.To.Add(address);
                         mailMessage.Subject = ForApproval + ": " + string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]);
                         mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
 
                         string msgHtml = Mail.GetClearHtmlHead();
-                        msgHtml = Act.insertHtmlIncludingPictures(msgHtml, value, value, ticketApprovalItemId, ref linkedResourceAttachments, true);
+                        msgHtml = Act.insertHtmlIncludingPictures(msgHtml, approverMessage, approverMessage, ticketApprovalItemId, ref linkedResourceAttachments, true);
 
                         string plainText = StringLib.StripHtml(msgHtml);
                         msgHtml += Mail.GetHtmlEnd();

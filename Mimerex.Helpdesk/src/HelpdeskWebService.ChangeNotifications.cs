@@ -262,7 +262,7 @@ namespace Mimerex.Helpdesk
 
             DataRow actTableRow = dataSet.Tables["Act"].Rows[0];
 
-            string context = Act.GetHTMLContent(actTableRow["ActHtml"].ToString());
+            string htmlContent = Act.GetHTMLContent(actTableRow["ActHtml"].ToString());
 
             DataTable tblSolverOrOperators = TableDatasetRow.GetTicketSolverOrOperatorsTable(
                 " bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged = 1 AND \r\n                    (HDT.liHdTicketSolverPersonId IS NULL OR HDT.liHdTicketSolverPersonId <> A.liActFromPersonId) ", actId);
@@ -331,7 +331,7 @@ namespace Mimerex.Helpdesk
                         html += Mail.GetHtmlFriendly(string.Format(GlobalResource.TheRequestWasMovedToTheServiceParamDot + " ",
                             sectionRow["sHdSection"].ToString()));
                         html += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(GlobalResource.BrBrMessageColonBrBrBr) + "</span>";
-                        html = Act.insertHtmlIncludingPictures(html, context, message, actId, ref resources);
+                        html = Act.insertHtmlIncludingPictures(html, htmlContent, message, actId, ref resources);
                         html += htmlHdTicketTable;
                         html += "<br /><br /></td></tr></table></body></html>";
                         html = html.Replace("\r\n", "<br />");

@@ -541,14 +541,14 @@ namespace Mimerex.Helpdesk
                 {
                     mm.To.Add(ma);
 
-                    string header = "";
-                    string body = "";
+                    string plainBody = "";
+                    string htmlBody = "";
 
                     mm.Subject = string.Format(GlobalResource.ParamParam, rowItem["sHdTicketMessageTag"].ToString(), rowItem["sHdTicket"]);
                     mm.Subject = mm.Subject.Length > 160 ? mm.Subject.Remove(160) : mm.Subject;
 
-                    string plainCancelLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(rowItem["iPersonId"]), Convert.ToInt32(rowItem["iHdTicketId"]), false);
-                    string htmlCancelLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(rowItem["iPersonId"]), Convert.ToInt32(rowItem["iHdTicketId"]), true);
+                    string cancelSubscribeLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(rowItem["iPersonId"]), Convert.ToInt32(rowItem["iHdTicketId"]), false);
+                    string cancelAllNotifsLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(rowItem["iPersonId"]), Convert.ToInt32(rowItem["iHdTicketId"]), true);
 
                     string htmlMessage = Act.GetOriginalMessageHtml(ActRow, null, true);
                     string messagePlain = ActRow["mActNotice"].ToString();
@@ -557,24 +557,24 @@ namespace Mimerex.Helpdesk
                         htmlMessage = messagePlain;
                     }
 
-                    header = string.Format(GlobalResource.SubscribeMessageWasSent, Act.GetHdTicketTag(rowItem));
-                    header += Environment.NewLine + messagePlain;
-                    header += Environment.NewLine + string.Format(GlobalResource.SubscribeWhyAmIGettingThis, htmlCancelLink);
+                    plainBody = string.Format(GlobalResource.SubscribeMessageWasSent, Act.GetHdTicketTag(rowItem));
+                    plainBody += Environment.NewLine + messagePlain;
+                    plainBody += Environment.NewLine + string.Format(GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
 
                     List<LinkedResourceAttachment> pictures = new List<LinkedResourceAttachment>();
 
                     // html body
-                    body = Mail.GetClearHtmlHead();
-                    body += String.Format(Mail.GetHtmlFriendly(GlobalResource.SubscribeMessageWasSent, true),
+                    htmlBody = Mail.GetClearHtmlHead();
+                    htmlBody += String.Format(Mail.GetHtmlFriendly(GlobalResource.SubscribeMessageWasSent, true),
                         StringLib.CreateHtmlLink(webAppUrl + "/Ticket/" + rowItem["iHdTicketId"], Act.GetHdTicketTag(rowItem)));
 
-                    body = Act.insertHtmlIncludingPictures(body, StringLib.ExtractBody(htmlMessage), messagePlain, actId, ref pictures, true);
-                    body += "<br /><hr noshade class=\"quoted_message_line\"><i>";
-                    body += string.Format(GlobalResource.SubscribeWhyAmIGettingThis, plainCancelLink);
-                    body += "</i>";
-                    body += Mail.GetHtmlEnd();
+                    htmlBody = Act.insertHtmlIncludingPictures(htmlBody, StringLib.ExtractBody(htmlMessage), messagePlain, actId, ref pictures, true);
+                    htmlBody += "<br /><hr noshade class=\"quoted_message_line\"><i>";
+                    htmlBody += string.Format(GlobalResource.SubscribeWhyAmIGettingThis, cancelSubscribeLink);
+                    htmlBody += "</i>";
+                    htmlBody += Mail.GetHtmlEnd();
 
-                    Mail.AddContentToEmail(ref mm, header, htmlNotification ? body : string.Empty, pictures, DS.Tables["Document"]);
+                    Mail.AddContentToEmail(ref mm, plainBody, htmlNotification ? htmlBody : string.Empty, pictures, DS.Tables["Document"]);
 
                     mails.Add(ma.Address, mm);
                 }

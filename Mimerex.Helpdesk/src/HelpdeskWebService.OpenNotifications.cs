@@ -79,7 +79,7 @@ namespace Mimerex.Helpdesk
 					mail.To.Add(tempAddress);
 
 					string plainMsg = "";
-					string htmlHeader = "";
+					string htmlBody = "";
 					string htmlMsg = "";
 					string subject = "";
 					string cancelSubscribeLink = NotificationHelper.CreateCancelNotificationsLink(
@@ -156,39 +156,39 @@ namespace Mimerex.Helpdesk
 							cancelAllNotifsLink);
 
 
-						htmlHeader = Mail.GetClearHtmlHead();
+						htmlBody = Mail.GetClearHtmlHead();
 						if (newDeadline == DateTime.MinValue)
 						{
-							htmlHeader += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.SubscribeTicketDeadlineWasCancelled, Act.GetHdTicketTag(row)));
+							htmlBody += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.SubscribeTicketDeadlineWasCancelled, Act.GetHdTicketTag(row)));
 						}
 						else
 						{
-							htmlHeader += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.SubscribeTicketDeadlineWasChanged,
+							htmlBody += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.SubscribeTicketDeadlineWasChanged,
 								Act.GetHdTicketTag(row),
 								UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone(newDeadline, row["iPersonId"] as int?, true, false)));
 						}
 
-						htmlHeader += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrMessageColonBr) + "</span>";
-						htmlHeader = Act.insertHtmlIncludingPictures(htmlHeader, htmlMessage, message ?? "", actId, ref clientAttachedImages, true);
-						htmlHeader += TableDatasetRow.GetHtmlTicketTable(
+						htmlBody += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrMessageColonBr) + "</span>";
+						htmlBody = Act.insertHtmlIncludingPictures(htmlBody, htmlMessage, message ?? "", actId, ref clientAttachedImages, true);
+						htmlBody += TableDatasetRow.GetHtmlTicketTable(
 							Convert.ToInt32(row["iHdTicketId"]),
 							TableDatasetRow.TicketField.AllFields,
 							(int)row["iPersonId"],
 							true,
 							false);
 
-						htmlHeader +=
+						htmlBody +=
 							"<br /><hr noshade class=\"quoted_message_line\">"
 							+ "<i>";
-						htmlHeader += string.Format(
+						htmlBody += string.Format(
 							Resources.GlobalResource.SubscribeWhyAmIGettingThis,
 							cancelSubscribeLink);
-						htmlHeader +=
+						htmlBody +=
 							"</i><br /><br /></td></tr></table></body></html>";
-						htmlHeader = htmlHeader.Replace("\r\n", "<br />");
+						htmlBody = htmlBody.Replace("\r\n", "<br />");
 
 						//add html and plain-text
-						Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlHeader : string.Empty, clientAttachedImages, null);
+						Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlBody : string.Empty, clientAttachedImages, null);
 					}
 
 					//add message to recepient list
@@ -328,18 +328,18 @@ namespace Mimerex.Helpdesk
 						plainMsg += Environment.NewLine;
 						plainMsg += plainTable + GetTicketUrl(hdTicketId);
 
-						string htmlHeader = Mail.GetClearHtmlHead();
-						htmlHeader += Mail.GetHtmlFriendly(Resources.GlobalResource.TheRequestWasOpenedByApplicantDot);
+						string htmlBody = Mail.GetClearHtmlHead();
+						htmlBody += Mail.GetHtmlFriendly(Resources.GlobalResource.TheRequestWasOpenedByApplicantDot);
 
-						htmlHeader += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrReasonColonBrBrBr) + "</span>";
-						htmlHeader = Act.insertHtmlIncludingPictures(htmlHeader, htmlMessage, message, actId, ref clientAttachedImages, true);
-						htmlHeader +=
+						htmlBody += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrReasonColonBrBrBr) + "</span>";
+						htmlBody = Act.insertHtmlIncludingPictures(htmlBody, htmlMessage, message, actId, ref clientAttachedImages, true);
+						htmlBody +=
 							htmlTable
 							+ "<br /><br /></td></tr></table></body></html>";
-						htmlHeader = htmlHeader.Replace("\r\n", "<br />");
+						htmlBody = htmlBody.Replace("\r\n", "<br />");
 
 						//add html and plain-text
-						Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlHeader : string.Empty, clientAttachedImages, null);
+						Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlBody : string.Empty, clientAttachedImages, null);
 					}
 
 					// send out mails
@@ -430,10 +430,10 @@ namespace Mimerex.Helpdesk
 						}
 					}
 
-					string plainMsg, htmlHeader;
+					string plainMsg, htmlBody;
 					string htmlMsg, subject;
 
-					plainMsg = ""; htmlHeader = ""; htmlMsg = ""; subject = "";
+					plainMsg = ""; htmlBody = ""; htmlMsg = ""; subject = "";
 					List<LinkedResourceAttachment> clientAttachedImages = new List<LinkedResourceAttachment>();
 
 					Rebex.Mail.LinkedResource satisfiedImage = null;
@@ -495,27 +495,27 @@ namespace Mimerex.Helpdesk
 
 						plainMsg += GetTicketUrl((int)row["iHdTicketId"]);
 
-						htmlHeader += Mail.GetClearHtmlHead();
-						htmlHeader += Mail.GetHtmlFriendly(Resources.GlobalResource.YourRequestWasOpenDot);
+						htmlBody += Mail.GetClearHtmlHead();
+						htmlBody += Mail.GetHtmlFriendly(Resources.GlobalResource.YourRequestWasOpenDot);
 
-						htmlHeader += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrReasonColonBrBrBr) + "</span>";
-						htmlHeader = Act.insertHtmlIncludingPictures(htmlHeader, htmlMessage, message, actId, ref clientAttachedImages, true);
-						htmlHeader += TableDatasetRow.GetHtmlTicketTable(
+						htmlBody += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrReasonColonBrBrBr) + "</span>";
+						htmlBody = Act.insertHtmlIncludingPictures(htmlBody, htmlMessage, message, actId, ref clientAttachedImages, true);
+						htmlBody += TableDatasetRow.GetHtmlTicketTable(
 							Convert.ToInt32(row["iHdTicketId"]),
 							TableDatasetRow.GetHdTicketFields(row["sHdSectionUserShowFields"].ToString()),
 							(int)row["iPersonId"],
 							true,
 							false);
-						htmlHeader +=
+						htmlBody +=
 
 							"<br /><br /></td></tr></table></body></html>";
-						htmlHeader = htmlHeader.Replace("\r\n", "<br />");
+						htmlBody = htmlBody.Replace("\r\n", "<br />");
 
 						// Set attachments: for now it is here, but only for plain-text email !
 						Act.SetAttachments(mail, actId, htmlMessage);
 
 						//add html and plain-text
-						Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlHeader : string.Empty, clientAttachedImages, null);
+						Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlBody : string.Empty, clientAttachedImages, null);
 
 					}
 
@@ -583,7 +583,7 @@ namespace Mimerex.Helpdesk
 					mail.To.Add(tempAddress);
 
 					string plainMsg;
-					string htmlHeader = "";
+					string htmlBody = "";
 					string htmlMsg = "";
 
 					string subject = "";
@@ -614,12 +614,12 @@ namespace Mimerex.Helpdesk
 
 						plainMsg += "\n\n" + string.Format(Resources.GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
 
-						htmlHeader = htmlMsg;
-						htmlHeader += "<br /><hr noshade class=\"quoted_message_line\">"
+						htmlBody = htmlMsg;
+						htmlBody += "<br /><hr noshade class=\"quoted_message_line\">"
 								   + "<i>" + string.Format(Resources.GlobalResource.SubscribeWhyAmIGettingThis, cancelSubscribeLink)
 								   + "</i>";
-						htmlHeader = Act.EncodeEmbeddedPictures(ref htmlHeader, ref clientAttachedImages);
-						htmlHeader += Mail.GetHtmlEnd();
+						htmlBody = Act.EncodeEmbeddedPictures(ref htmlBody, ref clientAttachedImages);
+						htmlBody += Mail.GetHtmlEnd();
 					}
 					else
 					{
@@ -648,35 +648,35 @@ namespace Mimerex.Helpdesk
 							cancelAllNotifsLink);
 
 
-						htmlHeader = Mail.GetClearHtmlHead();
-						htmlHeader += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.SubscribeTicketWasOpened, Act.GetHdTicketTag(row)
+						htmlBody = Mail.GetClearHtmlHead();
+						htmlBody += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.SubscribeTicketWasOpened, Act.GetHdTicketTag(row)
 						));
 
-						htmlHeader += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrReasonColonBrBrBr) + "</span>";
-						htmlHeader = Act.insertHtmlIncludingPictures(htmlHeader, htmlMessage, message, actId, ref clientAttachedImages, true);
-						htmlHeader += TableDatasetRow.GetHtmlTicketTable(
+						htmlBody += "<span class=\"title_font\">" + Mail.GetHtmlFriendly(Resources.GlobalResource.BrBrReasonColonBrBrBr) + "</span>";
+						htmlBody = Act.insertHtmlIncludingPictures(htmlBody, htmlMessage, message, actId, ref clientAttachedImages, true);
+						htmlBody += TableDatasetRow.GetHtmlTicketTable(
 							Convert.ToInt32(row["iHdTicketId"]),
 							TableDatasetRow.TicketField.AllFields,
 							(int)row["iPersonId"],
 							true,
 							false);
 
-						htmlHeader +=
+						htmlBody +=
 							"<br /><hr noshade class=\"quoted_message_line\">"
 							+ "<i>";
-						htmlHeader += string.Format(
+						htmlBody += string.Format(
 							Resources.GlobalResource.SubscribeWhyAmIGettingThis,
 							cancelSubscribeLink);
-						htmlHeader +=
+						htmlBody +=
 							"</i></body></html>";
-						htmlHeader = htmlHeader.Replace("\r\n", "<br />");
+						htmlBody = htmlBody.Replace("\r\n", "<br />");
 					}
 
 					// Set attachments: for now it is here, but only for plain-text email !
 					Act.SetAttachments(mail, actId, htmlMessage);
 
 					//add html and plain-text
-					Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlHeader : string.Empty, clientAttachedImages, null);
+					Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlBody : string.Empty, clientAttachedImages, null);
 
 					//add message to recepient list
 					messagesList.Add(tempAddress.Address, mail);
@@ -741,7 +741,7 @@ namespace Mimerex.Helpdesk
 				SetCulture(senderPerson == null ? hdSectionRow["DefaultLanguageId"] as int? : senderPerson.LocaleId, defaultLanguageIndex);
 
 				string plainMsg;
-				string htmlHeader;
+				string htmlBody;
 
 				Rebex.Mail.MailMessage mail = new Rebex.Mail.MailMessage();
 
@@ -766,17 +766,17 @@ namespace Mimerex.Helpdesk
 				plainMsg += hdSectionRow["sHdSection"].ToString();
 				plainMsg += Environment.NewLine;
 
-				htmlHeader = Mail.GetClearHtmlHead();
-				htmlHeader += Mail.GetHtmlFriendly(Resources.GlobalResource.YourRequestWasRejectedBecauseYouAreNotPermittedToUseThisServiceDotBrBr
+				htmlBody = Mail.GetClearHtmlHead();
+				htmlBody += Mail.GetHtmlFriendly(Resources.GlobalResource.YourRequestWasRejectedBecauseYouAreNotPermittedToUseThisServiceDotBrBr
 				);
-				htmlHeader += Mail.GetHtmlFriendly(hdSectionRow["sHdSection"].ToString()) + "<br />";
+				htmlBody += Mail.GetHtmlFriendly(hdSectionRow["sHdSection"].ToString()) + "<br />";
 
 				if (hdSectionRow["sHdSectionPhone"] != DBNull.Value)
 				{
 					plainMsg += string.Format(
 						Resources.GlobalResource.PhoneColonParamBr,
 						hdSectionRow["sHdSectionPhone"].ToString());
-					htmlHeader += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.PhoneColonParamBr, hdSectionRow["sHdSectionPhone"].ToString())
+					htmlBody += Mail.GetHtmlFriendly(string.Format(Resources.GlobalResource.PhoneColonParamBr, hdSectionRow["sHdSectionPhone"].ToString())
 					) + "<br />";
 				}
 
@@ -805,13 +805,13 @@ namespace Mimerex.Helpdesk
 				htmlMsg += Mail.GetHtmlFriendly(mailBody).Replace("\r\n", "<br />");
 				htmlMsg += "</span>";
 
-				htmlHeader += htmlMsg;
-				htmlHeader +=
+				htmlBody += htmlMsg;
+				htmlBody +=
 					"<br /><br /></td></tr></table></body></html>";
-				htmlHeader = htmlHeader.Replace("\r\n", "<br />");
+				htmlBody = htmlBody.Replace("\r\n", "<br />");
 
 				//add html and plain-text
-				Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlHeader : string.Empty, null, null);
+				Mail.AddContentToEmail(ref mail, plainMsg, htmlEnabled ? htmlBody : string.Empty, null, null);
 
 				mail.Headers.Add("Auto-Submitted", "auto-replied");
 

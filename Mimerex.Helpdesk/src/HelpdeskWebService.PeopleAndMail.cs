@@ -556,14 +556,14 @@ order by va.dAct Asc";
 
                     foreach (var alternateView in msg.AlternateViews)
                     {
-                        int contentId = -1;
+                        int documentId = -1;
                         foreach (System.Net.Mail.LinkedResource linkedResource in alternateView.LinkedResources)
                         {
-                            contentId = InsertDocument(newActId, linkedResource.ContentId, linkedResource.ContentType.MediaType, linkedResource.ContentStream);
+                            documentId = InsertDocument(newActId, linkedResource.ContentId, linkedResource.ContentType.MediaType, linkedResource.ContentStream);
                             if (bodyHtml != null)
                             {
-                                bodyHtml = bodyHtml.Replace("[$cid:" + linkedResource.ContentId + "$]", "[$cid:" + contentId + "$]");
-                                bodyHtml = bodyHtml.Replace("cid:" + linkedResource.ContentId, "[$cid:" + contentId + "$]");
+                                bodyHtml = bodyHtml.Replace("[$cid:" + linkedResource.ContentId + "$]", "[$cid:" + documentId + "$]");
+                                bodyHtml = bodyHtml.Replace("cid:" + linkedResource.ContentId, "[$cid:" + documentId + "$]");
                             }
                             InsertDocumentHtml(newActId, bodyHtml);
                         }
@@ -598,7 +598,7 @@ order by va.dAct Asc";
                 }
             }
         }
-        internal static int InsertDocument(int actId, string contentId, string mediaType, System.IO.Stream contentStream)
+        internal static int InsertDocument(int actId, string documentName, string mediaType, System.IO.Stream contentStream)
         {
             using (IConnectionScope scope = MimerexContext.GetConnectionScope())
             {
@@ -609,7 +609,7 @@ order by va.dAct Asc";
                             select SCOPE_IDENTITY()", scope.LegacyConnection, scope.LegacyTransaction))
                 {
                     cmdInsertDocument.Parameters.Add("@liDocumentActId", System.Data.SqlDbType.Int).Value = actId;
-                    cmdInsertDocument.Parameters.Add("@sDocument", System.Data.SqlDbType.NVarChar, 255).Value = contentId;
+                    cmdInsertDocument.Parameters.Add("@sDocument", System.Data.SqlDbType.NVarChar, 255).Value = documentName;
                     cmdInsertDocument.Parameters.Add("@sDocumentContentType", System.Data.SqlDbType.NVarChar, 255).Value = mediaType;
                     cmdInsertDocument.Parameters.Add("@oDocument", System.Data.SqlDbType.Image).Value = contentStream;
                     newDocumentId = Convert.ToInt32(cmdInsertDocument.ExecuteScalar());

@@ -412,7 +412,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                 bool bHtmlNotificationsEnabled = NotificationHelper.HTMLNotificationsEnabled();
                 DataSet ticketInfo = new DataSet();
                 TableDatasetRow.Act_DataSetFill(ticketInfo, "Act", Act.GetStartingAct(actId));
-                DataRow row2 = ticketInfo.Tables["Act"].Rows[0];
+                DataRow startingActRow = ticketInfo.Tables["Act"].Rows[0];
 
                 DataTable reportedEmails = TableDatasetRow.GetUserTable("bHdSectionPersonNotifyUserOnHdTicketResolved = 1", actId);
 
@@ -422,7 +422,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                 string feedbackUrl = null;
                 if (IsActivated(2290))
                 {
-                    feedbackUrl = Mimerex.Global.Db.GetFeedbackUrl(int.Parse(row2["liActHdTicketId"].ToString()));
+                    feedbackUrl = Mimerex.Global.Db.GetFeedbackUrl(int.Parse(startingActRow["liActHdTicketId"].ToString()));
                 }
                 else
                 {
@@ -475,7 +475,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
 
                         (satisfiedImage, unsatisfiedImage) = NotificationHelper.SatisfactionFeedbackHelper();
 
-                        if (NotificationHelper.CustomNotification(row2, localeId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
+                        if (NotificationHelper.CustomNotification(startingActRow, localeId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
                             out subject, out textBody, out htmlBody, out hasSatisfactionFeedback,out bool htmlNotificationsEnabled, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id))
                         {
                             // The messages for notifications are defined in the settings
@@ -566,7 +566,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
             bool bHtmlNotificationsEnabled = NotificationHelper.HTMLNotificationsEnabled();
             DataSet ticketInfo = new DataSet();
             TableDatasetRow.Act_DataSetFill(ticketInfo, "Act", Act.GetStartingAct(actId));
-            DataRow row2 = ticketInfo.Tables["Act"].Rows[0];
+            DataRow startingActRow = ticketInfo.Tables["Act"].Rows[0];
 
             DataTable reportedEmails = TableDatasetRow.GetSubscribersTable(actId);
 
@@ -594,18 +594,18 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     string htmlBody = "";
                     string subject = "";
                     string resolvedMessage = "";
-                    string cancelLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(row["iPersonId"]), Convert.ToInt32(row["iHdTicketId"]), false);
-                    string cancelLinkHtml = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(row["iPersonId"]), Convert.ToInt32(row["iHdTicketId"]), true);
+                    string cancelSubscribeLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(row["iPersonId"]), Convert.ToInt32(row["iHdTicketId"]), false);
+                    string cancelAllNotifsLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(row["iPersonId"]), Convert.ToInt32(row["iHdTicketId"]), true);
                     List<LinkedResourceAttachment> mailAttachments = new List<LinkedResourceAttachment>();
-                    if (NotificationHelper.CustomNotification(row2, localeId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
+                    if (NotificationHelper.CustomNotification(startingActRow, localeId, "NotifyUserOnHdTicketResolved", message??"", htmlMessage??"",
                         out subject, out textBody, out htmlBody, out bool desiresSatisfactionFeedback, out bool htmlNotificationsEnabled, null, null))
                     {
                         //The messages for notifications are defined in the settings
                         emailMessage.Subject = subject;
                         emailMessage.Subject = emailMessage.Subject.Length > 160 ? emailMessage.Subject.Remove(160) : emailMessage.Subject;
-                        textBody = textBody + "\n\n" + string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelLinkHtml);
+                        textBody = textBody + "\n\n" + string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
                         resolvedMessage = htmlBody;
-                        resolvedMessage = resolvedMessage + "<br /><hr noshade class=\"quoted_message_line\"><i>" + string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelLink) + "</i>";
+                        resolvedMessage = resolvedMessage + "<br /><hr noshade class=\"quoted_message_line\"><i>" + string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelSubscribeLink) + "</i>";
 
                         resolvedMessage = Act.EncodeEmbeddedPictures(ref resolvedMessage, ref mailAttachments);
                         resolvedMessage = resolvedMessage + Mail.GetHtmlEnd();
@@ -618,7 +618,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                         textBody = string.Format(Res.GlobalResource.SubscribeTicketWasResolved, Act.GetHdTicketTag(row));
                         textBody += string.Format(Res.GlobalResource.BrBrFinalReportColonBrParamBrBr, message ?? "");
                         textBody += TableDatasetRow.GetHdTicketTable(Convert.ToInt32(row["iHdTicketId"]), TableDatasetRow.GetHdTicketFields(row["sHdSectionUserShowFields"].ToString()), (int)row["iPersonId"], true, false);
-                        textBody += string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelLinkHtml);
+                        textBody += string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
 
 
                         resolvedMessage = Mail.GetClearHtmlHead(); //HTML head only if enabled
@@ -627,7 +627,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                         resolvedMessage = Act.insertHtmlIncludingPictures(resolvedMessage, htmlMessage, message, actId, ref mailAttachments, true);
                         resolvedMessage += TableDatasetRow.GetHtmlTicketTable(Convert.ToInt32(row["iHdTicketId"]), TableDatasetRow.TicketField.AllFields, (int)row["iPersonId"], true, false);
                         resolvedMessage += "<br /><hr noshade class=\"quoted_message_line\"><i>";
-                        resolvedMessage += string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelLink);
+                        resolvedMessage += string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelSubscribeLink);
                         resolvedMessage += "</i></body></html>";
                         resolvedMessage = resolvedMessage.Replace("\r\n", "<br />");
 
