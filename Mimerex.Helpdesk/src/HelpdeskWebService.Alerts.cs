@@ -98,7 +98,7 @@ namespace Mimerex.Helpdesk
                     mailToSender.To.Add(ma);
                 }
                 mailToSender.Subject = "RE: " + Helpdesk.Mail.TrimLeft_Re_Fw(mailSubject);
-                mailToSender.Subject = mailToSender.Subject.Length > 160 ? mailToSender.Subject.Remove(160) : mailToSender.Subject;
+                mailToSender.Subject = mailToSender.Subject.Length > SUBJECT_MAX_LENGHT ? mailToSender.Subject.Remove(SUBJECT_MAX_LENGHT) : mailToSender.Subject;
 
                 string messageDetail;
                 string messageDetailHtml = Helpdesk.Mail.GetClearHtmlHead();
@@ -254,7 +254,7 @@ namespace Mimerex.Helpdesk
                         string ticketTableHtml = TableDatasetRow.GetHtmlTicketTable(ticketId, TableDatasetRow.TicketField.AllFields, hdSectionId, false, !isSelfNotice);
 
                         mm.Subject = string.Format(Resources.GlobalResource.ParamParam, drOper["sHdTicketMessageTag"].ToString(), drOper["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject(ticketId);
-                        mm.Subject = mm.Subject.Length > 160 ? mm.Subject.Remove(160) : mm.Subject;
+                        mm.Subject = mm.Subject.Length > SUBJECT_MAX_LENGHT ? mm.Subject.Remove(SUBJECT_MAX_LENGHT) : mm.Subject;
 
                         //text alternative
                         string detail = Resources.GlobalResource.TheRequestWasOpenedSolverIsOutOfOffice;

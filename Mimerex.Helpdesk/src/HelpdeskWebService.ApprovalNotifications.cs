@@ -235,7 +235,7 @@ namespace Mimerex.Helpdesk
                     {
                         mailMessage.To.Add(address);
                         mailMessage.Subject = string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject((int)row["iHdTicketId"]);
-                        mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
+                        mailMessage.Subject = mailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? mailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : mailMessage.Subject;
 
                         string plainText;
                         string msgHtml = Mail.GetClearHtmlHead();
@@ -328,7 +328,7 @@ namespace Mimerex.Helpdesk
                     {
                         mailMessage.To.Add(address);
                         mailMessage.Subject = string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject((int)row["iHdTicketId"]);
-                        mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
+                        mailMessage.Subject = mailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? mailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : mailMessage.Subject;
 
                         var plainText = RequestWasRejectedDot;
 
@@ -409,7 +409,7 @@ namespace Mimerex.Helpdesk
                     {
                         mailMessage.To.Add(address);
                         mailMessage.Subject = string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject((int)row["iHdTicketId"]);
-                        mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
+                        mailMessage.Subject = mailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? mailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : mailMessage.Subject;
 
                         string msgHtml = Mail.GetClearHtmlHead();
                         msgHtml += Mail.GetHtmlFriendly(ApprovalOfRequestExpiredDot);
@@ -479,7 +479,7 @@ namespace Mimerex.Helpdesk
                     {
                         mailMessage.To.Add(address);
                         mailMessage.Subject = string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject((int)row["iHdTicketId"]);
-                        mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
+                        mailMessage.Subject = mailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? mailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : mailMessage.Subject;
 
                         string msgHtml = Mail.GetClearHtmlHead();
                         msgHtml += Mail.GetHtmlFriendly(ApprovalOfRequestWasCanceledDot);
@@ -589,7 +589,7 @@ namespace Mimerex.Helpdesk
 
                         mailMessage.To.Add(address);
                         mailMessage.Subject = ForApproval + ": " + string.Format(ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]);
-                        mailMessage.Subject = mailMessage.Subject.Length > 160 ? mailMessage.Subject.Remove(160) : mailMessage.Subject;
+                        mailMessage.Subject = mailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? mailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : mailMessage.Subject;
 
                         string msgHtml = Mail.GetClearHtmlHead();
                         msgHtml = Act.insertHtmlIncludingPictures(msgHtml, approverMessage, approverMessage, ticketApprovalItemId, ref linkedResourceAttachments, true);

@@ -104,7 +104,7 @@ namespace Mimerex.Helpdesk
 
                     email.Subject = string.Format(GlobalResource.ParamParam, rowAct["sHdTicketMessageTag"].ToString(), rowAct["sHdTicket"]) + 
                         NotificationHelper.ExtendedSolversOrOperatorsSubject(iHdTicketId);
-                    email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject;
+                    email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject;
                     string html = Mail.GetClearHtmlHead();
 
                     if (hasNewSolverPersonId)
@@ -174,7 +174,7 @@ namespace Mimerex.Helpdesk
                         {
                             email.Subject = string.Format(GlobalResource.ParamParam, rowAct["sHdTicketMessageTag"], rowAct["sHdTicket"]) + 
                                 NotificationHelper.ExtendedSolversOrOperatorsSubject(iHdTicketId);
-                            email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject;
+                            email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject;
 
                             string textBody;
 
@@ -319,7 +319,7 @@ namespace Mimerex.Helpdesk
 
                         email.Subject = string.Format(GlobalResource.ParamParam, tblRow["sHdTicketMessageTag"], tblRow["sHdTicket"]) + 
                             NotificationHelper.ExtendedSolversOrOperatorsSubject(iHdTicketId);
-                        email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject;
+                        email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject;
                         textBody = string.Format(GlobalResource.TheRequestWasMovedToTheServiceParamDot + " ",
                             sectionRow["sHdSection"].ToString());
                         textBody += string.Format(GlobalResource.BrBrMessageColonBrParamBrBr, message);
@@ -411,7 +411,7 @@ namespace Mimerex.Helpdesk
                     if (customNotificationUsed)
                     {
                         email.Subject = subject;
-                        email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
+                        email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
                         string plainText = textBody;
                         string hhtml = html;
                         hhtml = Act.EncodeEmbeddedPictures(ref hhtml, ref resources);
@@ -429,7 +429,7 @@ namespace Mimerex.Helpdesk
                         if (newDeadline == DateTime.MinValue) //deadline canceled
                         {
                             email.Subject = string.Format(GlobalResource.ParamParam, tblRow["sHdTicketMessageTag"].ToString(), tblRow["sHdTicket"]);
-                            email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
+                            email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
                             //sablona oznameni
                             textBody = GlobalResource.DeadlineOfYourRequestWasCanceledDot;
                             textBody += string.Format(GlobalResource.BrBrMessageColonBrParam + " ", message);
@@ -447,7 +447,7 @@ namespace Mimerex.Helpdesk
                         else if (oldDeadline == DateTime.MinValue) //deadline set
                         {
                             email.Subject = string.Format(GlobalResource.ParamParam, tblRow["sHdTicketMessageTag"].ToString(), tblRow["sHdTicket"]);
-                            email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
+                            email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
                             //sablona oznameni
                             textBody = string.Format(GlobalResource.YourRequestWillBeSolvedUntilParamDot + " ",
                                 UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone(newDeadline, tblRow["iPersonId"] as int?));
@@ -467,7 +467,7 @@ namespace Mimerex.Helpdesk
                         else //deadline changed
                         {
                             email.Subject = string.Format(GlobalResource.ParamParam, tblRow["sHdTicketMessageTag"].ToString(), tblRow["sHdTicket"]);
-                            email.Subject = email.Subject.Length > 160 ? email.Subject.Remove(160) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
+                            email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
                             //sablona oznameni
                             textBody = string.Format(GlobalResource.DeadlineOfYourRequestWasChangedToParamDot + " ",
                                 UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone(newDeadline, tblRow["iPersonId"] as int?));

@@ -60,12 +60,12 @@ namespace Mimerex.Helpdesk
                 resolvedName = ri["ResolvedTicketName"].ToString();
                 
                 //get ticketid of open ticket
-                if (relationType == 2) //subordinate
+                if (relationType == (int)SharedFunctionality.RelationTypeKind.ParentOf) //subordinate
                 {
                     related = Convert.ToInt32(ri["BeginHdTicketId"]);
                     relatedTag = ri["RelatedTicketMessageTag"].ToString();
                 }
-                else if (relationType == 4) //blocked
+                else if (relationType == (int)SharedFunctionality.RelationTypeKind.Blocked) //blocked
                 {
                     related = Convert.ToInt32(ri["EndHdTicketId"]);
                     relatedTag = ri["RelatedTicketMessageTag"].ToString();
@@ -122,9 +122,9 @@ namespace Mimerex.Helpdesk
                         mm.To.Add(ma);
 
                         mm.Subject = string.Format(GlobalResource.ParamParam, relatedTag, rowItem["sHdTicket"]);
-                        mm.Subject = mm.Subject.Length > 160 ? mm.Subject.Remove(160) : mm.Subject;
+                        mm.Subject = mm.Subject.Length > SUBJECT_MAX_LENGHT ? mm.Subject.Remove(SUBJECT_MAX_LENGHT) : mm.Subject;
 
-                        string message = string.Format(relationType == 2 ? GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketSubordinateResolved : GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketBlockedResolved,
+                        string message = string.Format(relationType == (int)SharedFunctionality.RelationTypeKind.ParentOf ? GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketSubordinateResolved : GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketBlockedResolved,
                         resolvedTag, resolvedName, openRelatedTicketCount[0], openRelatedTicketCount[1], GlobalResource.Relations);
 
                         message += "\n" + resolvedTicketUrl;
@@ -132,7 +132,7 @@ namespace Mimerex.Helpdesk
 
                         // html body
                         string htmlContent = Mail.GetClearHtmlHead();
-                        htmlContent += String.Format(Mail.GetHtmlFriendly(relationType == 2 ? GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketSubordinateResolved : GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketBlockedResolved, true),
+                        htmlContent += String.Format(Mail.GetHtmlFriendly(relationType == (int)SharedFunctionality.RelationTypeKind.ParentOf ? GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketSubordinateResolved : GlobalResource.NotifySolverOnParentTicketWhenChildHdTicketBlockedResolved, true),
                             StringLib.CreateHtmlLink(resolvedTicketUrl, resolvedTag), resolvedName, openRelatedTicketCount[0], openRelatedTicketCount[1],
                             StringLib.CreateHtmlLink(relatedTicketUrl, GlobalResource.Relations));
 
@@ -467,7 +467,7 @@ namespace Mimerex.Helpdesk
             string notificationBeginningHtml, string notificationBeginningPlain)
         {
             message.Subject = "FW: " + TicketRow["sHdTicketMessageTag"].ToString() + " " + TicketRow["sHdTicket"].ToString() + NotificationHelper.ExtendedSolversOrOperatorsSubject((int)TicketRow["iHdTicketId"]);
-            message.Subject = message.Subject.Length > 160 ? message.Subject.Remove(160) : message.Subject;
+            message.Subject = message.Subject.Length > SUBJECT_MAX_LENGHT ? message.Subject.Remove(SUBJECT_MAX_LENGHT) : message.Subject;
 
             string plainBody = notificationBeginningPlain;
             plainBody += System.Environment.NewLine;
@@ -545,7 +545,7 @@ namespace Mimerex.Helpdesk
                     string htmlBody = "";
 
                     mm.Subject = string.Format(GlobalResource.ParamParam, rowItem["sHdTicketMessageTag"].ToString(), rowItem["sHdTicket"]);
-                    mm.Subject = mm.Subject.Length > 160 ? mm.Subject.Remove(160) : mm.Subject;
+                    mm.Subject = mm.Subject.Length > SUBJECT_MAX_LENGHT ? mm.Subject.Remove(SUBJECT_MAX_LENGHT) : mm.Subject;
 
                     string cancelSubscribeLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(rowItem["iPersonId"]), Convert.ToInt32(rowItem["iHdTicketId"]), false);
                     string cancelAllNotifsLink = NotificationHelper.CreateCancelNotificationsLink(Convert.ToInt32(rowItem["iPersonId"]), Convert.ToInt32(rowItem["iHdTicketId"]), true);

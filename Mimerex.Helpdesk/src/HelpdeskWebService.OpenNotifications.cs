@@ -105,7 +105,7 @@ namespace Mimerex.Helpdesk
 						out htmlNotificationsEnabled, null, null))
 					{
 						mail.Subject = subject;
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						plainMsg += "\n\n" + string.Format(Resources.GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
 
@@ -124,7 +124,7 @@ namespace Mimerex.Helpdesk
 							Resources.GlobalResource.ParamParam,
 							row["sHdTicketMessageTag"].ToString(),
 							row["sHdTicket"]);
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						if (newDeadline == DateTime.MinValue)
 						{
@@ -318,7 +318,7 @@ namespace Mimerex.Helpdesk
 						mail.Subject = string.Format(Resources.GlobalResource.ParamParam,
 							row["sHdTicketMessageTag"].ToString(),
 							row["sHdTicket"]) + NotificationHelper.ExtendedSolversOrOperatorsSubject(hdTicketId);
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						plainMsg = Resources.GlobalResource.TheRequestWasOpenedByApplicantDot;
 
@@ -456,7 +456,7 @@ namespace Mimerex.Helpdesk
 						out var htmlNotificationsEnabled, satisfiedImage.ContentId.Id, unsatisfiedImage.ContentId.Id))
 					{
 						mail.Subject = subject;
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						htmlMsg = Act.EncodeEmbeddedPictures(ref htmlMsg, ref clientAttachedImages);
 						htmlMsg += Mail.GetHtmlEnd();
@@ -477,7 +477,7 @@ namespace Mimerex.Helpdesk
 						mail.Subject = string.Format(Resources.GlobalResource.ParamParam,
 							row["sHdTicketMessageTag"].ToString(),
 							row["sHdTicket"]);
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						plainMsg = Resources.GlobalResource.YourRequestWasOpenDot;
 
@@ -610,7 +610,7 @@ namespace Mimerex.Helpdesk
 						out htmlNotificationsEnabled, null, null))
 					{
 						mail.Subject = subject;
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						plainMsg += "\n\n" + string.Format(Resources.GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
 
@@ -627,7 +627,7 @@ namespace Mimerex.Helpdesk
 						mail.Subject = string.Format(Resources.GlobalResource.ParamParam,
 							row["sHdTicketMessageTag"].ToString(),
 							row["sHdTicket"]);
-						mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+						mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 						plainMsg = string.Format(
 							Resources.GlobalResource.SubscribeTicketWasOpened, Act.GetHdTicketTag(row));
@@ -760,7 +760,7 @@ namespace Mimerex.Helpdesk
 
 				// set [Subject] header
 				mail.Subject = "RE: " + Mail.TrimLeft_Re_Fw(mailSubject);
-				mail.Subject = (mail.Subject.Length > 160 ? mail.Subject.Remove(160) : mail.Subject);
+				mail.Subject = (mail.Subject.Length > SUBJECT_MAX_LENGHT ? mail.Subject.Remove(SUBJECT_MAX_LENGHT) : mail.Subject);
 
 				plainMsg = Resources.GlobalResource.YourRequestWasRejectedBecauseYouAreNotPermittedToUseThisServiceDotBrBr;
 				plainMsg += hdSectionRow["sHdSection"].ToString();

@@ -376,7 +376,7 @@ order by va.dAct Asc";
             return actInfos.ToArray();
         }
 
-        public int SendMail(int ticketId, string from, IEnumerable<string> recipients, IEnumerable<string> cc, string subject, string body, bool createAct, bool notification, int priority = 10000)
+        public int SendMail(int ticketId, string from, IEnumerable<string> recipients, IEnumerable<string> cc, string subject, string body, bool createAct, bool notification, int priority = (int)API.Common.Email.MailQueuePriority.Normal)
         {
             if (Mail.GetSmtpClient() == null)
             {
@@ -430,14 +430,14 @@ order by va.dAct Asc";
                             {
                                 // Limit velikosti hlavičky e-mailu je 998 znaků.
                                 var subj = reader["ticketName"].ToString();
-                                msg.Subject = subj.Length > 160 ? subj.Remove(160) : subj;
+                                msg.Subject = subj.Length > SUBJECT_MAX_LENGHT ? subj.Remove(SUBJECT_MAX_LENGHT) : subj;
                             }
                         }
                     }
                 }
                 else
                 {
-                    msg.Subject = subject.Length > 160 ? subject.Remove(160) : subject;
+                    msg.Subject = subject.Length > SUBJECT_MAX_LENGHT ? subject.Remove(SUBJECT_MAX_LENGHT) : subject;
                 }
 
                 var regex = new Regex(".*<html.*>.*<body.*>.*</body>.*</html>.*", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -474,14 +474,14 @@ order by va.dAct Asc";
                     {
                         personId = API.Common.Person.GetSystem().iPersonId;
                     }
-                    newActId = global::Mimerex.API.Common.Act.CreateAct(ticketId, personId, msg.Subject, plainTextBody, isHtmlBody ? body : null, msg.From?.FirstOrDefault()?.DisplayName, msg.From?.FirstOrDefault()?.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? 11 : 1);
+                    newActId = global::Mimerex.API.Common.Act.CreateAct(ticketId, personId, msg.Subject, plainTextBody, isHtmlBody ? body : null, msg.From?.FirstOrDefault()?.DisplayName, msg.From?.FirstOrDefault()?.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? (int)tActKind.ActKind.Notification : (int)tActKind.ActKind.Email);
                 }
             }
 
             return newActId;
         }
 
-        public int SendMail(System.Net.Mail.MailMessage msg, int ticketId, bool createAct, bool notification, int priority = 10000)
+        public int SendMail(System.Net.Mail.MailMessage msg, int ticketId, bool createAct, bool notification, int priority = (int)API.Common.Email.MailQueuePriority.Normal)
         {
             if (Mail.GetSmtpClient() == null)
             {
@@ -552,7 +552,7 @@ order by va.dAct Asc";
                         }
                     }
 
-                    newActId = global::Mimerex.API.Common.Act.CreateAct(ticketId, personId, msg.Subject, bodyPlain, bodyHtml, msg.From.DisplayName, msg.From.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? 11 : 1);
+                    newActId = global::Mimerex.API.Common.Act.CreateAct(ticketId, personId, msg.Subject, bodyPlain, bodyHtml, msg.From.DisplayName, msg.From.Address, string.Join("; ", msg.To), string.Join("; ", msg.CC), DateTime.UtcNow, notification ? (int)tActKind.ActKind.Notification : (int)tActKind.ActKind.Email);
 
                     foreach (var alternateView in msg.AlternateViews)
                     {

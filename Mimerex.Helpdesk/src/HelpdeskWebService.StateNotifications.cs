@@ -196,7 +196,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
 
                     MailMessage message = new MailMessage();
                     message.Subject = string.Format(Res.GlobalResource.ParamParam, ticketMessageTag, ticketBody);
-                    message.Subject = message.Subject.Length > 160 ? message.Subject.Remove(160) : message.Subject;
+                    message.Subject = message.Subject.Length > SUBJECT_MAX_LENGHT ? message.Subject.Remove(SUBJECT_MAX_LENGHT) : message.Subject;
 
                     MailAddress from;
                     if ((from = Mail.TryMailAddress(ticketSectionEmail)) != null)
@@ -481,7 +481,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                             // The messages for notifications are defined in the settings
 
                             emailMessage.Subject = subject;
-                            emailMessage.Subject = emailMessage.Subject.Length > 160 ? emailMessage.Subject.Remove(160) : emailMessage.Subject;
+                            emailMessage.Subject = emailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? emailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : emailMessage.Subject;
 
                             resolvedMessage = htmlBody;
 
@@ -491,7 +491,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                         else
                         {
                             emailMessage.Subject = string.Format(Res.GlobalResource.ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]);
-                            emailMessage.Subject = emailMessage.Subject.Length > 160 ? emailMessage.Subject.Remove(160) : emailMessage.Subject;
+                            emailMessage.Subject = emailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? emailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : emailMessage.Subject;
 
                             textBody = Res.GlobalResource.YourRequestWasResolvedDot;
                             textBody += string.Format(Res.GlobalResource.BrBrFinalReportColonBrParamBrBr, message ?? "");
@@ -602,7 +602,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     {
                         //The messages for notifications are defined in the settings
                         emailMessage.Subject = subject;
-                        emailMessage.Subject = emailMessage.Subject.Length > 160 ? emailMessage.Subject.Remove(160) : emailMessage.Subject;
+                        emailMessage.Subject = emailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? emailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : emailMessage.Subject;
                         textBody = textBody + "\n\n" + string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelAllNotifsLink);
                         resolvedMessage = htmlBody;
                         resolvedMessage = resolvedMessage + "<br /><hr noshade class=\"quoted_message_line\"><i>" + string.Format(Res.GlobalResource.SubscribeWhyAmIGettingThis, cancelSubscribeLink) + "</i>";
@@ -613,7 +613,7 @@ where iHdTicketId = @TicketId", scope.LegacyConnection, scope.LegacyTransaction)
                     else
                     {
                         emailMessage.Subject = string.Format(Res.GlobalResource.ParamParam, row["sHdTicketMessageTag"].ToString(), row["sHdTicket"]);
-                        emailMessage.Subject = emailMessage.Subject.Length > 160 ? emailMessage.Subject.Remove(160) : emailMessage.Subject;
+                        emailMessage.Subject = emailMessage.Subject.Length > SUBJECT_MAX_LENGHT ? emailMessage.Subject.Remove(SUBJECT_MAX_LENGHT) : emailMessage.Subject;
 
                         textBody = string.Format(Res.GlobalResource.SubscribeTicketWasResolved, Act.GetHdTicketTag(row));
                         textBody += string.Format(Res.GlobalResource.BrBrFinalReportColonBrParamBrBr, message ?? "");

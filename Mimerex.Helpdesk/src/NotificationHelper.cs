@@ -91,7 +91,7 @@ ORDER BY CASE WHEN n.LocaleId IS NULL THEN 1 ELSE 0 END", scope.LegacyConnection
             }
             var pictures = new List<LinkedResourceAttachment>();
             html = Act.EncodeEmbeddedPictures(ref html, ref pictures) + Mail.GetHtmlEnd();
-            mail.Subject = StringLib.Trunc(subject, 160);
+            mail.Subject = StringLib.Trunc(subject, HelpdeskWebService.SUBJECT_MAX_LENGHT);
             Mail.AddContentToEmail(ref mail, text, htmlEnabled ? html : string.Empty, pictures);
             return true;
         }
@@ -297,7 +297,7 @@ WHERE T.iHdTicketId = @ticketId AND S.bHdSectionNotifySolverOnHdTicketOpen = 1
             {
                 mail.From = from;
             }
-            mail.Subject = StringLib.Trunc(string.Format(GlobalResource.ParamParam, row["sHdTicketMessageTag"], row["sHdTicket"]) + subjectEnd, 160);
+            mail.Subject = StringLib.Trunc(string.Format(GlobalResource.ParamParam, row["sHdTicketMessageTag"], row["sHdTicket"]) + subjectEnd, HelpdeskWebService.SUBJECT_MAX_LENGHT);
             return mail;
         }
 
