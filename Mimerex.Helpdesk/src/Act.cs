@@ -251,7 +251,7 @@ namespace Mimerex.Helpdesk
                 {
                     while (reader.Read())
                     {
-                        if (!((object)reader["oDocument"] is System.DBNull))
+                        if (!(reader["oDocument"] is System.DBNull))
                         {
                             if (!IsAttachmentInlineImage(originalHtml, (int)reader["iDocumentId"]))
                             {
@@ -333,7 +333,7 @@ namespace Mimerex.Helpdesk
                         {
                             while (reader.Read())
                             {
-                                if (!((object)reader["oDocument"] is System.DBNull))
+                                if (!(reader["oDocument"] is System.DBNull))
                                 {
                                     LinkedResourceAttachment attachment = new LinkedResourceAttachment(reader["sDocument"] as string, Guid.NewGuid(), id, reader["sDocumentContentType"] as string, new MemoryStream((byte[])reader["oDocument"]));
                                     attachments.Add(attachment);

@@ -580,8 +580,7 @@ namespace Mimerex.Helpdesk
 
                 if (!iPersonId.HasValue)
                 {
-                    var iUserPersonId = API.Common.Person.GetSystem().iPersonId;
-                    iPersonId = iUserPersonId;
+                    iPersonId = API.Common.Person.GetSystem().iPersonId;
                 }
 
                 ApiUtils.SetCurrentUser(iPersonId);

@@ -569,8 +569,7 @@ namespace Mimerex.Helpdesk
                 string rtfBody = "";
                 bool feedbackEnabled = false;
                 bool requesterAuthorityInvolved = (bool)(requesterAuthority == true ? IsActivated(2290) : false);
-                int? personLocaleId = null;
-                var defaultLanguageId = LangIndex(personLocaleId);
+                var defaultLanguageId = LangIndex(null);
                 foreach (System.Data.DataRow row in tbAuthorities.Rows)
                 {
                     SetCulture(row["iPersonLocaleId"] as int?, defaultLanguageId);

@@ -412,13 +412,11 @@ namespace Mimerex.Helpdesk
                     {
                         email.Subject = subject;
                         email.Subject = email.Subject.Length > SUBJECT_MAX_LENGHT ? email.Subject.Remove(SUBJECT_MAX_LENGHT) : email.Subject; //pokud je puvodne nastaven na >160, tak se nastavi na 160
-                        string plainText = textBody;
-                        string hhtml = html;
-                        hhtml = Act.EncodeEmbeddedPictures(ref hhtml, ref resources);
-                        hhtml += Mail.GetHtmlEnd();
+                        html = Act.EncodeEmbeddedPictures(ref html, ref resources);
+                        html += Mail.GetHtmlEnd();
 
-                        Mail.AddContentToEmail(ref email, plainText, notifyHTML ? hhtml : string.Empty, resources, null);
-                        if (notifyHTML && !string.IsNullOrEmpty(hhtml) && hasSatisfactionFeedback)
+                        Mail.AddContentToEmail(ref email, textBody, notifyHTML ? html : string.Empty, resources, null);
+                        if (notifyHTML && !string.IsNullOrEmpty(html) && hasSatisfactionFeedback)
                         {
                             email.Resources.Add(satisfiedImage);
                             email.Resources.Add(unsatisfiedImage);

@@ -198,11 +198,10 @@ namespace Mimerex.Helpdesk
 
         public string HtmlNotificationBody(string htmlBody)
         {
-            string header = "";
             string noticebody = "";
 
             //Vytvorenie tela oznamu
-            string tmp = header + @"<!DOCTYPE html><html><head><style>";
+            string tmp = @"<!DOCTYPE html><html><head><style>";
             noticebody = Mimerex.API.Common.DbProperty.HTMLHeader;
 
             noticebody = noticebody.Replace("};.", "}.");

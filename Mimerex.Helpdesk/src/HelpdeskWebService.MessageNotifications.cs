@@ -259,7 +259,7 @@ namespace Mimerex.Helpdesk
                 TableDatasetRow.HdTicket_DataSetFill(relatedAct, "HdTicket", (int)act["liActHdTicketId"]); //kvuli spravnymu jazyku
                 DataRow ticket = relatedAct.Tables["HdTicket"].Rows[0];
 
-                int lang = Global.Person.GetPersonById(conn.LegacyConnection, conn.LegacyTransaction, (int)(referenceAct["liActFromPersonId"] as int?).GetValueOrDefault())?.LocaleId ?? LangIndex(ticket["DefaultLanguageId"] as int?);
+                int lang = Global.Person.GetPersonById(conn.LegacyConnection, conn.LegacyTransaction, (referenceAct["liActFromPersonId"] as int?).GetValueOrDefault())?.LocaleId ?? LangIndex(ticket["DefaultLanguageId"] as int?);
 
                 MailAddress ma;
                 if ((ma = Mail.TryMailAddress(ticket["sHdSectionEmail"].ToString())) == null)

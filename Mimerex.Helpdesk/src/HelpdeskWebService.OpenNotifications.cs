@@ -279,8 +279,7 @@ namespace Mimerex.Helpdesk
 
 				if (mail.To.Count > 0)
 				{
-					solverPersonId = null;
-					int defaultLanguageIndex = LangIndex(solverPersonId);
+					int defaultLanguageIndex = LangIndex(null);
 
 					int localeId;
 					int recordId;

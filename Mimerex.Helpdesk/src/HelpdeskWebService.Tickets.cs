@@ -139,7 +139,6 @@ namespace Mimerex.Helpdesk
                 }
                 creatorId = currentPerson.Value;
             }
-            int iTicketId = HdTicket.TICKET_NOT_EXIST;
             try
             {
                 using(var connScope = MimerexContext.GetConnectionScope())

@@ -331,7 +331,7 @@ namespace Mimerex.Helpdesk
                             }
 
                             if (value is DateTime)
-                                value = UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone((DateTime?)(DateTime)value, recordId, forUser, showTimeShift);
+                                value = UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone((DateTime)value, recordId, forUser, showTimeShift);
 
                             sb.AppendFormat("{0}: {1}", item.Label, value);
                             sb.AppendLine();
@@ -396,7 +396,7 @@ namespace Mimerex.Helpdesk
                             !((value is string) && (((string)value) == "")))
                         {
                             if (value is DateTime)
-                                value = UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone((DateTime?)(DateTime)value, recordId, forUser, showTimeShift);
+                                value = UTCDatetime.ConvertUtcToLocalWithOptionalTimeZone((DateTime)value, recordId, forUser, showTimeShift);
 
                             table += @"<tr class=""ticket_table_font""><td width=""22%"" class=""ticket_table_cell"">";
 

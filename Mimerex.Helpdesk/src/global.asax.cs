@@ -15,9 +15,7 @@ namespace Mimerex.Helpdesk
 
         private static string GetIdentity()
         {
-            var identity = API.SD.CustomApps.GetIdentity();
-
-            return identity;
+            return API.SD.CustomApps.GetIdentity();
         }
     }
 
