@@ -198,22 +198,22 @@ namespace Mimerex.Helpdesk
 
         public string HtmlNotificationBody(string htmlBody)
         {
-            string noticebody = "";
+            string style = "";
 
             //Vytvorenie tela oznamu
-            string tmp = @"<!DOCTYPE html><html><head><style>";
-            noticebody = Mimerex.API.Common.DbProperty.HTMLHeader;
+            string notificationBody = @"<!DOCTYPE html><html><head><style>";
+            style = Mimerex.API.Common.DbProperty.HTMLHeader;
 
-            noticebody = noticebody.Replace("};.", "}.");
-            noticebody = noticebody.Replace("\r\n", "");
-            noticebody += ".msgbodyform p{margin: 0px; padding: 0px;}";
-            tmp += noticebody;
-            tmp += "</style></head><body>";
-            tmp += htmlBody;
-            tmp += "</body></html>";
+            style = style.Replace("};.", "}.");
+            style = style.Replace("\r\n", "");
+            style += ".msgbodyform p{margin: 0px; padding: 0px;}";
+            notificationBody += style;
+            notificationBody += "</style></head><body>";
+            notificationBody += htmlBody;
+            notificationBody += "</body></html>";
 
 
-            return tmp;
+            return notificationBody;
         }
 
         private bool GetIsSolverOutOfOffice(int solverId)
